@@ -44,12 +44,12 @@ public sealed class EntitlementService : IEntitlement
         // A licence the verifier rejects is cached as None, like a missing licence.
         if (claims == null) return _cached = Entitlement.None;
         _cached = new Entitlement(licensed: true,
-                                  active: claims.ExpiresAt > System.DateTime.UtcNow,
+                                  active: claims.ExpiresUtc > System.DateTime.UtcNow,
                                   plan: claims.Plan,
                                   userLimit: claims.UserLimit,
                                   dbMode: claims.DbMode,
                                   features: claims.Features,
-                                  expiresAt: claims.ExpiresAt,
+                                  expiresAt: claims.ExpiresUtc,
                                   cloudMigrationPending: claims.CloudMigrationPending,
                                   tenantId: claims.TenantId);
         return _cached;
