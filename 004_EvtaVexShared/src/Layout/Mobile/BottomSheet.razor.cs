@@ -14,9 +14,9 @@ namespace EvtaVex.Shared.Layout.Mobile
     public class BottomSheet : ComponentBase, System.IAsyncDisposable
     {
         /// <summary>
-        /// Full adds the sheet-full class. Auto adds no height class.
+        /// Full adds the sheet-full class, Max85 the sheet-max85 class. Auto adds no height class.
         /// </summary>
-        public enum SheetHeight { Auto, Full }
+        public enum SheetHeight { Auto, Full, Max85 }
 
         [Inject] private IJSRuntime JS { get; set; } = null!;
 
@@ -46,7 +46,7 @@ namespace EvtaVex.Shared.Layout.Mobile
             builder.CloseElement();
 
             builder.OpenElement(4, "div");
-            builder.AddAttribute(5, "class", "sheet " + (Height == SheetHeight.Full ? "sheet-full" : ""));
+            builder.AddAttribute(5, "class", "sheet " + (Height == SheetHeight.Full ? "sheet-full" : Height == SheetHeight.Max85 ? "sheet-max85" : ""));
             builder.AddAttribute(6, "role", "dialog");
             builder.AddAttribute(7, "aria-modal", "true");
             builder.AddAttribute(8, "aria-label", Title);
