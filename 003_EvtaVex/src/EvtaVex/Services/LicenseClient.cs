@@ -7,6 +7,7 @@ using System.Text.Json;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Maui.Authentication;
 using Microsoft.Maui.ApplicationModel;
+using EvtaVex.Shared.Data;
 using EvtaVex.Shared.Model;
 using EvtaVex.Shared.Services;
 
@@ -87,12 +88,22 @@ namespace EvtaVex.Services
                 // Email falls back to empty, while first and last name stay null when they are
                 // absent or not strings.
                 var owner = new LinkedOwner(GetStr(tokenJson, "email") ?? string.Empty, GetStr(tokenJson, "firstName"), GetStr(tokenJson, "lastName"));
+                // A link to another owner first moves the previous account's local data aside.
+                var result = new LinkResult(true);
+                var prevJson = await _storage.GetAsync("alsanex.license.owner");
+                var prev = string.IsNullOrEmpty(prevJson) ? null : JsonSerializer.Deserialize<LinkedOwner>(prevJson);
+                if (prev != null && !string.Equals(prev.Email, owner.Email, StringComparison.OrdinalIgnoreCase))
+                {
+                    result = result with { OwnerChanged = true, PreviousOwnerEmail = prev.Email };
+                    try { result = result with { ArchivedPath = LocalAccountArchive.Archive(prev.Email, DateTime.UtcNow) }; }
+                    catch (Exception ex) { result = result with { ArchiveError = ex.Message }; }
+                }
                 // Nothing is stored until both token and key are present, so an earlier failure
                 // leaves previously stored values as they were.
                 await _storage.SetAsync("alsanex.license.jwt", jwt);
                 await _storage.SetAsync("alsanex.license.jwk", jwk);
                 await _storage.SetAsync("alsanex.license.owner", JsonSerializer.Serialize(owner));
-                return new LinkResult(true);
+                return result;
             }
             catch (Exception ex) { return new LinkResult(false, ex.Message); }
         }
@@ -146,6 +157,43 @@ namespace EvtaVex.Services
                 return new LinkResult(true);
             }
             catch (Exception ex) { return new LinkResult(false, ex.Message); }
+        }
+
+        /// <summary>Buluta taşımanın tamamlandığını sunucuya bildirir; dönen yeni JWT'yi saklar ve veri token'ını temizler.</summary>
+        public async Task<LinkResult> CompleteCloudMigrationAsync()
+        {
+            var (result, body) = await PostLicenseAsync("/api/license/cloud-migration/complete", null);
+            if (!result.Success) return result;
+            if (body.ValueKind == JsonValueKind.Object && GetStr(body, "jwt") is { Length: > 0 } newJwt)
+                await _storage.SetAsync("alsanex.license.jwt", newJwt);
+            await _storage.RemoveAsync("alsanex.data.token");
+            await _storage.RemoveAsync("alsanex.data.token.exp");
+            return result;
+        }
+
+        /// <summary>Kullanıcının veritabanı geçişi uyarısını onayladığını (metin sürümü, hedef) sunucuya kaydeder.</summary>
+        public async Task<LinkResult> RecordCutoverConsentAsync(string textVersion, string provider)
+            => (await PostLicenseAsync("/api/license/cutover-consent", new { textVersion, provider })).Result;
+
+        /// <summary>Lisans kimliği ve cihaz parmak iziyle lisans sunucusuna POST eder; yanıt gövdesini döndürür.</summary>
+        private async Task<(LinkResult Result, JsonElement Body)> PostLicenseAsync(string path, object? extra)
+        {
+            var jwt = await _storage.GetAsync("alsanex.license.jwt");
+            var deviceFp = await _storage.GetAsync(DeviceFpKey);
+            var licenseId = string.IsNullOrEmpty(jwt) ? null : ExtractLicenseId(jwt);
+            if (string.IsNullOrEmpty(licenseId) || string.IsNullOrEmpty(deviceFp))
+                return (new LinkResult(false, "NO_LICENSE"), default);
+            try
+            {
+                using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
+                var resp = await http.PostAsJsonAsync(BaseUrl + path, new { licenseId, deviceFp, consent = extra });
+                if (!resp.IsSuccessStatusCode)
+                    return (new LinkResult(false, $"HTTP_{(int)resp.StatusCode}"), default);
+                JsonElement body = default;
+                try { body = await resp.Content.ReadFromJsonAsync<JsonElement>(); } catch { }
+                return (new LinkResult(true), body);
+            }
+            catch (Exception ex) { return (new LinkResult(false, ex.Message), default); }
         }
 
         /// <summary>JWT payload'tan <c>jti</c> claim'ini okur.</summary>

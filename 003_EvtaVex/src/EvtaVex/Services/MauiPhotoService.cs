@@ -9,7 +9,7 @@ public class MauiPhotoService : IPhotoService
     public bool IsCloudMode => false;
     public string ResolveToPhysicalPath(string pathOrUrl) => pathOrUrl;
 
-    public async Task<(bool Success, string Path, string Error)> UploadAsync(Stream fileStream, string fileName, string contentType)
+    public async Task<(bool ok, string? pathOrUrl, string? error)> UploadAsync(Stream fileStream, string fileName, string contentType)
     {
         try
         {
