@@ -1,0 +1,52 @@
+using EvtaVex.Services;
+using EvtaVex.Shared.Interfaces;
+using EvtaVex.Shared.Services;
+using EvtaVex.Shared.Services.Licensing;
+using Microsoft.AspNetCore.Components.Authorization;
+using Microsoft.Maui.Devices;
+
+namespace EvtaVex;
+
+/// <summary>
+/// What MauiProgram.CreateMauiApp registers: every service the shell and the pages inject. The
+/// start calls <see cref="RegisterServices"/>, and so do the tests, so both run through the same wiring.
+/// </summary>
+public static class MauiProgram
+{
+    public static IServiceCollection RegisterServices(IServiceCollection services, IConfiguration configuration)
+    {
+        services.AddSingleton(configuration);
+        services.AddAuthorizationCore();
+        services.AddLogging();
+
+        // Host services (003), registered as MAUI would.
+        services.AddSingleton<IStorageService, SecureStorageService>();
+        services.AddSingleton<IFormFactor, FormFactor>();
+        services.AddSingleton<IPhotoService, MauiPhotoService>();
+        services.AddSingleton<ILicenseLinkService, LicenseClient>();
+
+        // Licence.
+        services.AddSingleton<LicenseVerifier>();
+        services.AddSingleton<DataTokenVerifier>();
+        services.AddSingleton<ISeatSecretClient, SeatSecretClient>();
+        services.AddSingleton<ILicenseHeartbeatService, LicenseHeartbeatService>();
+        services.AddScoped<IEntitlement, EntitlementService>();
+        services.AddSingleton<IMigrationNotice, MigrationNotice>();
+        services.AddSingleton<IWindowsUpdateService, NoWindowsUpdateService>();
+
+        // Shell.
+        var idiom = DeviceInfo.Idiom.ToString();
+        services.AddSingleton(new ShellOptions { Mobile = idiom is "Phone" or "Tablet" });
+        services.AddSingleton(new StoreOptions());
+        services.AddSingleton<IWindowLauncher, NoWindowLauncher>();
+        services.AddScoped<IReadOnlyState, ReadOnlyState>();
+        services.AddScoped<PhotoCacheService>();
+        services.AddScoped<NotificationService>();
+        services.AddScoped<BreadcrumbService>();
+        services.AddScoped<PageActionService>();
+        services.AddScoped<NavStateService>();
+        services.AddScoped<LanguageService>();
+
+        return services;
+    }
+}

@@ -1,0 +1,34 @@
+using System.Globalization;
+using EvtaVex;
+using EvtaVex.Shared.Data;
+using EvtaVex.Shared.Resources.Localization;
+using Microsoft.Extensions.FileProviders;
+using Microsoft.Maui.Storage;
+
+// The start: what MAUI's App/MainPage would do, as a web host whose page shows the same Routes.
+var builder = WebApplication.CreateBuilder(args);
+builder.WebHost.UseStaticWebAssets();
+
+var dataDirectory = builder.Configuration["App:DataDirectory"];
+if (!string.IsNullOrWhiteSpace(dataDirectory)) FileSystem.AppDataDirectory = dataDirectory;
+
+builder.Services.AddRazorPages();
+builder.Services.AddServerSideBlazor();
+MauiProgram.RegisterServices(builder.Services, builder.Configuration);
+
+var app = builder.Build();
+
+DatabaseConfig.Initialize(builder.Configuration, FileSystem.AppDataDirectory);
+Localizer.SetCultureResolver(() => CultureInfo.CurrentUICulture);
+
+app.UseStaticFiles();
+// Bootstrap, Bootstrap Icons and the barcode decoder come from npm (node_modules), under /lib.
+app.UseStaticFiles(new StaticFileOptions
+{
+    FileProvider = new PhysicalFileProvider(Path.Combine(builder.Environment.ContentRootPath, "node_modules")),
+    RequestPath = "/lib",
+});
+app.UseRouting();
+app.MapBlazorHub();
+app.MapFallbackToPage("/_Host");
+app.Run();
