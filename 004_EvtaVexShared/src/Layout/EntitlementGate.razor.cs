@@ -580,6 +580,7 @@ public class EntitlementGate : ComponentBase, IDisposable
             // Re-applied on every call, so an entitlement that changes between navigations reaches
             // the data layer.
             DataLite.ReadOnly = ent.IsReadOnly;
+            ReadOnlyState.IsReadOnly = ent.IsReadOnly;
 
             // Veri yolu kararı bir kez uygulanır.
             if (!_dbApplied && ent.IsLinked)

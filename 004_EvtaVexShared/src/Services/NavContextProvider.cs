@@ -7,7 +7,7 @@ namespace EvtaVex.Shared.Services;
 
 /// <summary>
 /// Navigasyon bağlamını (kimlik anahtarlarından rol + lisans kapıları) tek yerde üretir ve
-/// önbelleğe alır. Giriş/çıkış sonrası <see cref="Invalidate"/> çağrılmalıdır.
+/// önbelleğe alır. Giriş/çıkış sonrası kimlik durumu değişince <see cref="Invalidate"/> kendiliğinden çağrılır.
 /// </summary>
 public sealed class NavContextProvider
 {
@@ -23,6 +23,8 @@ public sealed class NavContextProvider
         _entitlement = entitlement;
         _authState = authState;
         _pages = pages;
+        // A sign-in or sign-out changes the role and denied pages, so the context is read again.
+        _authState.AuthenticationStateChanged += _ => Invalidate();
     }
 
     public async Task<NavContext> GetAsync()
