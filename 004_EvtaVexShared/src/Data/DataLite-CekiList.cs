@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Data.Common;
 using EvtaVex.Shared.Model;
 using EvtaVex.Shared.Helper;
-using EvtaVex.Shared.Service.Erp;
 
 namespace EvtaVex.Shared.Data
 {
@@ -86,7 +85,7 @@ namespace EvtaVex.Shared.Data
                 }
 
                 // ShipmentOrders başlık
-                var masterSql = "INSERT INTO ShipmentOrders (" + TenantInsert().cols + "shipment_no,created_date,customer_code,branch_code,created_by_user_id,\r\n                     total_shipment_qty,total_loaded_qty,total_net_weight,total_gross_weight,total_cbm,company_id)\r\n                    VALUES (" + TenantInsert().vals + "@no,{NOW},@custCode,@branchCode,'Sevkiyat',\r\n                            @totalQty,0,@totalNW,@totalGW,@totalCbm,@companyId)";
+                var masterSql = "INSERT INTO ShipmentOrders (" + TenantInsert().Columns + "shipment_no,created_date,customer_code,branch_code,created_by_user_id,\r\n                     total_shipment_qty,total_loaded_qty,total_net_weight,total_gross_weight,total_cbm,company_id)\r\n                    VALUES (" + TenantInsert().Values + "@no,{NOW},@custCode,@branchCode,'Sevkiyat',\r\n                            @totalQty,0,@totalNW,@totalGW,@totalCbm,@companyId)";
                 using var masterCmd = NewCmd(masterSql, connection, tx);
                 masterCmd.Parameters.AddWithValue("@no", shipmentNo);
                 masterCmd.Parameters.AddWithValue("@custCode", customerCode);
@@ -99,7 +98,7 @@ namespace EvtaVex.Shared.Data
                 await masterCmd.ExecuteNonQueryAsync();
 
                 // ShipmentOrderLines satırları + OrderLines.shipped_qty artırma
-                var detailSql = "INSERT INTO ShipmentOrderLines (" + TenantInsert().cols + "shipment_no,shipment_line,order_no,order_line,customer_code,branch_code,product_code,\r\n                     shipment_qty,shipment_pkg_qty,total_pkg_qty,pkg_per_unit,net_weight,gross_weight,cbm,created_by_user_id,company_id)\r\n                    VALUES (" + TenantInsert().vals + "@no,@line,@orderNo,@orderLine,@custCode,@branchCode,@productCode,\r\n                            @qty,@shipmentPkgQty,@totalPkg,@pkgPerUnit,@nw,@gw,@cbm,'Sevkiyat',@companyId)";
+                var detailSql = "INSERT INTO ShipmentOrderLines (" + TenantInsert().Columns + "shipment_no,shipment_line,order_no,order_line,customer_code,branch_code,product_code,\r\n                     shipment_qty,shipment_pkg_qty,total_pkg_qty,pkg_per_unit,net_weight,gross_weight,cbm,created_by_user_id,company_id)\r\n                    VALUES (" + TenantInsert().Values + "@no,@line,@orderNo,@orderLine,@custCode,@branchCode,@productCode,\r\n                            @qty,@shipmentPkgQty,@totalPkg,@pkgPerUnit,@nw,@gw,@cbm,'Sevkiyat',@companyId)";
                 using var detailCmd = NewCmd(detailSql, connection, tx);
                 int counter = 1;
                 foreach (var order in lines)

@@ -12,7 +12,6 @@ using Alsanex.Storage;
 using Alsanex.Storage.MySql;
 using System.Security.Cryptography;
 using ZXing;
-using ZXing.SkiaSharp;
 
 namespace EvtaVex.Shared.Data
 {

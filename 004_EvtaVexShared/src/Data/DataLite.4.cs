@@ -3,11 +3,8 @@ using Microsoft.Data.Sqlite;
 using MySqlConnector;
 using System.Data.Common;
 using EvtaVex.Shared.Model;
-using EvtaVex.Shared.Infrastructure;
 using System.Threading.Tasks;
-using Alsanex.Storage.Abstractions;
 using Alsanex.Storage.MySql;
-using Alsanex.Storage.MySql.Serialization;
 
 namespace EvtaVex.Shared.Data
 {

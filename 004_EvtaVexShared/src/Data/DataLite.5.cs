@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.Extensions.Configuration;
-using EvtaVex.Shared.Configuration;
 using EvtaVex.Shared.Helper;
 using EvtaVex.Shared.Model;
 using System.Collections.Concurrent;
@@ -285,7 +284,7 @@ namespace EvtaVex.Shared.Data
             string sevkCompanyId = lines.FirstOrDefault()?.CompanyId ?? string.Empty;
             // LoadingOrders tablosu: alanlar + semantik. Auth standardı: company_id
             // firma ile, created_by_user_id kullanıcı ile belirlenir.
-            var masterQuery = "INSERT INTO LoadingOrders (" + TenantInsert().Cols + "loading_no,shipment_no,created_date,loading_date,customer_code,\r\n                     branch_code,total_net_weight,total_gross_weight,total_cbm,notes,created_by_user_id,company_id)\r\n                    VALUES (" + TenantInsert().Vals + "@no,@shipNo,{NOW},{NOW},@cc,@brn,@totalNW,@totalGW,@totalCbm,@notes,@userId,@companyId)";
+            var masterQuery = "INSERT INTO LoadingOrders (" + TenantInsert().Columns + "loading_no,shipment_no,created_date,loading_date,customer_code,\r\n                     branch_code,total_net_weight,total_gross_weight,total_cbm,notes,created_by_user_id,company_id)\r\n                    VALUES (" + TenantInsert().Values + "@no,@shipNo,{NOW},{NOW},@cc,@brn,@totalNW,@totalGW,@totalCbm,@notes,@userId,@companyId)";
             await using var masterCmd = NewCmd(masterQuery, connection, tx);
             masterCmd.Parameters.AddWithValue("@no", loadingNo);
             masterCmd.Parameters.AddWithValue("@shipNo", shipmentNos);
@@ -302,7 +301,7 @@ namespace EvtaVex.Shared.Data
 
             // 2. DETAYLAR: Artik SevkEmriMiktar bazli kaydediyoruz, UI tabanli secimlere bakmiyoruz.
             var detailQuery =
-                   "INSERT INTO LoadingOrderLines (" + TenantInsert().Cols + "loading_no,loading_line,shipment_no,shipment_line,\r\n                     customer_code,branch_code,loaded_qty,loading_pkg_qty,total_pkg_qty,\r\n                     net_weight,gross_weight,cbm,created_by_user_id,company_id)\r\n                    VALUES (" + TenantInsert().Vals + "@lno,@lline,@sno,@sline,@cc,@brc,@lqty,@lpkg,@tpkg,\r\n                            @nw,@gw,@cbm,@userId,@companyId)";
+                   "INSERT INTO LoadingOrderLines (" + TenantInsert().Columns + "loading_no,loading_line,shipment_no,shipment_line,\r\n                     customer_code,branch_code,loaded_qty,loading_pkg_qty,total_pkg_qty,\r\n                     net_weight,gross_weight,cbm,created_by_user_id,company_id)\r\n                    VALUES (" + TenantInsert().Values + "@lno,@lline,@sno,@sline,@cc,@brc,@lqty,@lpkg,@tpkg,\r\n                            @nw,@gw,@cbm,@userId,@companyId)";
 
             await using var detailCmd = NewCmd(detailQuery, connection, tx);
 

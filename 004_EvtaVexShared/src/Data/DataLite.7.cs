@@ -252,14 +252,14 @@ namespace EvtaVex.Shared.Data
                 await using var conn = CreateConnection();
             await conn.OpenAsync();
             var sql = @"INSERT INTO StockCards
-                        (" + TenantInsert().cols + @"product_code,product_name,product_name_norm,model,image_path,guide_path,type,
+                        (" + TenantInsert().Columns + @"product_code,product_name,product_name_norm,model,image_path,guide_path,type,
                          unit_price,price_currency,
                          dim_width,dim_length,dim_height,dim_unit,
                          hs_code,pkg_per_unit,unit1,unit2,conversion_rate,
                          net_weight,gross_weight,cbm,weight_unit,unit_weight,
                          company_id,created_by_user_id,created_at,row_version)
                     VALUES
-                        (" + TenantInsert().vals + @"@pc,@pn,@pnn,@md,@ip,@gp,@t,
+                        (" + TenantInsert().Values + @"@pc,@pn,@pnn,@md,@ip,@gp,@t,
                          @up,@cur,
                          @dw,@dl,@dh,@du,
                          @hsc,@ppu,@u1,@u2,@cr,

@@ -4,9 +4,6 @@ using System.Linq;
 using MySqlConnector;
 using Alsanex.Storage;
 using Alsanex.Storage.MySql;
-using EvtaVex.Shared.Auth;
-using EvtaVex.Shared.Cache;
-using EvtaVex.Shared.Helpers;
 using EvtaVex.Shared.Model;
 
 public partial class DataLite

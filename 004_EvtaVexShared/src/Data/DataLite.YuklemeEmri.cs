@@ -42,7 +42,7 @@ public static async Task<List<YuklemeEmriMaster>> GetYuklemeListesiAsync(int pag
         }
         if(!string.IsNullOrEmpty(orderNo))
         {
-            query+=" AND EXISTS (SELECT 1 FROM LoadingOrderLines lol3 WHERE lol3.loading_no=lo.loading_no" + TenantAnd("lol3.") + " AND lol3.order_no LIKE @ono)";
+            query+=" AND EXISTS (SELECT 1 FROM LoadingOrderLines lol3 JOIN ShipmentOrderLines sol3 ON sol3.shipment_no=lol3.shipment_no AND sol3.shipment_line=lol3.shipment_line" + TenantAnd("sol3.") + " WHERE lol3.loading_no=lo.loading_no" + TenantAnd("lol3.") + " AND sol3.order_no LIKE @ono)";
             prms.Add(("@ono","%"+orderNo+"%"));
         }
         if(!string.IsNullOrEmpty(productName))
@@ -82,7 +82,7 @@ public static async Task<int> CountYuklemeListesiAsync(string loadingNo, string 
         if(!string.IsNullOrEmpty(shipmentNo)){ query+=" AND lo.shipment_no LIKE @sno"; prms.Add(("@sno","%"+shipmentNo+"%")); }
         if(!string.IsNullOrEmpty(customerName)){ query+=" AND EXISTS (SELECT 1 FROM LoadingOrderLines lol_c LEFT JOIN Customers c ON c.customer_code=lol_c.customer_code AND c.company_id=lol_c.company_id WHERE lol_c.loading_no=lo.loading_no" + TenantAnd("lol_c.") + TenantAnd("c.") + " AND c.customer_name_norm LIKE @cust)"; prms.Add(("@cust","%"+Normalize(customerName)+"%")); }
         if(!string.IsNullOrEmpty(branch)){ query+=" AND EXISTS (SELECT 1 FROM LoadingOrderLines lol_b LEFT JOIN CompanyBranches cb ON cb.branch_code=lol_b.branch_code AND cb.company_id=lol_b.company_id WHERE lol_b.loading_no=lo.loading_no" + TenantAnd("lol_b.") + TenantAnd("cb.") + " AND UPPER(cb.branch_name) LIKE UPPER(@branch))"; prms.Add(("@branch","%"+branch+"%")); }
-        if(!string.IsNullOrEmpty(orderNo)){ query+=" AND EXISTS (SELECT 1 FROM LoadingOrderLines lol3 WHERE lol3.loading_no=lo.loading_no" + TenantAnd("lol3.") + " AND lol3.order_no LIKE @ono)"; prms.Add(("@ono","%"+orderNo+"%")); }
+        if(!string.IsNullOrEmpty(orderNo)){ query+=" AND EXISTS (SELECT 1 FROM LoadingOrderLines lol3 JOIN ShipmentOrderLines sol3 ON sol3.shipment_no=lol3.shipment_no AND sol3.shipment_line=lol3.shipment_line" + TenantAnd("sol3.") + " WHERE lol3.loading_no=lo.loading_no" + TenantAnd("lol3.") + " AND sol3.order_no LIKE @ono)"; prms.Add(("@ono","%"+orderNo+"%")); }
         if(!string.IsNullOrEmpty(productName))
         {
             query+=@" AND EXISTS (SELECT 1 FROM LoadingOrderLines lol4
@@ -201,8 +201,10 @@ public static async Task<bool> SaveBarcodeAsync(Barcode barcode)
             : " ON CONFLICT(barcode_no) DO UPDATE SET is_scanned=1";
         // TenantInsert supplies a column prefix and a matching value prefix. Both must come from
         // the same call pattern so the columns and values stay aligned.
-        string query = @"INSERT INTO Barcodes (" + TenantInsert().Item1 + @"barcode_no,shipment_no,shipment_line,order_no,order_line,product_code,order_qty,pkg_per_unit,unit_qty_seq,pkg_seq,is_loaded,is_scanned)
-                    VALUES (" + TenantInsert().Item2 + @"@bno,@sno,@sline,@ono,@oline,@pc,@oqty,@pkg,@uqs,@ps,0,1)" + conflictClause;
+        // The company comes from the shipment line, since loading marks barcodes loaded by company.
+        string query = @"INSERT INTO Barcodes (" + TenantInsert().Item1 + @"barcode_no,shipment_no,shipment_line,order_no,order_line,product_code,order_qty,pkg_per_unit,unit_qty_seq,pkg_seq,is_loaded,is_scanned,company_id)
+                    VALUES (" + TenantInsert().Item2 + @"@bno,@sno,@sline,@ono,@oline,@pc,@oqty,@pkg,@uqs,@ps,0,1,
+                    COALESCE((SELECT company_id FROM ShipmentOrderLines WHERE shipment_no=@sno AND shipment_line=@sline" + TenantAnd() + @"),''))" + conflictClause;
         using var connection=CreateConnection(); await connection.OpenAsync();
         using var command=NewCmd(query,connection);
         command.Parameters.AddWithValue("@bno",barcode.BarcodeNumber); command.Parameters.AddWithValue("@sno",barcode.SevkEmriNo);
@@ -280,7 +282,7 @@ public static async Task<PackingListInfo> GetPackagingListInfoAsync(string order
         var info=new PackingListInfo();
         string query=@"SELECT COALESCE(s.model,'') AS model, COALESCE(s.hs_code,'') AS hs_code,
                                         COALESCE(s.type,'') AS type, COALESCE(s.image_path,'') AS image_path,
-                                        COALESCE(s.dimensions,'') AS size,
+                                        s.dim_width, s.dim_length, s.dim_height, s.dim_unit,
                                         COALESCE(c.address,'') AS address, COALESCE(c.address2,'') AS address2
                                  FROM OrderLines ol
                                  LEFT JOIN StockCards s ON ol.product_code=s.product_code AND s.company_id=ol.company_id" + TenantAnd("s.") + @"
@@ -293,7 +295,7 @@ public static async Task<PackingListInfo> GetPackagingListInfoAsync(string order
         if(await reader.ReadAsync())
         {
             info.Model=reader["model"] as string??string.Empty; info.HSCode=reader["hs_code"] as string??string.Empty;
-            info.Type=reader["type"] as string??string.Empty; info.Size=reader["size"] as string??string.Empty;
+            info.Type=reader["type"] as string??string.Empty; info.Size=DimSize(reader);
             // The two address parts are joined with no separator, so "A" and "B" become "AB".
             info.Address=(reader["address"] as string??string.Empty)+(reader["address2"] as string??string.Empty);
             info.ImagePath=reader["image_path"] as string??string.Empty;
@@ -310,7 +312,7 @@ public static async Task<PackingListInfo> GetPackingListInfoAsync(string orderNo
         var info=new PackingListInfo();
         string query=@"SELECT COALESCE(s.model,'') AS model, COALESCE(s.hs_code,'') AS hs_code,
                                         COALESCE(s.type,'') AS type, COALESCE(s.image_path,'') AS image_path,
-                                        COALESCE(s.dimensions,'') AS size,
+                                        s.dim_width, s.dim_length, s.dim_height, s.dim_unit,
                                         COALESCE(c.address,'') AS address, COALESCE(c.address2,'') AS address2
                                  FROM OrderLines ol
                                  LEFT JOIN StockCards s ON ol.product_code=s.product_code AND s.company_id=ol.company_id" + TenantAnd("s.") + @"
@@ -323,7 +325,7 @@ public static async Task<PackingListInfo> GetPackingListInfoAsync(string orderNo
         if(await reader.ReadAsync())
         {
             info.Model=reader["model"] as string??string.Empty; info.HSCode=reader["hs_code"] as string??string.Empty;
-            info.Type=reader["type"] as string??string.Empty; info.Size=reader["size"] as string??string.Empty;
+            info.Type=reader["type"] as string??string.Empty; info.Size=DimSize(reader);
             info.Address=(reader["address"] as string??string.Empty)+(reader["address2"] as string??string.Empty);
             info.ImagePath=reader["image_path"] as string??string.Empty;
         }
@@ -339,7 +341,7 @@ public static async Task<LoadingListInfo> GetLoadingListInfoAsync(string orderNo
         var info=new LoadingListInfo();
         string query=@"SELECT COALESCE(s.model,'') AS model, COALESCE(s.type,'') AS type,
                                         COALESCE(s.hs_code,'') AS hs_code, COALESCE(s.image_path,'') AS image_path,
-                                        COALESCE(s.dimensions,'') AS size,
+                                        s.dim_width, s.dim_length, s.dim_height, s.dim_unit,
                                         COALESCE(ol.po_no,'') AS po_no,
                                         COALESCE(ol.unit_price,0) AS unit_price
                                  FROM OrderLines ol
@@ -353,7 +355,7 @@ public static async Task<LoadingListInfo> GetLoadingListInfoAsync(string orderNo
         {
             info.ItemCode=reader["model"] as string??string.Empty; info.Type=reader["type"] as string??string.Empty;
             info.HSCode=reader["hs_code"] as string??string.Empty; info.PONo=reader["po_no"] as string??string.Empty;
-            info.ImagePath=reader["image_path"] as string??string.Empty; info.Size=reader["size"] as string??string.Empty;
+            info.ImagePath=reader["image_path"] as string??string.Empty; info.Size=DimSize(reader);
             // The SQL already turns a missing price into 0. The DBNull check is a second guard
             // before the value is converted to double.
             info.UnitPrice=reader["unit_price"] is DBNull?0:Convert.ToDouble(reader["unit_price"]);

@@ -1,7 +1,6 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.Data.SqlClient;
 using Alsanex.Storage.MySql;
-using EvtaVex.Shared.Auth;
 using EvtaVex.Shared.Model;
 
 namespace EvtaVex.Shared.Data;
@@ -67,12 +66,12 @@ public partial class DataLite
             {
                 using var st = NewCmd(
                     $"INSERT INTO DespatchNotes\r\n" +
-                    $"                        ({TenantInsert().Cols}despatch_no,despatch_date,actual_despatch_date,actual_despatch_time,customer_code,customer_name,customer_name_norm,\r\n" +
+                    $"                        ({TenantInsert().Columns}despatch_no,despatch_date,actual_despatch_date,actual_despatch_time,customer_code,customer_name,customer_name_norm,\r\n" +
                     "                         branch_code,branch_name,delivery_address,carrier_code,total_net_weight,total_gross_weight,total_cbm,total_pkg_qty,\r\n" +
                     "                         currency,exchange_rate,price_includes_vat,discount_rate,subtotal,discount_total,vat_total,grand_total,notes,status,ettn,\r\n" +
                     "                         company_id,created_by_user_id,created_at,row_version)\r\n" +
                     $"                        VALUES\r\n" +
-                    $"                        ({TenantInsert().Params}@no,@dd,@ad,@at,@cc,@cn,@cnn,@bc,@bn,@addr,@carr,@tnw,@tgw,@tcbm,@tpkg,\r\n" +
+                    $"                        ({TenantInsert().Values}@no,@dd,@ad,@at,@cc,@cn,@cnn,@bc,@bn,@addr,@carr,@tnw,@tgw,@tcbm,@tpkg,\r\n" +
                     $"                         @cur,@xr,@piv,@dr,@sub,@disc,@vat,@grand,@notes,@status,@ettn,\r\n" +
                     $"                         @cid,@uid,{SqlNow},1)", conn, tx);
                 BindDespatchHeader(st, m, despatchDate, actualDate, userId);
@@ -98,12 +97,12 @@ public partial class DataLite
             {
                 using (var st = NewCmd(
                     $"INSERT INTO DespatchNoteLines\r\n" +
-                    $"                        ({TenantInsert().Cols}despatch_no,line_no,loading_no,loading_line,shipment_no,shipment_line,order_no,order_line,\r\n" +
+                    $"                        ({TenantInsert().Columns}despatch_no,line_no,loading_no,loading_line,shipment_no,shipment_line,order_no,order_line,\r\n" +
                     "                         customer_code,customer_name,product_code,product_name,product_name_norm,quantity,invoiced_qty,unit,unit_price,discount_rate,line_discount,\r\n" +
                     "                         vat_rate,line_vat,line_subtotal,line_total,pkg_qty,net_weight,gross_weight,cbm,description,\r\n" +
                     "                         company_id,created_by_user_id,created_at,row_version)\r\n" +
                     $"                        VALUES\r\n" +
-                    $"                        ({TenantInsert().Params}@no,@ln,@lno,@lline,@sno,@sline,@ono,@oline,\r\n" +
+                    $"                        ({TenantInsert().Values}@no,@ln,@lno,@lline,@sno,@sline,@ono,@oline,\r\n" +
                     $"                         @lcc,@lcn,@pc,@pn,@pnn,@qty,@iqty,@unit,@up,@dr,@ld,\r\n" +
                     $"                         @vr,@lv,@lsub,@lt,@pkg,@nw,@gw,@cbm,@desc,\r\n" +
                     $"                         @cid,@uid,{SqlNow},1)", conn, tx))

@@ -35,6 +35,16 @@ namespace EvtaVex.Shared.Model
 
         public string? Notes { get; set; }
 
+        /// <summary>Header totals, recomputed from the lines on save; weights and CBM are not rounded.</summary>
+        public double TotalNetWeight { get; set; }
+        public double TotalGrossWeight { get; set; }
+        public double TotalCbm { get; set; }
+        public int TotalPkgQty { get; set; }
+        public double Subtotal { get; set; }
+        public double DiscountTotal { get; set; }
+        public double VatTotal { get; set; }
+        public double GrandTotal { get; set; }
+
         /// <summary>e-Despatch (e-Irsaliye / Despatch Advice) UUID.</summary>
         public string? Ettn { get; set; }
 
@@ -70,11 +80,16 @@ namespace EvtaVex.Shared.Model
         public string CustomerName { get; set; } = null!;
         public string ProductCode { get; set; } = null!;
         public string ProductName { get; set; } = null!;
+        public string? ShipmentNo { get; set; }
+        public int ShipmentLine { get; set; }
         public string? OrderCode { get; set; }
+        public string? OrderNo { get; set; }
         public int OrderLine { get; set; }
 
-        public int Unit { get; set; }
+        /// <summary>Unit code of the order line (unit1), e.g. "Adet".</summary>
+        public string? Unit { get; set; }
         public double Quantity { get; set; }
+        public double InvoicedQty { get; set; }
         public double UnitPrice { get; set; }
         /// <summary>
         /// Applied only when above zero; otherwise LineDiscount is taken as the amount. For
@@ -83,6 +98,15 @@ namespace EvtaVex.Shared.Model
         public double DiscountRate { get; set; }
         public double LineDiscount { get; set; }
         public double VatRate { get; set; }
+        public double LineVat { get; set; }
+        public double LineSubtotal { get; set; }
+        public double LineTotal { get; set; }
+        public int PkgQty { get; set; }
+        /// <summary>Per-unit weights and CBM of the loading line.</summary>
+        public double NetWeight { get; set; }
+        public double GrossWeight { get; set; }
+        public double Cbm { get; set; }
+        public string? Description { get; set; }
         public string? WarehouseCode { get; set; }
 
         public string? BirimTanim1 { get; set; }

@@ -76,7 +76,7 @@ public sealed class ExportPolicy : IExportPolicy
             var denied = await ResolveAsync();
             await ExportAuditStore.WriteAsync(
                 tenantId: denied.TenantId, companyId: denied.CompanyId, userId: denied.UserId,
-                email: denied.Email, scope: scope.ToString(), outcome: "denied", rowCount: 0);
+                userEmail: denied.Email, scope: scope.ToString(), outcome: "denied", rowCount: 0);
         }
         return allowed;
     }
@@ -87,7 +87,7 @@ public sealed class ExportPolicy : IExportPolicy
         var principal = await ResolveAsync();
         await ExportAuditStore.WriteAsync(
             tenantId: principal.TenantId, companyId: principal.CompanyId, userId: principal.UserId,
-            email: principal.Email, scope: scope.ToString(), outcome: "allowed", rowCount: rowCount);
+            userEmail: principal.Email, scope: scope.ToString(), outcome: "allowed", rowCount: rowCount);
     }
 
     private async Task<Principal> ResolveAsync()
