@@ -30,7 +30,8 @@ public static class MauiProgram
         services.AddSingleton<DataTokenVerifier>();
         services.AddSingleton<ISeatSecretClient, SeatSecretClient>();
         services.AddSingleton<ILicenseHeartbeatService, LicenseHeartbeatService>();
-        services.AddScoped<IEntitlement, EntitlementService>();
+        // One device, one licence: every page scope reads the same entitlement (as MAUI's one WebView).
+        services.AddSingleton<IEntitlement, EntitlementService>();
         services.AddSingleton<IMigrationNotice, MigrationNotice>();
         services.AddSingleton<IWindowsUpdateService, NoWindowsUpdateService>();
 
@@ -40,6 +41,7 @@ public static class MauiProgram
         services.AddSingleton(new StoreOptions());
         services.AddSingleton<IWindowLauncher, NoWindowLauncher>();
         services.AddScoped<IReadOnlyState, ReadOnlyState>();
+        services.AddScoped<IPagePermissions, LocalPagePermissions>();
         services.AddScoped<PhotoCacheService>();
         services.AddScoped<NotificationService>();
         services.AddScoped<BreadcrumbService>();

@@ -2,6 +2,7 @@ using System.Globalization;
 using EvtaVex;
 using EvtaVex.Shared.Data;
 using EvtaVex.Shared.Resources.Localization;
+using EvtaVex.Shared.Services;
 using Microsoft.Extensions.FileProviders;
 using Microsoft.Maui.Storage;
 
@@ -19,6 +20,9 @@ MauiProgram.RegisterServices(builder.Services, builder.Configuration);
 var app = builder.Build();
 
 DatabaseConfig.Initialize(builder.Configuration, FileSystem.AppDataDirectory);
+// MySQL tables carry the licence's tenant id; SQLite ones carry none (DataLite.TenantResolver).
+var entitlement = app.Services.GetRequiredService<IEntitlement>();
+DataLite.LicenceTenantResolver = () => entitlement.GetAsync().GetAwaiter().GetResult().TenantId;
 Localizer.SetCultureResolver(() => CultureInfo.CurrentUICulture);
 
 app.UseStaticFiles();
