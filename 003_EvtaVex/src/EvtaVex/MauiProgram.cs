@@ -49,6 +49,9 @@ public static class MauiProgram
         services.AddScoped<NavStateService>();
         services.AddScoped<LanguageService>();
 
+        // Issue 10: master data and settings pages, list components.
+        services.AddScoped<ViewModeService>();
+
         return services;
     }
 }
