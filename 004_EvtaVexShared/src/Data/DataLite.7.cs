@@ -268,8 +268,9 @@ namespace EvtaVex.Shared.Data
             // The two branches must keep the same column list. MySQL resolves the conflict through
             // whichever unique key is hit, while SQLite names (product_code, company_id)
             // explicitly, so the table needs a unique index on that pair for the SQLite branch to
-            // work. On update, created_by_user_id and created_at keep their first values and
-            // row_version is incremented; a fresh insert starts row_version at 1.
+            // work. On update, created_by_user_id and created_at keep their first values,
+            // row_version is incremented and a soft-deleted card comes back; a fresh insert starts
+            // row_version at 1.
             var upsert = IsMySQL
                 ? " ON DUPLICATE KEY UPDATE" + @"
                         product_name=@pn,product_name_norm=@pnn,model=@md,image_path=@ip,guide_path=@gp,
@@ -277,14 +278,14 @@ namespace EvtaVex.Shared.Data
                         dim_width=@dw,dim_length=@dl,dim_height=@dh,dim_unit=@du,
                         hs_code=@hsc,pkg_per_unit=@ppu,unit1=@u1,unit2=@u2,conversion_rate=@cr,
                         net_weight=@nw,gross_weight=@gw,cbm=@cbm,weight_unit=@wu,unit_weight=@ua,
-                        updated_at=" + SqlNow + @",row_version=row_version+1"
+                        is_deleted=0,deleted_at=NULL,updated_at=" + SqlNow + @",row_version=row_version+1"
                 : " ON CONFLICT(product_code,company_id) DO UPDATE SET" + @"
                         product_name=@pn,product_name_norm=@pnn,model=@md,image_path=@ip,guide_path=@gp,
                         type=@t,unit_price=@up,price_currency=@cur,
                         dim_width=@dw,dim_length=@dl,dim_height=@dh,dim_unit=@du,
                         hs_code=@hsc,pkg_per_unit=@ppu,unit1=@u1,unit2=@u2,conversion_rate=@cr,
                         net_weight=@nw,gross_weight=@gw,cbm=@cbm,weight_unit=@wu,unit_weight=@ua,
-                        updated_at=" + SqlNow + @",row_version=row_version+1";
+                        is_deleted=0,deleted_at=NULL,updated_at=" + SqlNow + @",row_version=row_version+1";
             await using var cmd = NewCmd(sql + upsert, conn);
             AddParam(cmd, "@pc",  p.StokKodu);
             AddParam(cmd, "@pn",  p.StokAdi);
@@ -342,7 +343,7 @@ namespace EvtaVex.Shared.Data
                 return (false, "Cannot delete: product has active orders.");
             // This is a soft delete: the row stays and is_deleted=1 hides it from
             // GetProductsAsync, which filters on is_deleted=0. Because the row remains, a later
-            // SaveProductAsync with the same code and company hits the conflict path.
+            // SaveProductAsync with the same code and company hits the conflict path and restores it.
             var upd = NewCmd("UPDATE StockCards SET is_deleted=1,deleted_at={NOW} WHERE product_code=@pc AND company_id=@cid" + TenantAnd(), conn);
             upd.Parameters.AddWithValue("@pc", stokKodu); upd.Parameters.AddWithValue("@cid", companyId);
             await upd.ExecuteNonQueryAsync();

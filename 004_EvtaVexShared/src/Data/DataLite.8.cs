@@ -122,11 +122,11 @@ public partial class DataLite
                     ? $@" ON DUPLICATE KEY UPDATE
                         customer_name=@cn,customer_name_norm=@cnn,
                         city=@ci,district=@di,phone=@ph,email=@em,address=@ad,address2=@ad2,
-                        country=@co,trade_licence_no=@tln,updated_at={SqlNow},row_version=row_version+1"
+                        country=@co,trade_licence_no=@tln,is_deleted=0,deleted_at=NULL,updated_at={SqlNow},row_version=row_version+1"
                     : $@" ON CONFLICT(customer_code,company_id) DO UPDATE SET
                         customer_name=@cn,customer_name_norm=@cnn,
                         city=@ci,district=@di,phone=@ph,email=@em,address=@ad,address2=@ad2,
-                        country=@co,trade_licence_no=@tln,updated_at={SqlNow},row_version=row_version+1";
+                        country=@co,trade_licence_no=@tln,is_deleted=0,deleted_at=NULL,updated_at={SqlNow},row_version=row_version+1";
 
                 using (System.Data.Common.DbCommand cmd = NewCmd(@"
                     INSERT INTO Customers
@@ -282,11 +282,11 @@ public partial class DataLite
                     ? $@" ON DUPLICATE KEY UPDATE
                         carrier_name=@cn,carrier_name_norm=@cnn,tax_number=@tn,
                         vehicle_plate=@vp,vehicle_plate_norm=@vpn,driver_name=@dn,driver_name_norm=@dnn,
-                        driver_national_id=@dni,phone=@ph,notes=@nt,updated_at={SqlNow},row_version=row_version+1"
+                        driver_national_id=@dni,phone=@ph,notes=@nt,is_deleted=0,deleted_at=NULL,updated_at={SqlNow},row_version=row_version+1"
                     : $@" ON CONFLICT(carrier_code,company_id) DO UPDATE SET
                         carrier_name=@cn,carrier_name_norm=@cnn,tax_number=@tn,
                         vehicle_plate=@vp,vehicle_plate_norm=@vpn,driver_name=@dn,driver_name_norm=@dnn,
-                        driver_national_id=@dni,phone=@ph,notes=@nt,updated_at={SqlNow},row_version=row_version+1";
+                        driver_national_id=@dni,phone=@ph,notes=@nt,is_deleted=0,deleted_at=NULL,updated_at={SqlNow},row_version=row_version+1";
 
                 using (System.Data.Common.DbCommand cmd = NewCmd(@"
                     INSERT INTO Carriers

@@ -41,7 +41,7 @@ public class BirimAyarlari : ComponentBase
     /// </summary>
     private static readonly string[] DimUnits     = { "cm", "m", "mm", "in", "ft" };
     private static readonly string[] Currencies   = { "USD", "EUR", "TRY", "GBP", "CNY", "JPY", "RUB", "CAD", "AUD", "SAR", "AED", "CHF" };
-    private static readonly string[] WeightUnits  = { "kg", "g", "lb", "oz", "t" };
+    private static readonly string[] WeightUnits  = { "kg", "g", "lbs", "oz" };
 
     /// <summary>
     /// Sequence numbers are fixed literals per source position, so the renderer can diff frames;

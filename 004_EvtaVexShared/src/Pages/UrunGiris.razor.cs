@@ -387,6 +387,8 @@ public class UrunGiris : ComponentBase
             StokKodu = p.StokKodu,
             StokAdi = p.StokAdi,
             Model = p.Model,
+            ImagePath = p.ImagePath,
+            GuidePath = p.GuidePath,
             Type = p.Type,
             UnitPrice = p.UnitPrice,
             PriceCurrency = p.PriceCurrency,
@@ -404,7 +406,8 @@ public class UrunGiris : ComponentBase
             CBM = p.CBM,
             WeightUnit = p.WeightUnit,
             BirimAgirlik = p.BirimAgirlik,
-            CompanyId = p.CompanyId
+            CompanyId = p.CompanyId,
+            CreatedByUserId = p.CreatedByUserId
         };
         isNew = false; showModal = true;
     }
@@ -1086,7 +1089,7 @@ public class UrunGiris : ComponentBase
         builder.CloseElement();
 
         RenderField(builder, 18, "col-12 col-sm-6 col-md-2", Localizer.Get("Weight Unit"), false,
-            SelectInput(editItem.WeightUnit, v => editItem.WeightUnit = v, WeightUnits.Select(u => (u, u))));
+            SelectInput(editItem.WeightUnit, v => editItem.WeightUnit = v, WeightUnits.Select(u => (u, u)), appSettings.LockWeightUnit));
         RenderField(builder, 19, "col-12 col-sm-6 col-md-2", Localizer.Get("Net Weight"), false,
             NumberInput(editItem.NetWeight, v => editItem.NetWeight = v, "0.01"));
         RenderField(builder, 20, "col-12 col-sm-6 col-md-2", Localizer.Get("Gross Weight"), false,

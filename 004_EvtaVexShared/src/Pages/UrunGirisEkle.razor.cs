@@ -232,7 +232,8 @@ public class UrunGirisEkle : ComponentBase
         builder.OpenElement(43, "div");
         builder.AddAttribute(44, "class", "col-12 col-sm-6 col-md-2");
         RenderLabel(builder, 45, Localizer.Get("Weight Unit"));
-        RenderSelect(builder, 46, editItem.WeightUnit, v => editItem.WeightUnit = v, WeightUnits.Select(u => (u, u)));
+        RenderSelect(builder, 46, editItem.WeightUnit, v => editItem.WeightUnit = v, WeightUnits.Select(u => (u, u)),
+            disabled: appSettings.LockWeightUnit);
         builder.CloseElement();
 
         builder.OpenElement(47, "div");
@@ -675,13 +676,15 @@ public class UrunGirisEkle : ComponentBase
         companyId = authState.User.FindFirst("company_id")?.Value ?? string.Empty;
         userId = authState.User.FindFirst("sub")?.Value ?? string.Empty;
         appSettings = await SettingsData.GetAppSettingsAsync(companyId);
-        // The dimension unit and currency start from the company settings, and CompanyId is
-        // stamped here so the form never sets it.
+        // The dimension unit, currency and weight unit start from the company settings, and CompanyId and the
+        // creating user are stamped here so the form never sets them.
         editItem = new StockCard
         {
             CompanyId = companyId,
+            CreatedByUserId = userId,
             DimensionUnit = appSettings.DefaultDimensionUnit,
             PriceCurrency = appSettings.DefaultCurrency,
+            WeightUnit = appSettings.DefaultWeightUnit,
         };
         BreadcrumbService.Set(new BreadcrumbService.BreadcrumbItem(Localizer.Get("Dashboard"), "/"), new BreadcrumbService.BreadcrumbItem(Localizer.Get("Master Data")), new BreadcrumbService.BreadcrumbItem(Localizer.Get("Product"), "products"), new BreadcrumbService.BreadcrumbItem(Localizer.Get("Product Entry")));
     }
@@ -973,6 +976,7 @@ public class UrunGirisEkle : ComponentBase
                 var item = new StockCard
                 {
                     CompanyId = companyId,
+                    CreatedByUserId = userId,
                     StokKodu = stokKodu,
                     StokAdi = Val(1),
                     Model = Val(2),
