@@ -21,7 +21,6 @@ namespace EvtaVex.Shared.Services
     /// </summary>
     public class ExcelService : IExcelService
     {
-        private readonly IPathService _pathService;
         private readonly PhotoCacheService _photoCache;
         // IFileService abstracts where the logo bytes live; a remote logo is
         // read through it and cached to a temp file for ClosedXML.
@@ -86,9 +85,8 @@ namespace EvtaVex.Shared.Services
             return File.Exists(local) ? local : string.Empty;
         }
 
-        public ExcelService(IPathService pathService, PhotoCacheService photoCache, IFileService files)
+        public ExcelService(PhotoCacheService photoCache, IFileService files)
         {
-            _pathService = pathService;
             _photoCache = photoCache;
             _files = files;
         }
@@ -291,10 +289,12 @@ namespace EvtaVex.Shared.Services
                 row[Localizer.Get("Description")]   = i.Description;
                 row[Localizer.Get("Item")]          = i.Type;
                 row[Localizer.Get("TR")]            = i.Type;
+                row[Localizer.Get("Size")]          = i.Size;
                 row[Localizer.Get("FINISH")]        = i.Finish;
                 row[Localizer.Get("FABRIC")]        = i.Fabric;
                 row[Localizer.Get("DESCRIPTION FABRIC")] = i.DescriptionFabric;
                 row[Localizer.Get("Quantity")]      = i.Quantity.ToString();
+                row[Localizer.Get("Unit")]          = i.UnitType;
                 row[Localizer.Get("Unit Price (USD)")]   = i.UnitPriceUSD.ToString();
                 // The row total is computed here as UnitPriceUSD × Quantity. For example, 12.5 × 4
                 // gives "50".
@@ -790,7 +790,7 @@ namespace EvtaVex.Shared.Services
                         op.WriteTextToCell(wb, sheetName, $"A{i * 18 + 12}", Localizer.Get("Size") ?? "", "Calibri", 13, "#000000", true);
                         op.WriteTextToCell(wb, sheetName, $"A{i * 18 + 15}", Localizer.Get("Description") ?? "", "Calibri", 13, "#000000", true);
 
-                        op.WriteTextToCell(wb, sheetName, $"B{i * 18 + 11}", p1.ImagePath, "Calibri", 11, "#000000", true);
+                        op.WriteTextToCell(wb, sheetName, $"B{i * 18 + 11}", p1.HSCode, "Calibri", 11, "#000000", true);
                         op.WriteTextToCell(wb, sheetName, $"B{i * 18 + 12}", p1.Size ?? "STD", "Calibri", 11, "#000000", false);
                         op.WriteTextToCell(wb, sheetName, $"B{i * 18 + 13}", string.Empty, "Calibri", 11, "#000000", false);
                         op.WriteTextToCell(wb, sheetName, $"B{i * 18 + 14}", string.Empty, "Calibri", 11, "#000000", false);
