@@ -61,7 +61,7 @@ public class AppAuthStateProvider : AuthenticationStateProvider
             {
                 // In centralized mode the claims are used as they are: no expiry check, no refresh
                 // and no user lookup happen.
-                return new AuthenticationState(new ClaimsPrincipal(new ClaimsIdentity(jwt.Claims, "jwt")));
+                return new AuthenticationState(new ClaimsPrincipal(new ClaimsIdentity(jwt.Claims, "jwt", "name", "role")));
             }
 
             // Refresh starts 30 seconds before expiry, so a token that is still valid but about to
@@ -117,7 +117,7 @@ public class AppAuthStateProvider : AuthenticationStateProvider
                 }
             }
 
-            return new AuthenticationState(new ClaimsPrincipal(new ClaimsIdentity(jwt!.Claims, "jwt")));
+            return new AuthenticationState(new ClaimsPrincipal(new ClaimsIdentity(jwt!.Claims, "jwt", "name", "role")));
         }
         catch (Exception ex)
         {
@@ -136,7 +136,7 @@ public class AppAuthStateProvider : AuthenticationStateProvider
         // Tokens are stored even when parsing fails; the notified state is then unauthenticated.
         var jwt = ParseJwt(result.AccessToken!);
         var identity = jwt != null
-            ? new ClaimsIdentity(jwt.Claims, "jwt")
+            ? new ClaimsIdentity(jwt.Claims, "jwt", "name", "role")
             : new ClaimsIdentity();
 
         NotifyAuthenticationStateChanged(Task.FromResult(new AuthenticationState(new ClaimsPrincipal(identity))));

@@ -305,8 +305,6 @@ public class AdminRecovery : ComponentBase
         {
             if (_rebuild)
             {
-                await AuthService.ResetLocalUsersAsync();
-
                 var ent = await EntitlementSvc.GetAsync();
                 // A missing TenantId is tolerated unless DbMode is "custom" (in any case). In that
                 // mode the bootstrap is refused, because the message states it would disconnect
@@ -316,6 +314,9 @@ public class AdminRecovery : ComponentBase
                     _error = Localizer.Get("Your account scope could not be retrieved from Alsanex. Please make sure this device is online and try again — setting up now would disconnect this device from your shared database.");
                     return;
                 }
+
+                // Local users are wiped only once the check above can no longer refuse the rebuild.
+                await AuthService.ResetLocalUsersAsync();
 
                 // In modes other than custom, TenantId may be null or empty here.
                 var result = await AuthService.BootstrapAdminAsync(new BootstrapAdminRequest
