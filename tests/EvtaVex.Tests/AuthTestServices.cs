@@ -19,7 +19,7 @@ public static class AuthTestServices
         {
             ["Licensing:BaseUrl"] = "http://127.0.0.1:9"
         }).Build();
-        DataLite.ScratchInit(Directory.CreateTempSubdirectory().FullName);
+        Assert.Equal("SUCCESS", DatabaseConfig.Initialize(config, Directory.CreateTempSubdirectory("evtavex-auth-").FullName));
 
         var storage = new MemoryStorage();
         services.AddSingleton<IConfiguration>(config);
