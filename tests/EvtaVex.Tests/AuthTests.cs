@@ -14,21 +14,21 @@ using Microsoft.IdentityModel.Tokens;
 namespace EvtaVex.Tests;
 
 [Collection("DataLite")]
-public class AuthTests : BunitContext
+public class AuthTests : IAsyncDisposable
 {
     private const string AdminEmail = "ada@example.com";
     private const string AdminPassword = "Engine#1843";
-    private readonly AuthTestServices.MemoryStorage _storage;
+    private readonly BunitContext _ctx = TestHost.NewContext(TestHost.Start());
 
-    public AuthTests()
-    {
-        _storage = AuthTestServices.Register(Services);
+    public AuthTests() =>
         // bUnit puts a placeholder in front of the authorization service that AuthorizeView asks.
-        Services.AddSingleton<IAuthorizationService, DefaultAuthorizationService>();
-    }
+        _ctx.Services.AddSingleton<IAuthorizationService, DefaultAuthorizationService>();
 
-    private NavigationManager Nav => Services.GetRequiredService<NavigationManager>();
-    private IAuthService Auth => Services.GetRequiredService<IAuthService>();
+    public ValueTask DisposeAsync() => _ctx.DisposeAsync();
+
+    private NavigationManager Nav => _ctx.Services.GetRequiredService<NavigationManager>();
+    private IAuthService Auth => _ctx.Services.GetRequiredService<IAuthService>();
+    private IStorageService Storage => _ctx.Services.GetRequiredService<IStorageService>();
 
     private Task<LoginResult> BootstrapAsync() => Auth.BootstrapAdminAsync(new BootstrapAdminRequest
     {
@@ -38,7 +38,7 @@ public class AuthTests : BunitContext
     private IRenderedComponent<Login> SignIn(string email, string password)
     {
         Nav.NavigateTo("/login");
-        var login = Render<Login>();
+        var login = _ctx.Render<Login>();
         login.Find("input[type=email]").Change(email);
         login.Find("input[type=password]").Change(password);
         login.Find("form").Submit();
@@ -46,15 +46,15 @@ public class AuthTests : BunitContext
     }
 
     [Fact]
-    public void FirstAdministrator_SetUp_SignIn_ShowsName_SignOut()
+    public async Task FirstAdministrator_SetUp_SignIn_ShowsName_SignOut()
     {
-        _storage.Values[EntitlementService.OwnerStorageKey] = JsonSerializer.Serialize(new LinkedOwner(AdminEmail, "Ada", "Lovelace"));
-        var user = Render<CascadingAuthenticationState>(p => p.AddChildContent<AuthorizeView>(v => v
+        await Storage.SetAsync(EntitlementService.OwnerStorageKey, JsonSerializer.Serialize(new LinkedOwner(AdminEmail, "Ada", "Lovelace")));
+        var user = _ctx.Render<CascadingAuthenticationState>(p => p.AddChildContent<AuthorizeView>(v => v
             .Add(x => x.Authorized, s => $"<span id=\"user\">{s.User.Identity!.Name} {s.User.IsInRole("CompanyAdmin")}</span>")
             .Add(x => x.NotAuthorized, _ => "<span id=\"user\">anonymous</span>")));
 
         Nav.NavigateTo("/setup-admin");
-        var setup = Render<SetupAdmin>();
+        var setup = _ctx.Render<SetupAdmin>();
         setup.WaitForElement("form");
         setup.Find("input[placeholder='Company Name']").Change("Analytical Engines");
         for (var i = 0; i < 2; i++)
@@ -62,14 +62,14 @@ public class AuthTests : BunitContext
         setup.Find("form").Submit();
         setup.WaitForAssertion(() => Assert.Equal("http://localhost/", Nav.Uri));
 
-        Render<Logout>();
+        _ctx.Render<Logout>();
         user.WaitForAssertion(() => Assert.Equal("anonymous", user.Find("#user").TextContent));
 
         SignIn(AdminEmail, AdminPassword);
         user.WaitForAssertion(() => Assert.Equal("Ada Lovelace True", user.Find("#user").TextContent));
         Assert.Equal("http://localhost/", Nav.Uri);
 
-        Render<Logout>();
+        _ctx.Render<Logout>();
         user.WaitForAssertion(() => Assert.Equal("anonymous", user.Find("#user").TextContent));
         Assert.Equal("http://localhost/login", Nav.Uri);
     }
@@ -105,14 +105,14 @@ public class AuthTests : BunitContext
 
         SignIn("charles@example.com", "Temporary#7").WaitForAssertion(() => Assert.Equal("http://localhost/account/change-password-required", Nav.Uri));
 
-        var change = Render<ChangePasswordRequired>();
+        var change = _ctx.Render<ChangePasswordRequired>();
         string[] typed = ["Temporary#7", "Analytical#2", "Analytical#2"];
         for (var i = 0; i < typed.Length; i++)
             change.FindAll("input[type=password]")[i].Change(typed[i]);
         change.Find("button").Click();
         change.WaitForAssertion(() => Assert.Equal("http://localhost/", Nav.Uri));
 
-        await Services.GetRequiredService<AppAuthStateProvider>().LogoutAsync();
+        await _ctx.Services.GetRequiredService<AppAuthStateProvider>().LogoutAsync();
         Assert.False((await Auth.LoginAsync(new LoginRequest { Email = "charles@example.com", Password = "Temporary#7" })).Success);
         SignIn("charles@example.com", "Analytical#2").WaitForAssertion(() => Assert.Equal("http://localhost/", Nav.Uri));
     }
@@ -120,24 +120,24 @@ public class AuthTests : BunitContext
     [Fact]
     public async Task TokenNearExpiry_IsRefreshed_AndTheOldRefreshTokenIsSpent()
     {
-        var provider = Services.GetRequiredService<AppAuthStateProvider>();
+        var provider = _ctx.Services.GetRequiredService<AppAuthStateProvider>();
         await provider.LoginAsync(await BootstrapAsync());
-        var oldRefresh = _storage.Values["refresh_token"];
+        var oldRefresh = await Storage.GetAsync("refresh_token");
 
         // The same token, signed with the device key, but 10 seconds from expiry.
-        var issued = new JwtSecurityTokenHandler().ReadJwtToken(_storage.Values["auth_token"]);
-        var key = new SymmetricSecurityKey(Convert.FromBase64String(_storage.Values[AuthService.SigningKeyStorageKey]));
+        var issued = new JwtSecurityTokenHandler().ReadJwtToken(await Storage.GetAsync("auth_token"));
+        var key = new SymmetricSecurityKey(Convert.FromBase64String((await Storage.GetAsync(AuthService.SigningKeyStorageKey))!));
         var nearExpiry = new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(issued.Issuer, issued.Audiences.Single(),
             issued.Claims.Where(c => c.Type is "sub" or "role" or "company_id" or "email" or "name"),
             DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddSeconds(10), new SigningCredentials(key, SecurityAlgorithms.HmacSha256)));
-        _storage.Values["auth_token"] = nearExpiry;
+        await Storage.SetAsync("auth_token", nearExpiry);
 
         var state = await provider.GetAuthenticationStateAsync();
         Assert.Equal("Ada Lovelace", state.User.Identity!.Name);
-        Assert.NotEqual(nearExpiry, _storage.Values["auth_token"]);
-        Assert.NotEqual(oldRefresh, _storage.Values["refresh_token"]);
+        Assert.NotEqual(nearExpiry, await Storage.GetAsync("auth_token"));
+        Assert.NotEqual(oldRefresh, await Storage.GetAsync("refresh_token"));
 
-        var reuse = await Auth.RefreshTokenAsync(new RefreshTokenRequest { AccessToken = nearExpiry, RefreshToken = oldRefresh });
+        var reuse = await Auth.RefreshTokenAsync(new RefreshTokenRequest { AccessToken = nearExpiry, RefreshToken = oldRefresh! });
         Assert.False(reuse.Success);
     }
 }

@@ -35,6 +35,11 @@ public static class MauiProgram
         services.AddSingleton<IMigrationNotice, MigrationNotice>();
         services.AddSingleton<IWindowsUpdateService, NoWindowsUpdateService>();
 
+        // Local sign-in.
+        services.AddScoped<IAuthService, AuthService>();
+        services.AddScoped<AppAuthStateProvider>();
+        services.AddScoped<AuthenticationStateProvider>(sp => sp.GetRequiredService<AppAuthStateProvider>());
+
         // Shell.
         var idiom = DeviceInfo.Idiom.ToString();
         services.AddSingleton(new ShellOptions { Mobile = idiom is "Phone" or "Tablet" });
