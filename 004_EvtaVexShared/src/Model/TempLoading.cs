@@ -55,4 +55,20 @@ namespace EvtaVex.Shared.Model
         public int PaketSirasi { get; set; }
         public bool OkutulduMu { get; set; }
     }
+
+    /// <summary>Where a draft cart is kept: the system (business) database or this device only.</summary>
+    public enum TmpOrigin { System, Local }
+
+    /// <summary>One draft cart in the scan page's draft list.</summary>
+    public class TmpLoadingSummary
+    {
+        public string TmpNo { get; set; } = string.Empty;
+        public string TmpCode { get; set; } = string.Empty;
+        /// <summary>As the page wrote it ("yyyy-MM-dd HH:mm"), so it sorts as text.</summary>
+        public string CreatedAt { get; set; } = string.Empty;
+        public string UpdatedAt { get; set; } = string.Empty;
+        public TmpOrigin Origin { get; set; }
+        public int ScannedCount { get; set; }
+        public int TotalPackageCount { get; set; }
+    }
 }

@@ -77,7 +77,7 @@ public sealed class SeatSecretClient : ISeatSecretClient
         }
     }
 
-    private static string? ExtractLicenseId(string jwt)
+    internal static string? ExtractLicenseId(string jwt)
     {
         try
         {

@@ -59,12 +59,10 @@ namespace EvtaVex.Shared.Data.Providers
         /// Uses the same four-key query string as the lookup, sent with DELETE; the response is
         /// disposed after WriteAsync reads it.
         /// </summary>
-        public async Task<SaveResult> RemoveBarcodeAsync(string orderNo, int orderLine, int unitQtySeq, int pkgSeq)
+        public Task<SaveResult> RemoveBarcodeAsync(string orderNo, int orderLine, int unitQtySeq, int pkgSeq)
         {
-            var c = await _client.GetAsync();
             var url = $"api/data/barcode?orderNo={DataApiHttp.Esc(orderNo)}&orderLine={orderLine}&unitQtySeq={unitQtySeq}&pkgSeq={pkgSeq}";
-            using var resp = await c.DeleteAsync(url);
-            return await DataApiHttp.WriteAsync(resp);
+            return DataApiHttp.WriteAsync(async () => await (await _client.GetAsync()).DeleteAsync(url));
         }
 
         private sealed class OkResult { public bool Ok { get; set; } }
@@ -102,8 +100,8 @@ namespace EvtaVex.Shared.Data.Providers
             var c = await _client.GetAsync();
             var r = await DataApiHttp.GetDataAsync<QtyResult>(c,
                 $"api/data/loaded-pkg-qty?orderNo={DataApiHttp.Esc(orderNo)}&orderLine={orderLine}");
-            // A missing response counts as zero loaded packages.
-            return r?.Qty ?? 0;
+            // An unreadable response gives -1, as DataLite's read error does; callers test for it.
+            return r?.Qty ?? -1;
         }
     }
 }

@@ -70,10 +70,10 @@ namespace EvtaVex.Shared.Data.Providers
         public async Task<int> CheckIfYuklemeExists(string shipmentNo)
         {
             var http = await _client.GetAsync();
-            // Returns a count, not a bool; zero also covers an unreadable response.
+            // Returns a count, not a bool; -1 for an unreadable response, which callers test for.
             var url = "api/data/loading-exists?shipmentNo=" + DataApiHttp.Esc(shipmentNo);
             var r = await DataApiHttp.GetDataAsync<DataApiHttp.CountResult>(http, url);
-            return r?.Total ?? 0;
+            return r?.Total ?? -1;
         }
 
         public async Task<int> CheckIfYuklemeExists(string shipmentNo, int shipmentLine)
@@ -82,7 +82,7 @@ namespace EvtaVex.Shared.Data.Providers
             // Same endpoint as the one-argument overload, narrowed to a single shipment line.
             var url = $"api/data/loading-exists?shipmentNo={DataApiHttp.Esc(shipmentNo)}&shipmentLine={shipmentLine}";
             var r = await DataApiHttp.GetDataAsync<DataApiHttp.CountResult>(http, url);
-            return r?.Total ?? 0;
+            return r?.Total ?? -1;
         }
 
         public async Task<List<YuklemeEmriDetay>> GetAllLoadingOrderLinesAsync(string companyId)

@@ -112,12 +112,11 @@ namespace EvtaVex.Shared.Data.Providers
             return (r?.Success == true, r?.Error ?? "");
         }
 
-        public async Task<SaveResult> SetOrderProducedAsync(string orderNo, int orderLine)
+        public Task<SaveResult> SetOrderProducedAsync(string orderNo, int orderLine)
         {
-            var http = await _client.GetAsync();
             var url = $"api/data/order-produced?orderNo={DataApiHttp.Esc(orderNo)}&orderLine={orderLine}";
             // WriteAsync is given a delegate here, so it runs the request itself.
-            return await DataApiHttp.WriteAsync(() => http.PutAsync(url, null));
+            return DataApiHttp.WriteAsync(async () => await (await _client.GetAsync()).PutAsync(url, null));
         }
 
         public async Task<(bool success, string error)> DeleteCustomerOrderAsync(string orderNo, int orderLine)
@@ -155,13 +154,11 @@ namespace EvtaVex.Shared.Data.Providers
             return r?.Total ?? 0;
         }
 
-        public async Task<SaveResult> UpdatePackageAmountAsync(string orderNo, int orderLine, int pkgPerUnit)
+        public Task<SaveResult> UpdatePackageAmountAsync(string orderNo, int orderLine, int pkgPerUnit)
         {
-            var http = await _client.GetAsync();
             var url = $"api/data/package-amount?orderNo={DataApiHttp.Esc(orderNo)}&orderLine={orderLine}&pkgPerUnit={pkgPerUnit}";
-            // The response is disposed here, after WriteAsync reads it.
-            using var resp = await http.PutAsync(url, null);
-            return await DataApiHttp.WriteAsync(resp);
+            // WriteAsync runs the request and disposes the response after reading it.
+            return DataApiHttp.WriteAsync(async () => await (await _client.GetAsync()).PutAsync(url, null));
         }
 
         public async Task<int> UpdateAllPackageAmountsAsync(List<CustomerOrder> orders)
@@ -179,8 +176,8 @@ namespace EvtaVex.Shared.Data.Providers
             var http = await _client.GetAsync();
             var url = $"api/data/order-qty?orderNo={DataApiHttp.Esc(orderNo)}&orderLine={orderLine}";
             var r = await DataApiHttp.GetDataAsync<QtyResult>(http, url);
-            // Zero covers both a zero quantity and an unreadable response.
-            return r?.Qty ?? 0;
+            // -1 for an unreadable response, as DataLite's read error does.
+            return r?.Qty ?? -1;
         }
 
         public async Task<string> GetCariIsimAsync(string orderNo, int orderLine)

@@ -74,14 +74,12 @@ namespace EvtaVex.Shared.Data.Providers
             return r?.Prefs ?? new Dictionary<string, bool>();
         }
 
-        public async Task<SaveResult> SaveColumnPreferencesAsync(string companyId, string userId, string pageName, Dictionary<string, bool> prefs)
+        public Task<SaveResult> SaveColumnPreferencesAsync(string companyId, string userId, string pageName, Dictionary<string, bool> prefs)
         {
-            var http = await _client.GetAsync();
             var url = $"api/data/column-prefs?companyId={DataApiHttp.Co()}&userId={DataApiHttp.Esc(userId)}&pageName={DataApiHttp.Esc(pageName)}";
             // The key goes in the query string and the preference map in the JSON body, on the
             // same URL the getter reads.
-            using var resp = await http.PostAsJsonAsync(url, prefs, DataApiHttp.Json);
-            return await DataApiHttp.WriteAsync(resp);
+            return DataApiHttp.WriteAsync(async () => await (await _client.GetAsync()).PostAsJsonAsync(url, prefs, DataApiHttp.Json));
         }
 
         private sealed class EInvoicingResult { public EInvoicingSettings? Settings { get; set; } }
