@@ -1,4 +1,5 @@
 using EvtaVex.Services;
+using EvtaVex.Shared.Data.Providers;
 using EvtaVex.Shared.Interfaces;
 using EvtaVex.Shared.Services;
 using EvtaVex.Shared.Services.Licensing;
@@ -48,6 +49,9 @@ public static class MauiProgram
         services.AddScoped<PageActionService>();
         services.AddScoped<NavStateService>();
         services.AddScoped<LanguageService>();
+
+        // Business data: each I*Data routed per call to the local or the cloud implementation.
+        services.AddDataProviders();
 
         return services;
     }
