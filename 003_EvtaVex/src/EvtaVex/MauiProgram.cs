@@ -47,6 +47,19 @@ public static class MauiProgram
         services.AddScoped<NavStateService>();
         services.AddScoped<LanguageService>();
 
+        // Files and photos (issue 11): the local store (data folder, or file_blobs on a custom
+        // MySQL) or the cloud, chosen per call; the offline queue and its sender.
+        services.AddSingleton<Alsanex.Storage.IImagePipeline, Alsanex.Storage.ImageProcessor>();
+        services.AddSingleton<Alsanex.Storage.IObjectStore>(_ => new EvtaVex.Shared.Data.ModeRoutedObjectStore(
+            new Alsanex.Storage.LocalFileObjectStore(Path.Combine(Microsoft.Maui.Storage.FileSystem.AppDataDirectory, "files"))));
+        services.AddSingleton<LocalFileService>();
+        services.AddSingleton(_ => new EvtaVex.Shared.Services.Upload.UploadQueue(Path.Combine(Microsoft.Maui.Storage.FileSystem.AppDataDirectory, "upload-queue")));
+        services.AddSingleton<EvtaVex.Shared.Services.Upload.IUploadQueue>(
+            sp => sp.GetRequiredService<EvtaVex.Shared.Services.Upload.UploadQueue>());
+        services.AddScoped<ApiFileService>();
+        services.AddScoped<IFileService, ModeRoutedFileService>();
+        services.AddHostedService<EvtaVex.Shared.Services.Upload.UploadQueueWorker>();
+
         return services;
     }
 }
