@@ -47,6 +47,11 @@ public static class MauiProgram
         services.AddScoped<NavStateService>();
         services.AddScoped<LanguageService>();
 
+        // Issue 13: backup and database transfer.
+        services.AddScoped<BackupService>();
+        services.AddScoped<IBackupService>(sp => sp.GetRequiredService<BackupService>());
+        services.AddScoped<IExportService, ExportService>();
+
         return services;
     }
 }

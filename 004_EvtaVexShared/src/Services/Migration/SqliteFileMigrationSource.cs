@@ -22,7 +22,7 @@ public sealed class SqliteFileMigrationSource : IMigrationSource
     public string Name => "Yerel";
     public bool SupportsObjects => _store != null;
 
-    public async Task<ObjectStats> CountObjectsAsync(CancellationToken ct)
+    public async Task<ObjectStats> CountObjectsAsync(CancellationToken ct = default)
     {
         await using var conn = new SqliteConnection(_connectionString);
         await conn.OpenAsync(ct);

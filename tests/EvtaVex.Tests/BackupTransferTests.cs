@@ -1,0 +1,225 @@
+using System.IO.Compression;
+using System.Security.Cryptography;
+using Alsanex.Storage;
+using Alsanex.Storage.MySql;
+using EvtaVex.Shared.Data;
+using EvtaVex.Shared.Model;
+using EvtaVex.Shared.Services;
+using EvtaVex.Shared.Services.Migration;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using MySqlConnector;
+
+namespace EvtaVex.Tests;
+
+/// <summary>Backups, archive and reset, the business-data zip, and transfers to MariaDB (evtavex_i13).</summary>
+[Collection("DataLite")]
+public class BackupTransferTests
+{
+    private const string Company = "c1";
+
+    private static IServiceProvider Services()
+    {
+        var services = new ServiceCollection();
+        services.AddScoped<BackupService>();
+        services.AddScoped<IBackupService>(sp => sp.GetRequiredService<BackupService>());
+        services.AddScoped<IExportService, ExportService>();
+        return services.BuildServiceProvider();
+    }
+
+    /// <summary>A fresh local data folder with a product and its photo, a customer and a shipment order.</summary>
+    private static async Task<(string Folder, IObjectStore Store)> LocalDataAsync()
+    {
+        var folder = Directory.CreateTempSubdirectory("evtavex-i13-").FullName;
+        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>()).Build();
+        Assert.Equal("SUCCESS", DatabaseConfig.Initialize(config, folder));
+        var store = new LocalFileObjectStore(Path.Combine(folder, "objects"));
+        Assert.True((await DataLite.SaveProductAsync(new StockCard { StokKodu = "P1", StokAdi = "Masa", Birim = "Adet", UrunPaketAdedi = 1, CompanyId = Company })).ok);
+        await AddPhotoAsync(store, "P1", new byte[] { 1, 2, 3 });
+        Assert.True((await DataLite.SaveCustomerMasterAsync(new Customer { CariKodu = "C1", CariIsim = "Alıcı", CompanyId = Company })).Success);
+        await DataLite.SaveCustomerOrdersBulkAsync(new List<CustomerOrder>
+        {
+            new() { SiparisNumarasi = "S1", SiparisSira = 1, CariKodu = "C1", StokKodu = "P1", Miktar = 2, Birim = "Adet", UrunPaketAdedi = 1, CompanyId = Company },
+        });
+        Assert.True(await DataLite.SaveCekiListAsync(new()
+        {
+            new() { SiparisNumarasi = "S1", SiparisSira = 1, CariKodu = "C1", StokKodu = "P1", Birim = "Adet", UrunPaketAdedi = 1, SevkEmriMiktar = 2, CompanyId = Company },
+        }));
+        return (folder, store);
+    }
+
+    private static async Task AddPhotoAsync(IObjectStore store, string productCode, byte[] bytes)
+    {
+        var sha = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
+        var key = ObjectKey.For("local", "product-photo", sha, ".jpg");
+        await store.PutAsync(key, new MemoryStream(bytes), "image/jpeg");
+        var obj = await DataLite.UpsertFileObjectAsync(new FileObject
+        {
+            Id = Guid.NewGuid().ToString(), Sha256 = sha, StorageKey = key, Kind = "product-photo", Mime = "image/jpeg",
+            SizeBytes = bytes.Length, Provider = store.Provider, CompanyId = Company,
+        });
+        Assert.True((await DataLite.UpdateStockCardImageAsync(productCode, Company, "obj:" + obj.Id)).ok);
+    }
+
+    private static async Task<string> CustomerNameAsync(string code) =>
+        (await DataLite.GetCustomerMastersAsync(Company)).Single(c => c.CariKodu == code).CariIsim;
+
+    [Fact]
+    public async Task BackupNow_IsListed_AndRestoringItBringsTheDataBack()
+    {
+        await LocalDataAsync();
+        var backup = Services().GetRequiredService<IBackupService>();
+        Assert.True(await backup.CreateBackupAsync("shipment"), backup.LastError);
+        // The scheduler's prefix is listed too.
+        Assert.True(await backup.CreateBackupAsync("sevkiyat"), backup.LastError);
+        var (items, total) = await backup.GetBackupsAsync(1, 10);
+        Assert.Equal(2, total);
+        var first = items.Single(i => Path.GetFileName(i.FilePath).StartsWith("shipment_"));
+        Assert.True(first.CanSwitch);
+
+        Assert.True((await DataLite.SaveCustomerMasterAsync(new Customer { CariKodu = "C1", CariIsim = "Değişti", CompanyId = Company })).Success);
+        Assert.True(await backup.RestoreAndSwitchAsync(first.FilePath), backup.LastError);
+        Assert.Equal("Alıcı", await CustomerNameAsync("C1"));
+    }
+
+    [Fact]
+    public async Task ArchiveAndReset_KeepsTheDataInTheArchiveAndEmptiesTheDatabase()
+    {
+        await LocalDataAsync();
+        var backup = Services().GetRequiredService<IBackupService>();
+        Assert.True(await backup.SaveCurrentAsArchiveAsync(), backup.LastError);
+
+        Assert.Empty(await DataLite.GetCustomerMastersAsync(Company));
+        var archive = Assert.Single(await backup.GetArchivesAsync());
+        Assert.Equal(BackupKind.Archive, Assert.Single((await backup.GetBackupsAsync(1, 10)).Items).Kind);
+        Assert.True(await backup.RestoreAndSwitchAsync(archive.FilePath), backup.LastError);
+        Assert.Equal("Alıcı", await CustomerNameAsync("C1"));
+    }
+
+    [Theory]
+    [InlineData(ExportFormat.Csv)]
+    [InlineData(ExportFormat.Json)]
+    public async Task BusinessDataZip_HoldsEveryTable(ExportFormat format)
+    {
+        await LocalDataAsync();
+        var export = Services().GetRequiredService<IExportService>();
+        var zip = await export.ExportBusinessDataZipAsync(format);
+        Assert.NotNull(zip);
+        using var archive = new ZipArchive(new MemoryStream(zip.Bytes));
+        var ext = format == ExportFormat.Csv ? ".csv" : ".json";
+        Assert.Equal(MigrationCatalog.Tables.Select(t => t.Name + ext).Order(), archive.Entries.Select(e => e.FullName).Order());
+        using var customers = new StreamReader(archive.GetEntry("Customers" + ext)!.Open());
+        Assert.Contains("Alıcı", await customers.ReadToEndAsync());
+    }
+
+    // ── transfer to MariaDB ────────────────────────────────────────────────
+
+    private static string FreshMariaDb()
+    {
+        var b = new MySqlConnectionStringBuilder(TestSettings.MySql);
+        using (var conn = new MySqlConnection(b.ConnectionString))
+        {
+            conn.Open();
+            using var cmd = new MySqlCommand("DROP DATABASE IF EXISTS evtavex_i13; CREATE DATABASE evtavex_i13", conn);
+            cmd.ExecuteNonQuery();
+        }
+        b.Database = "evtavex_i13";
+        return b.ConnectionString;
+    }
+
+    /// <summary>Every row of the table, as text, in key order, columns by name; MySQL's tenant_id left out.</summary>
+    private static List<string> Rows(System.Data.Common.DbConnection conn, TableSpec spec)
+    {
+        using var cmd = conn.CreateCommand();
+        cmd.CommandText = $"SELECT * FROM {spec.Name} ORDER BY {string.Join(",", spec.Pk)}";
+        using var r = cmd.ExecuteReader();
+        var rows = new List<string>();
+        while (r.Read())
+            rows.Add(MigrationKey.Of(Enumerable.Range(0, r.FieldCount).Where(i => r.GetName(i) != "tenant_id").OrderBy(r.GetName, StringComparer.Ordinal)
+                .Select(i => r.IsDBNull(i) ? null : r.GetValue(i) is bool b ? (b ? 1 : 0) : r.GetValue(i)).ToArray()));
+        return rows;
+    }
+
+    private static void AssertSameRows(string localFolder, string mysqlCs)
+    {
+        using var local = new SqliteConnection(DatabaseConfig.LocalSqliteConnectionString);
+        using var remote = new MySqlConnection(mysqlCs);
+        local.Open();
+        remote.Open();
+        foreach (var spec in MigrationCatalog.Tables)
+            Assert.Equal(Rows(local, spec), Rows(remote, spec));
+    }
+
+    private static Task<MigrationResult> TransferAsync(IObjectStore store, string cs, bool incremental = false) =>
+        new MigrationEngine().RunAsync(new DataLiteMigrationSource(store), new MySqlMigrationTarget(new MySqlObjectStore(() => cs)), cs, null, default, incremental);
+
+    [Fact]
+    public async Task FullTransfer_CopiesRowsAndPhotos_AndTheAppRunsOnTheCopy()
+    {
+        var (folder, store) = await LocalDataAsync();
+        var cs = FreshMariaDb();
+
+        var res = await TransferAsync(store, cs);
+        Assert.True(res.Ok, res.Error);
+        Assert.Equal(new ObjectSyncSummary(true, 1, 1, 0, 0), res.Objects);
+        AssertSameRows(folder, cs);
+
+        // What the page does next: switch the app to the customer's database.
+        DatabaseConfig.SetCustomConnection(DatabaseConfig.CustomProviderMySql, cs);
+        Assert.Equal("SUCCESS", DatabaseConfig.ApplyDbMode("custom"));
+        Assert.Equal("Alıcı", await CustomerNameAsync("C1"));
+        var photo = await DataLite.GetFileObjectAsync((await DataLite.GetProductsAsync(Company)).Single().ImagePath["obj:".Length..]);
+        await using var bytes = await new ModeRoutedObjectStore(store).OpenReadAsync(photo!.StorageKey);
+        Assert.Equal(3, bytes!.Length);
+    }
+
+    [Fact]
+    public async Task IncrementalTransfer_BringsOnlyTheChange_AndKeepsTheTargetsOwnRows()
+    {
+        var (folder, store) = await LocalDataAsync();
+        var cs = FreshMariaDb();
+        Assert.True((await TransferAsync(store, cs)).Ok);
+        using (var conn = new MySqlConnection(cs))
+        {
+            conn.Open();
+            using var cmd = new MySqlCommand("INSERT INTO Customers (customer_code, customer_name, company_id) VALUES (@c, @n, @co)", conn);
+            cmd.Parameters.AddWithValue("@c", "C9");
+            cmd.Parameters.AddWithValue("@n", "Yalnız hedefte");
+            cmd.Parameters.AddWithValue("@co", Company);
+            cmd.ExecuteNonQuery();
+        }
+        Assert.True((await DataLite.SaveCustomerMasterAsync(new Customer { CariKodu = "C1", CariIsim = "Yeni ad", CompanyId = Company })).Success);
+        Assert.True((await DataLite.SaveProductAsync(new StockCard { StokKodu = "P2", StokAdi = "Sandalye", Birim = "Adet", UrunPaketAdedi = 1, CompanyId = Company })).ok);
+        await AddPhotoAsync(store, "P2", new byte[] { 4, 5 });
+
+        var res = await TransferAsync(store, cs, incremental: true);
+        Assert.True(res.Ok, res.Error);
+        Assert.Equal(new ObjectSyncSummary(true, 2, 1, 1, 0), res.Objects);
+        var shipments = Assert.Single(res.Overwrites!, o => o.Table == "ShipmentOrderLines");
+        Assert.Equal((0, 1), (shipments.Updated, shipments.Refreshed));
+
+        DatabaseConfig.SetCustomConnection(DatabaseConfig.CustomProviderMySql, cs);
+        Assert.Equal("SUCCESS", DatabaseConfig.ApplyDbMode("custom"));
+        Assert.Equal(new[] { "C1", "C9" }, (await DataLite.GetCustomerMastersAsync(Company)).Select(c => c.CariKodu).Order());
+        Assert.Equal("Yeni ad", await CustomerNameAsync("C1"));
+        Assert.Equal(2, (await DataLite.GetProductsAsync(Company)).Count);
+    }
+
+    [Fact]
+    public async Task EmptySource_IsRefusedBeforeTheTargetIsCleared()
+    {
+        var (_, store) = await LocalDataAsync();
+        var cs = FreshMariaDb();
+        Assert.True((await TransferAsync(store, cs)).Ok);
+
+        var empty = Directory.CreateTempSubdirectory("evtavex-i13-").FullName;
+        DatabaseConfig.Initialize(new ConfigurationBuilder().Build(), empty);
+        var res = await TransferAsync(store, cs);
+
+        Assert.False(res.Ok);
+        using var conn = new MySqlConnection(cs);
+        conn.Open();
+        Assert.Equal(1L, new MySqlCommand("SELECT COUNT(*) FROM Customers", conn).ExecuteScalar());
+    }
+}
