@@ -222,4 +222,22 @@ public class BackupTransferTests
         conn.Open();
         Assert.Equal(1L, new MySqlCommand("SELECT COUNT(*) FROM Customers", conn).ExecuteScalar());
     }
+
+    [Fact]
+    public async Task IncrementalTransferIntoALocalDatabase_TakesTheSettingsRowUnderTheTargetCompany()
+    {
+        var (from, store) = await LocalDataAsync();
+        await DataLite.UpdateCompanyLogoRefAsync(Company, "obj:logo");
+        var fromCs = DatabaseConfig.LocalSqliteConnectionString;
+        var (to, _) = await LocalDataAsync();
+        await DataLite.UpdateCompanyLogoRefAsync("c2", "obj:old");
+        var target = new SqliteMigrationTarget(new LocalFileObjectStore(Path.Combine(to, "objects")), "c2");
+
+        var res = await new MigrationEngine().RunAsync(new SqliteFileMigrationSource(fromCs, store, Company), target,
+            DatabaseConfig.LocalSqliteConnectionString, null, default, true);
+
+        Assert.True(res.Ok, res.Error);
+        Assert.Equal("obj:logo", await DataLite.GetCompanyLogoRefAsync("c2"));
+        Assert.Equal("Alıcı", (await DataLite.GetCustomerMastersAsync("c2")).Single().CariIsim);
+    }
 }
