@@ -7,7 +7,7 @@ using EvtaVex.Shared.Model;
 using EvtaVex.Shared.Services;
 using EvtaVex.Shared.Services.Migration;
 using Microsoft.Data.Sqlite;
-using Microsoft.Extensions.Configuration;
+using Bunit;
 using Microsoft.Extensions.DependencyInjection;
 using MySqlConnector;
 
@@ -19,21 +19,11 @@ public class BackupTransferTests
 {
     private const string Company = "c1";
 
-    private static IServiceProvider Services()
+    /// <summary>The app started on a fresh data folder, with a product and its photo, a customer and a shipment order.</summary>
+    private static async Task<(BunitContext App, string Folder, IObjectStore Store)> LocalDataAsync()
     {
-        var services = new ServiceCollection();
-        services.AddScoped<BackupService>();
-        services.AddScoped<IBackupService>(sp => sp.GetRequiredService<BackupService>());
-        services.AddScoped<IExportService, ExportService>();
-        return services.BuildServiceProvider();
-    }
-
-    /// <summary>A fresh local data folder with a product and its photo, a customer and a shipment order.</summary>
-    private static async Task<(string Folder, IObjectStore Store)> LocalDataAsync()
-    {
-        var folder = Directory.CreateTempSubdirectory("evtavex-i13-").FullName;
-        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>()).Build();
-        Assert.Equal("SUCCESS", DatabaseConfig.Initialize(config, folder));
+        var app = TestHost.NewContext(TestHost.Start());
+        var folder = Path.GetDirectoryName(DatabaseConfig.LocalSqliteFilePaths[0])!;
         var store = new LocalFileObjectStore(Path.Combine(folder, "objects"));
         Assert.True((await DataLite.SaveProductAsync(new StockCard { StokKodu = "P1", StokAdi = "Masa", Birim = "Adet", UrunPaketAdedi = 1, CompanyId = Company })).ok);
         await AddPhotoAsync(store, "P1", new byte[] { 1, 2, 3 });
@@ -46,7 +36,7 @@ public class BackupTransferTests
         {
             new() { SiparisNumarasi = "S1", SiparisSira = 1, CariKodu = "C1", StokKodu = "P1", Birim = "Adet", UrunPaketAdedi = 1, SevkEmriMiktar = 2, CompanyId = Company },
         }));
-        return (folder, store);
+        return (app, folder, store);
     }
 
     private static async Task AddPhotoAsync(IObjectStore store, string productCode, byte[] bytes)
@@ -68,8 +58,9 @@ public class BackupTransferTests
     [Fact]
     public async Task BackupNow_IsListed_AndRestoringItBringsTheDataBack()
     {
-        await LocalDataAsync();
-        var backup = Services().GetRequiredService<IBackupService>();
+        var (app, _, _) = await LocalDataAsync();
+        using var _app = app;
+        var backup = app.Services.GetRequiredService<IBackupService>();
         Assert.True(await backup.CreateBackupAsync("shipment"), backup.LastError);
         // The scheduler's prefix is listed too.
         Assert.True(await backup.CreateBackupAsync("sevkiyat"), backup.LastError);
@@ -86,8 +77,9 @@ public class BackupTransferTests
     [Fact]
     public async Task ArchiveAndReset_KeepsTheDataInTheArchiveAndEmptiesTheDatabase()
     {
-        await LocalDataAsync();
-        var backup = Services().GetRequiredService<IBackupService>();
+        var (app, _, _) = await LocalDataAsync();
+        using var _app = app;
+        var backup = app.Services.GetRequiredService<IBackupService>();
         Assert.True(await backup.SaveCurrentAsArchiveAsync(), backup.LastError);
 
         Assert.Empty(await DataLite.GetCustomerMastersAsync(Company));
@@ -102,8 +94,9 @@ public class BackupTransferTests
     [InlineData(ExportFormat.Json)]
     public async Task BusinessDataZip_HoldsEveryTable(ExportFormat format)
     {
-        await LocalDataAsync();
-        var export = Services().GetRequiredService<IExportService>();
+        var (app, _, _) = await LocalDataAsync();
+        using var _app = app;
+        var export = app.Services.GetRequiredService<IExportService>();
         var zip = await export.ExportBusinessDataZipAsync(format);
         Assert.NotNull(zip);
         using var archive = new ZipArchive(new MemoryStream(zip.Bytes));
@@ -157,7 +150,8 @@ public class BackupTransferTests
     [Fact]
     public async Task FullTransfer_CopiesRowsAndPhotos_AndTheAppRunsOnTheCopy()
     {
-        var (folder, store) = await LocalDataAsync();
+        var (app, folder, store) = await LocalDataAsync();
+        using var _app = app;
         var cs = FreshMariaDb();
 
         var res = await TransferAsync(store, cs);
@@ -177,7 +171,8 @@ public class BackupTransferTests
     [Fact]
     public async Task IncrementalTransfer_BringsOnlyTheChange_AndKeepsTheTargetsOwnRows()
     {
-        var (folder, store) = await LocalDataAsync();
+        var (app, folder, store) = await LocalDataAsync();
+        using var _app = app;
         var cs = FreshMariaDb();
         Assert.True((await TransferAsync(store, cs)).Ok);
         using (var conn = new MySqlConnection(cs))
@@ -209,12 +204,12 @@ public class BackupTransferTests
     [Fact]
     public async Task EmptySource_IsRefusedBeforeTheTargetIsCleared()
     {
-        var (_, store) = await LocalDataAsync();
+        var (app, _, store) = await LocalDataAsync();
+        using var _app = app;
         var cs = FreshMariaDb();
         Assert.True((await TransferAsync(store, cs)).Ok);
 
-        var empty = Directory.CreateTempSubdirectory("evtavex-i13-").FullName;
-        DatabaseConfig.Initialize(new ConfigurationBuilder().Build(), empty);
+        TestHost.Start();
         var res = await TransferAsync(store, cs);
 
         Assert.False(res.Ok);
@@ -226,10 +221,12 @@ public class BackupTransferTests
     [Fact]
     public async Task IncrementalTransferIntoALocalDatabase_TakesTheSettingsRowUnderTheTargetCompany()
     {
-        var (from, store) = await LocalDataAsync();
+        var (from, _, store) = await LocalDataAsync();
+        using var _from = from;
         await DataLite.UpdateCompanyLogoRefAsync(Company, "obj:logo");
         var fromCs = DatabaseConfig.LocalSqliteConnectionString;
-        var (to, _) = await LocalDataAsync();
+        var (app, to, _) = await LocalDataAsync();
+        using var _app = app;
         await DataLite.UpdateCompanyLogoRefAsync("c2", "obj:old");
         var target = new SqliteMigrationTarget(new LocalFileObjectStore(Path.Combine(to, "objects")), "c2");
 
