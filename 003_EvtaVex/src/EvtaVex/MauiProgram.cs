@@ -70,7 +70,10 @@ public static class MauiProgram
         services.AddScoped<ApiFileService>();
         services.AddScoped<IFileService, ModeRoutedFileService>();
         services.AddHostedService<EvtaVex.Shared.Services.Upload.UploadQueueWorker>();
-
+        // Issue 13: backup and database transfer.
+        services.AddScoped<BackupService>();
+        services.AddScoped<IBackupService>(sp => sp.GetRequiredService<BackupService>());
+        services.AddScoped<IExportService, ExportService>();
         return services;
     }
 }
