@@ -1,4 +1,5 @@
 using EvtaVex.Services;
+using EvtaVex.Shared.Data.Providers;
 using EvtaVex.Shared.Interfaces;
 using EvtaVex.Shared.Services;
 using EvtaVex.Shared.Services.Licensing;
@@ -35,6 +36,11 @@ public static class MauiProgram
         services.AddSingleton<IMigrationNotice, MigrationNotice>();
         services.AddSingleton<IWindowsUpdateService, NoWindowsUpdateService>();
 
+        // Local sign-in.
+        services.AddScoped<IAuthService, AuthService>();
+        services.AddScoped<AppAuthStateProvider>();
+        services.AddScoped<AuthenticationStateProvider>(sp => sp.GetRequiredService<AppAuthStateProvider>());
+
         // Shell.
         var idiom = DeviceInfo.Idiom.ToString();
         services.AddSingleton(new ShellOptions { Mobile = idiom is "Phone" or "Tablet" });
@@ -52,6 +58,25 @@ public static class MauiProgram
         // Issue 10: master data and settings pages, list components.
         services.AddScoped<ViewModeService>();
 
+        // Business data: each I*Data routed per call to the local or the cloud implementation.
+        services.AddDataProviders();
+
+        // Files and photos (issue 11): the local store (data folder, or file_blobs on a custom
+        // MySQL) or the cloud, chosen per call; the offline queue and its sender.
+        services.AddSingleton<Alsanex.Storage.IImagePipeline, Alsanex.Storage.ImageProcessor>();
+        services.AddSingleton<Alsanex.Storage.IObjectStore>(_ => new EvtaVex.Shared.Data.ModeRoutedObjectStore(
+            new Alsanex.Storage.LocalFileObjectStore(Path.Combine(Microsoft.Maui.Storage.FileSystem.AppDataDirectory, "files"))));
+        services.AddSingleton<LocalFileService>();
+        services.AddSingleton(_ => new EvtaVex.Shared.Services.Upload.UploadQueue(Path.Combine(Microsoft.Maui.Storage.FileSystem.AppDataDirectory, "upload-queue")));
+        services.AddSingleton<EvtaVex.Shared.Services.Upload.IUploadQueue>(
+            sp => sp.GetRequiredService<EvtaVex.Shared.Services.Upload.UploadQueue>());
+        services.AddScoped<ApiFileService>();
+        services.AddScoped<IFileService, ModeRoutedFileService>();
+        services.AddHostedService<EvtaVex.Shared.Services.Upload.UploadQueueWorker>();
+        // Issue 13: backup and database transfer.
+        services.AddScoped<BackupService>();
+        services.AddScoped<IBackupService>(sp => sp.GetRequiredService<BackupService>());
+        services.AddScoped<IExportService, ExportService>();
         return services;
     }
 }
