@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
-using EvtaVex.Shared.Abstractions;
 using EvtaVex.Shared.Model;
 using EvtaVex.Shared.Resources.Localization;
 using EvtaVex.Shared.Services;

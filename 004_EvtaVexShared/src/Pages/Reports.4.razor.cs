@@ -2,8 +2,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.JSInterop;
-using Alsanex.Storage.Config;
-using Alsanex.Storage.Support;
 using EvtaVex.Shared.Data.Providers;
 using EvtaVex.Shared.Interfaces;
 using EvtaVex.Shared.Layout;
@@ -91,7 +89,7 @@ namespace EvtaVex.Shared.Pages
 
         private string selectedReportType = Localizer.Get("Report Type");
 
-        private Pagination pagination = new Pagination();
+        private PaginationModel pagination = new PaginationModel();
 
         private string siparisNumarasiFilterValue = "";
         private string siparisSiraFilterValue = "";
