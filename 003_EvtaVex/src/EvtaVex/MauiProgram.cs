@@ -74,6 +74,9 @@ public static class MauiProgram
         services.AddScoped<BackupService>();
         services.AddScoped<IBackupService>(sp => sp.GetRequiredService<BackupService>());
         services.AddScoped<IExportService, ExportService>();
+        // Issue 9: documents, reports and the dashboard (Excel documents, the export permission and audit).
+        services.AddScoped<IExcelService, ExcelService>();
+        services.AddScoped<IExportPolicy, ExportPolicy>();
         return services;
     }
 }
