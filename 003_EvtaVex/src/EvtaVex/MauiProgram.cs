@@ -77,6 +77,9 @@ public static class MauiProgram
         // Issue 9: documents, reports and the dashboard (Excel documents, the export permission and audit).
         services.AddScoped<IExcelService, ExcelService>();
         services.AddScoped<IExportPolicy, ExportPolicy>();
+        // Issue 10: master data and settings pages, list components.
+        services.AddScoped<ViewModeService>();
+
         return services;
     }
 }
