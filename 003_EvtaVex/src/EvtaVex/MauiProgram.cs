@@ -2,6 +2,7 @@ using EvtaVex.Services;
 using EvtaVex.Shared.Interfaces;
 using EvtaVex.Shared.Services;
 using EvtaVex.Shared.Services.Licensing;
+using EvtaVex.Shared.Services.Scanning;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.Maui.Devices;
 
@@ -48,6 +49,13 @@ public static class MauiProgram
         services.AddScoped<PageActionService>();
         services.AddScoped<NavStateService>();
         services.AddScoped<LanguageService>();
+
+        // Issue 8: operations pages — labels and PDFs, the scan page's input mode (camera in the page).
+        services.AddSingleton<BarcodeService>();
+        services.AddSingleton<IPDFService, PDFService>();
+        services.AddSingleton<IBarcodeScanner, JsBarcodeScanner>();
+        services.AddSingleton<ICameraPermission, BrowserCameraPermission>();
+        services.AddScoped<ScanModeService>();
 
         return services;
     }

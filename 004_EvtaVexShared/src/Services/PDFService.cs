@@ -2,7 +2,6 @@ using PdfSharp.Drawing;
 using PdfSharp.Drawing.Layout;
 using PdfSharp.Pdf;
 using PdfSharp.Fonts;
-using PdfSharp.Cryptography;
 using System;
 using System.Security.Cryptography;
 using System.Collections.Generic;
