@@ -72,7 +72,7 @@ namespace EvtaVex.Shared.Pages
         private bool ShowIsProduced = true;
 
         // Grid'de birebir dolu görünmesi için: 1 satır seçimi + aktif kolonlar + (SM) + (+ Ekle).
-        private IReadOnlyList<CustomerOrder> OrderList => CustomerOrders as IReadOnlyList<CustomerOrder> ?? CustomerOrders?.ToList() ?? Array.Empty<CustomerOrder>();
+        private IReadOnlyList<CustomerOrder> OrderList => CustomerOrders as IReadOnlyList<CustomerOrder> ?? (IReadOnlyList<CustomerOrder>?)CustomerOrders?.ToList() ?? Array.Empty<CustomerOrder>();
 
         /// <summary>
         /// Column count passed to the list view, used for spanning rows. It is 1 for the select
@@ -861,7 +861,7 @@ namespace EvtaVex.Shared.Pages
         {
             // The production filter value is the localized label text, the same string the grid
             // shows for that state.
-            uretildiMiValue = Localizer.Get("Produced");
+            uretildiMiValue = "Uretildi";
             showUretildiMiFilter = false;
             pagination.CurrentPage = 1;
             await ApplyUretildimiFilter(uretildiMiValue);
@@ -869,7 +869,7 @@ namespace EvtaVex.Shared.Pages
 
         private async Task TamamlanmadiSelected()
         {
-            uretildiMiValue = Localizer.Get("Not Ready");
+            uretildiMiValue = "Tamamlanmadi";
             showUretildiMiFilter = false;
             pagination.CurrentPage = 1;
             await ApplyUretildimiFilter(uretildiMiValue);

@@ -396,7 +396,7 @@ namespace EvtaVex.Shared.Pages
                 // Camera mode is a pure scanner: nothing to type into, so focusing the
                 // hidden barcode input would only pop the mobile keyboard open the moment
                 // a scan (or an error notification) re-renders the page.
-                if (ScanMode.Mode == ScanInputMode.Keyboard)
+                if (ScanMode.Mode == ScanInputMode.Wedge)
                 {
                     await FocusBarcodeInputAsync();
                 }

@@ -220,7 +220,8 @@ namespace EvtaVex.Shared.Pages
                 }
                 // A barcode has space-separated fields: 0 order number, 1 order line, 2 stock
                 // code, 4 quantity, 5 product package count, 6 package index and 7 quantity index.
-                // Field 3 is not parsed. Fewer than 8 fields is rejected.
+                // Field 3 is not parsed. Fewer than 8 fields is rejected. The quantity (field 4) may be
+                // fractional, printed with either decimal separator.
                 var barcodeArray = barcodeNumber.Split(" ");
                 if (barcodeArray == null)
                 {
@@ -234,7 +235,7 @@ namespace EvtaVex.Shared.Pages
                     barcodeNumber = string.Empty;
                     return false;
                 }
-                if (!int.TryParse(barcodeArray[1], out int siparisKalemi) || !int.TryParse(barcodeArray[4], out int miktar) || !int.TryParse(barcodeArray[5], out int urunPaketAdedi) || !int.TryParse(barcodeArray[6], out int paketAdet) || !int.TryParse(barcodeArray[7], out int urunMiktarSirasi))
+                if (!int.TryParse(barcodeArray[1], out int siparisKalemi) || !double.TryParse(barcodeArray[4].Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double miktar) || !int.TryParse(barcodeArray[5], out int urunPaketAdedi) || !int.TryParse(barcodeArray[6], out int paketAdet) || !int.TryParse(barcodeArray[7], out int urunMiktarSirasi))
                 {
                     NotificationService.ShowError(Localizer.Get("Wrong barcode format."));
                     barcodeNumber = string.Empty;

@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using EvtaVex.Shared;
-using EvtaVex.Shared.Mappers;
 using EvtaVex.Shared.Model;
 using Microsoft.AspNetCore.Components.Forms;
 using System;
@@ -17,7 +16,7 @@ public partial class Okutma : Microsoft.AspNetCore.Components.ComponentBase, IDi
 private bool sevkEmriListesiKapali = false;
 private bool showOHideColumns = false;
 
-private bool showSevkEmriNoFilter = true, showCariAdiFilter = true, showSubeFilter = true;
+private bool showSevkEmriNoFilter = false, showCariAdiFilter = false, showSubeFilter = false;
 private string sevkEmriNo, cariIsim, sube;
 
     private string barcodeNumber;

@@ -106,7 +106,7 @@ public class PrintLabel : ComponentBase
     /// it here, and an empty array is used when no data has loaded yet.
     /// </summary>
     private IReadOnlyList<CustomerOrder> OrderList => CustomerOrders as IReadOnlyList<CustomerOrder>
-                                                      ?? CustomerOrders?.ToList()
+                                                      ?? (IReadOnlyList<CustomerOrder>?)CustomerOrders?.ToList()
                                                       ?? Array.Empty<CustomerOrder>();
 
     /// <summary>
@@ -1906,7 +1906,7 @@ public class PrintLabel : ComponentBase
     {
         // The filter value sent to the server is the localized label text, so what it filters on
         // depends on the current UI language.
-        uretildiMiValue = Resources.Localization.Localizer.Get("Produced");
+        uretildiMiValue = "Uretildi";
         showUretildiMiFilter = false;
         pagination.CurrentPage = 1;
         await ApplyUretildimiFilter(uretildiMiValue);
@@ -1914,7 +1914,7 @@ public class PrintLabel : ComponentBase
 
     private async Task TamamlanmadiSelected()
     {
-        uretildiMiValue = Resources.Localization.Localizer.Get("Not Ready");
+        uretildiMiValue = "Tamamlanmadi";
         showUretildiMiFilter = false;
         pagination.CurrentPage = 1;
         await ApplyUretildimiFilter(uretildiMiValue);

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.JSInterop;
 using EvtaVex.Shared.Data;
-using EvtaVex.Shared.Hubs;
 using EvtaVex.Shared.Model;
 using System.Text.Json;
 using ExcelDataReader;
