@@ -1,4 +1,5 @@
 using EvtaVex.Services;
+using EvtaVex.Shared.Data.Providers;
 using EvtaVex.Shared.Interfaces;
 using EvtaVex.Shared.Services;
 using EvtaVex.Shared.Services.Licensing;
@@ -49,6 +50,9 @@ public static class MauiProgram
         services.AddScoped<PageActionService>();
         services.AddScoped<NavStateService>();
         services.AddScoped<LanguageService>();
+
+        // Business data: each I*Data routed per call to the local or the cloud implementation.
+        services.AddDataProviders();
 
         // Issue 8: operations pages — labels and PDFs, the scan page's input mode (camera in the page).
         services.AddSingleton<BarcodeService>();
