@@ -3,6 +3,7 @@ using EvtaVex.Shared.Data.Providers;
 using EvtaVex.Shared.Interfaces;
 using EvtaVex.Shared.Services;
 using EvtaVex.Shared.Services.Licensing;
+using EvtaVex.Shared.Services.Scanning;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.Maui.Devices;
 
@@ -79,6 +80,12 @@ public static class MauiProgram
         services.AddScoped<IExportPolicy, ExportPolicy>();
         // Issue 10: master data and settings pages, list components.
         services.AddScoped<ViewModeService>();
+        // Issue 8: operations pages — labels and PDFs, the scan page's input mode (camera in the page).
+        services.AddSingleton<BarcodeService>();
+        services.AddSingleton<IPDFService, PDFService>();
+        services.AddSingleton<IBarcodeScanner, JsBarcodeScanner>();
+        services.AddSingleton<ICameraPermission, BrowserCameraPermission>();
+        services.AddScoped<ScanModeService>();
 
         return services;
     }
