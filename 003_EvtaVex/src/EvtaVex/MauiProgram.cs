@@ -3,6 +3,7 @@ using EvtaVex.Shared.Data.Providers;
 using EvtaVex.Shared.Interfaces;
 using EvtaVex.Shared.Services;
 using EvtaVex.Shared.Services.Licensing;
+using EvtaVex.Shared.Services.Scanning;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.Maui.Devices;
 
@@ -55,9 +56,6 @@ public static class MauiProgram
         services.AddScoped<NavStateService>();
         services.AddScoped<LanguageService>();
 
-        // Issue 10: master data and settings pages, list components.
-        services.AddScoped<ViewModeService>();
-
         // Business data: each I*Data routed per call to the local or the cloud implementation.
         services.AddDataProviders();
 
@@ -77,6 +75,18 @@ public static class MauiProgram
         services.AddScoped<BackupService>();
         services.AddScoped<IBackupService>(sp => sp.GetRequiredService<BackupService>());
         services.AddScoped<IExportService, ExportService>();
+        // Issue 9: documents, reports and the dashboard (Excel documents, the export permission and audit).
+        services.AddScoped<IExcelService, ExcelService>();
+        services.AddScoped<IExportPolicy, ExportPolicy>();
+        // Issue 10: master data and settings pages, list components.
+        services.AddScoped<ViewModeService>();
+        // Issue 8: operations pages — labels and PDFs, the scan page's input mode (camera in the page).
+        services.AddSingleton<BarcodeService>();
+        services.AddSingleton<IPDFService, PDFService>();
+        services.AddSingleton<IBarcodeScanner, JsBarcodeScanner>();
+        services.AddSingleton<ICameraPermission, BrowserCameraPermission>();
+        services.AddScoped<ScanModeService>();
+
         return services;
     }
 }
