@@ -3,7 +3,6 @@ using Bunit;
 using ClosedXML.Excel;
 using EvtaVex.Shared.Data;
 using EvtaVex.Shared.Data.Auth;
-using EvtaVex.Shared.Data.Providers;
 using EvtaVex.Shared.Model;
 using EvtaVex.Shared.Pages;
 using EvtaVex.Shared.Services;
@@ -20,8 +19,11 @@ namespace EvtaVex.Tests;
 [Collection("DataLite")]
 public class MasterDataTests : IAsyncDisposable
 {
-    private readonly BunitContext _ctx = TestHost.NewContext(TestHost.Start());
+    private readonly Microsoft.Extensions.Configuration.IConfiguration _config = TestHost.Start();
+    private readonly BunitContext _ctx;
     private string _company = string.Empty;
+
+    public MasterDataTests() => _ctx = TestHost.NewContext(_config);
 
     public ValueTask DisposeAsync() => _ctx.DisposeAsync();
 
@@ -45,8 +47,8 @@ public class MasterDataTests : IAsyncDisposable
 
     private static void Set(IRenderedComponent<IComponent> cut, string label, string value) => Field(cut, label).Change(value);
 
-    private static void Click(IRenderedComponent<IComponent> cut, string text, int index = 0) =>
-        cut.FindAll("button").Where(b => b.TextContent.Trim() == text).ElementAt(index).Click();
+    private static void Click(IRenderedComponent<IComponent> cut, string text) =>
+        cut.FindAll("button").First(b => b.TextContent.Trim() == text).Click();
 
     private static byte[] Sheet(params object[][] rows)
     {
@@ -82,9 +84,9 @@ public class MasterDataTests : IAsyncDisposable
         cut.Find(".modal-footer .btn-primary").Click();
     }
 
-    private int Rows(IRenderedComponent<IComponent> cut) => cut.FindAll("tbody tr").Count(r => r.QuerySelector("td[colspan]") == null);
+    private static int Rows(IRenderedComponent<IComponent> cut) => cut.FindAll("tbody tr").Count(r => r.QuerySelector("td[colspan]") == null);
 
-    private static async Task<object?> ScalarAsync(string sql)
+    private static async Task<long> ScalarAsync(string sql)
     {
         await using var conn = DataLite.CreateConnection();
         await conn.OpenAsync();
@@ -275,6 +277,13 @@ public class MasterDataTests : IAsyncDisposable
         Set(list, "Carrier Name", "Blue Line");
         list.FindAll(".modal-footer button").Last().Click();
         list.WaitForAssertion(() => Assert.Equal(2, Rows(list)));
+
+        // The card view, once chosen, is what the lists open with on this device.
+        list.Find("button[title=Card]").Click();
+        Assert.Equal(2, list.FindAll(".flip-card").Count);
+        await using var later = TestHost.NewContext(_config);
+        var again = later.Render<Carriers>();
+        again.WaitForAssertion(() => Assert.Equal(2, again.FindAll(".flip-card").Count));
     }
 
     [Fact]
@@ -320,5 +329,33 @@ public class MasterDataTests : IAsyncDisposable
         seller = _ctx.Render<SaticiBilgileri>();
         seller.WaitForAssertion(() => Assert.Equal(["Analytical Engines Ltd", "AEN"],
             new[] { "Company Title", "Despatch Prefix" }.Select(l => Field(seller, l).GetAttribute("value"))));
+    }
+
+    [Fact]
+    public async Task SavingADeletedCodeAgain_BringsTheRecordBack_OnMariaDb()
+    {
+        var b = new MySqlConnector.MySqlConnectionStringBuilder(TestSettings.MySql);
+        await using (var conn = new MySqlConnector.MySqlConnection(b.ConnectionString))
+        {
+            await conn.OpenAsync();
+            await new MySqlConnector.MySqlCommand("DROP DATABASE IF EXISTS evtavex_i10; CREATE DATABASE evtavex_i10", conn).ExecuteNonQueryAsync();
+        }
+        b.Database = "evtavex_i10";
+        TestHost.Start(new() { ["Database:Provider"] = "MySql", ["Database:ConnectionString"] = b.ConnectionString });
+        Assert.True(DataLite.IsMySQL);
+
+        async Task SaveAllAsync()
+        {
+            Assert.True((await DataLite.SaveProductAsync(new StockCard { StokKodu = "P1", StokAdi = "Desk", UrunPaketAdedi = 1, CompanyId = "c1" })).ok);
+            Assert.True((await DataLite.SaveCustomerMasterAsync(new Customer { CariKodu = "C1", CariIsim = "Acme", CompanyId = "c1" })).Success);
+            Assert.True((await DataLite.SaveCarrierAsync(new Carrier { CarrierCode = "K1", CarrierName = "Swift", CompanyId = "c1" })).Success);
+        }
+        await SaveAllAsync();
+        await DataLite.DeleteProductAsync("P1", "c1");
+        await DataLite.DeleteCustomerMasterAsync("C1", "c1");
+        await DataLite.DeleteCarrierAsync("K1", "c1");
+        Assert.Empty(await DataLite.GetProductsAsync("c1"));
+        await SaveAllAsync();
+        Assert.Equal((1, 1, 1), ((await DataLite.GetProductsAsync("c1")).Count, (await DataLite.GetCustomerMastersAsync("c1")).Count, (await DataLite.GetCarriersAsync("c1")).Count));
     }
 }
