@@ -18,6 +18,7 @@ namespace EvtaVex.Tests;
 public sealed class FileTests : IDisposable
 {
     private readonly BunitContext _ctx;
+    private readonly FakeDataApi _api = new();
     private string _company = string.Empty;
 
     public FileTests()
@@ -28,6 +29,7 @@ public sealed class FileTests : IDisposable
         _ctx.Services.TryAddScoped<IAuthService, AuthService>();
         _ctx.Services.TryAddScoped<AppAuthStateProvider>();
         _ctx.Services.TryAddScoped<AuthenticationStateProvider>(sp => sp.GetRequiredService<AppAuthStateProvider>());
+        _ctx.Services.AddScoped<IDataApiClient>(_ => _api);
     }
 
     public void Dispose() => _ctx.Dispose();
@@ -71,5 +73,56 @@ public sealed class FileTests : IDisposable
         await result.ExecuteAsync(http);
         Assert.Equal("application/pdf", http.Response.ContentType);
         Assert.Equal(Pdf, ((MemoryStream)http.Response.Body).ToArray());
+    }
+
+    /// <summary>The cloud data API: refuses while offline, else takes the file and the target update.</summary>
+    private sealed class FakeDataApi : HttpMessageHandler, IDataApiClient
+    {
+        public bool Offline = true;
+        public readonly List<string> Requests = new();
+
+        public Task<HttpClient> GetAsync() =>
+            Task.FromResult(new HttpClient(this, false) { BaseAddress = new Uri("https://data.test/") });
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            if (Offline) throw new HttpRequestException("offline");
+            Requests.Add(request.Method + " " + Uri.UnescapeDataString(request.RequestUri!.PathAndQuery));
+            return Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK)
+            {
+                Content = new StringContent("{\"data\":{\"fileId\":\"f-1\"}}", System.Text.Encoding.UTF8, "application/json")
+            });
+        }
+    }
+
+    [Fact]
+    public async Task CloudUpload_Offline_IsQueuedAndServedLocally_ThenSentAgainWithItsTarget()
+    {
+        await SignInWithProductAsync();
+        DataProviderMode.UseApi = true;
+        try
+        {
+            var page = _ctx.Render<KilavuzYukle>();
+            page.Find("button.btn-outline-primary").Click();
+            page.WaitForElement("tbody tr").Click();
+            page.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(Pdf, "pump.pdf", contentType: "application/pdf"));
+            page.Find("button.btn-primary").Click();
+            page.WaitForAssertion(() => Assert.Equal("Offline - queued for upload", Get<NotificationService>().SuccessMessage));
+
+            var queuedRef = "obj:" + page.Find("a[href^='/files/']").GetAttribute("href")!["/files/".Length..];
+            await using (var local = await Get<IFileService>().OpenReadAsync(queuedRef))
+            {
+                using var ms = new MemoryStream();
+                await local!.CopyToAsync(ms);
+                Assert.Equal(Pdf, ms.ToArray());
+            }
+
+            _api.Offline = false;
+            var worker = _ctx.Services.GetServices<Microsoft.Extensions.Hosting.IHostedService>().OfType<EvtaVex.Shared.Services.Upload.UploadQueueWorker>().Single();
+            await worker.SendPendingAsync(default);
+            await worker.SendPendingAsync(default);
+            Assert.Equal(new[] { "POST /api/data/files", $"PUT /api/data/stock-guide?productCode=P1&companyId={_company}&guidePath=obj:f-1" }, _api.Requests);
+        }
+        finally { DataProviderMode.UseApi = false; }
     }
 }
