@@ -36,6 +36,11 @@ public static class MauiProgram
         services.AddSingleton<IMigrationNotice, MigrationNotice>();
         services.AddSingleton<IWindowsUpdateService, NoWindowsUpdateService>();
 
+        // Local sign-in.
+        services.AddScoped<IAuthService, AuthService>();
+        services.AddScoped<AppAuthStateProvider>();
+        services.AddScoped<AuthenticationStateProvider>(sp => sp.GetRequiredService<AppAuthStateProvider>());
+
         // Shell.
         var idiom = DeviceInfo.Idiom.ToString();
         services.AddSingleton(new ShellOptions { Mobile = idiom is "Phone" or "Tablet" });
@@ -65,7 +70,10 @@ public static class MauiProgram
         services.AddScoped<ApiFileService>();
         services.AddScoped<IFileService, ModeRoutedFileService>();
         services.AddHostedService<EvtaVex.Shared.Services.Upload.UploadQueueWorker>();
-
+        // Issue 13: backup and database transfer.
+        services.AddScoped<BackupService>();
+        services.AddScoped<IBackupService>(sp => sp.GetRequiredService<BackupService>());
+        services.AddScoped<IExportService, ExportService>();
         return services;
     }
 }
