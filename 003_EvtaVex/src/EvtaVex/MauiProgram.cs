@@ -48,6 +48,7 @@ public static class MauiProgram
         services.AddSingleton<IWindowLauncher, NoWindowLauncher>();
         services.AddScoped<IReadOnlyState, ReadOnlyState>();
         services.AddScoped<IPagePermissions, LocalPagePermissions>();
+        services.AddScoped<NavContextProvider>();
         services.AddScoped<PhotoCacheService>();
         services.AddScoped<NotificationService>();
         services.AddScoped<BreadcrumbService>();

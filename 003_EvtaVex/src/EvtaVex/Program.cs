@@ -33,6 +33,7 @@ app.UseStaticFiles(new StaticFileOptions
     RequestPath = "/lib",
 });
 app.UseRouting();
+app.MapFiles();
 app.MapBlazorHub();
 app.MapFallbackToPage("/_Host");
 app.Run();
