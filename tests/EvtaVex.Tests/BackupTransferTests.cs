@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using Alsanex.Storage;
 using Alsanex.Storage.MySql;
 using EvtaVex.Shared.Data;
+using EvtaVex.Shared.Data.Providers;
 using EvtaVex.Shared.Model;
 using EvtaVex.Shared.Services;
 using EvtaVex.Shared.Services.Migration;
@@ -236,5 +237,19 @@ public class BackupTransferTests
         Assert.True(res.Ok, res.Error);
         Assert.Equal("obj:logo", await DataLite.GetCompanyLogoRefAsync("c2"));
         Assert.Equal("Alıcı", (await DataLite.GetCustomerMastersAsync("c2")).Single().CariIsim);
+    }
+
+    [Fact]
+    public async Task CloudTransfer_WithoutALinkedLicence_FailsCleanly()
+    {
+        var (app, _, store) = await LocalDataAsync();
+        using var _app = app;
+        var api = app.Services.GetRequiredService<IDataApiClient>();
+
+        var res = await new MigrationEngine().RunAsync(new SqliteFileMigrationSource(DatabaseConfig.LocalSqliteConnectionString, store, Company),
+            new ApiMigrationTarget(api), string.Empty, null, default, true);
+
+        Assert.False(res.Ok);
+        Assert.False(string.IsNullOrEmpty(res.Error));
     }
 }

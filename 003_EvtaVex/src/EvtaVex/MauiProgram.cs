@@ -74,6 +74,7 @@ public static class MauiProgram
         services.AddScoped<BackupService>();
         services.AddScoped<IBackupService>(sp => sp.GetRequiredService<BackupService>());
         services.AddScoped<IExportService, ExportService>();
+        services.AddSingleton<IBackupScheduler, BackupScheduler>();
         return services;
     }
 }
