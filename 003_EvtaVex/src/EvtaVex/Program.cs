@@ -25,6 +25,7 @@ var entitlement = app.Services.GetRequiredService<IEntitlement>();
 DataLite.LicenceTenantResolver = () => entitlement.GetAsync().GetAwaiter().GetResult().TenantId;
 Localizer.SetCultureResolver(() => CultureInfo.CurrentUICulture);
 
+app.MapStaticAssets();
 app.UseStaticFiles();
 // Bootstrap, Bootstrap Icons and the barcode decoder come from npm (node_modules), under /lib.
 app.UseStaticFiles(new StaticFileOptions
