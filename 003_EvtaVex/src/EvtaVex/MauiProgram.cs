@@ -49,6 +49,12 @@ public static class MauiProgram
         services.AddScoped<NavStateService>();
         services.AddScoped<LanguageService>();
 
+        // Issue 12: account (data wipe, account deletion), support tickets, AI assistant.
+        services.AddScoped<IDataWipeService, DataWipeService>();
+        services.AddScoped<IAccountDeletionService, AccountDeletionService>();
+        services.AddScoped<SupportTicketService>();
+        services.AddScoped<IAiAssistant, AiAssistantService>();
+
         return services;
     }
 }
