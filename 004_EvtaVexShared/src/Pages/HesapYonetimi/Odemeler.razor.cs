@@ -23,6 +23,7 @@ public class Odemeler : ComponentBase
     [Inject] private IAuthService                    AuthService          { get; set; } = default!;
     [Inject] private ILicenseLinkService             LinkService          { get; set; } = default!;
     [Inject] private IEntitlement                    EntitlementSvc       { get; set; } = default!;
+    [Inject] private StoreOptions                    Store                { get; set; } = default!;
 
     /// <summary>
     /// Starts as Entitlement.None so renders that happen before GetAsync returns have a value to
@@ -129,14 +130,18 @@ public class Odemeler : ComponentBase
             builder.CloseElement();
             builder.AddMarkupContent(49, "\n                ");
 
-            builder.OpenElement(50, "a");
-            builder.AddAttribute(51, "class", "btn btn-outline-primary w-100 mb-2");
-            builder.AddAttribute(52, "href", "https://alsanex.com");
-            builder.AddAttribute(53, "target", "_blank");
-            builder.AddAttribute(54, "rel", "noopener");
-            builder.AddMarkupContent(55, "<i class=\"bi bi-box-arrow-up-right me-1\"></i>");
-            builder.AddContent(56, Localizer.Get("Manage Subscription"));
-            builder.CloseElement();
+            // Purchase links stay hidden when the store options turn them off, as on every other page.
+            if (!Store.NoPurchaseLinks)
+            {
+                builder.OpenElement(50, "a");
+                builder.AddAttribute(51, "class", "btn btn-outline-primary w-100 mb-2");
+                builder.AddAttribute(52, "href", "https://alsanex.com");
+                builder.AddAttribute(53, "target", "_blank");
+                builder.AddAttribute(54, "rel", "noopener");
+                builder.AddMarkupContent(55, "<i class=\"bi bi-box-arrow-up-right me-1\"></i>");
+                builder.AddContent(56, Localizer.Get("Manage Subscription"));
+                builder.CloseElement();
+            }
 
             // Ordinal, case-sensitive match: only the exact value "custom" shows the transfer
             // link.
@@ -196,14 +201,17 @@ public class Odemeler : ComponentBase
                 builder.CloseElement();
             }
 
-            builder.OpenElement(80, "a");
-            builder.AddAttribute(81, "class", "btn btn-outline-primary w-100");
-            builder.AddAttribute(82, "href", "https://alsanex.com");
-            builder.AddAttribute(83, "target", "_blank");
-            builder.AddAttribute(84, "rel", "noopener");
-            builder.AddMarkupContent(85, "<i class=\"bi bi-box-arrow-up-right me-1\"></i>");
-            builder.AddContent(86, Localizer.Get("Buy / manage on alsanex.com"));
-            builder.CloseElement();
+            if (!Store.NoPurchaseLinks)
+            {
+                builder.OpenElement(80, "a");
+                builder.AddAttribute(81, "class", "btn btn-outline-primary w-100");
+                builder.AddAttribute(82, "href", "https://alsanex.com");
+                builder.AddAttribute(83, "target", "_blank");
+                builder.AddAttribute(84, "rel", "noopener");
+                builder.AddMarkupContent(85, "<i class=\"bi bi-box-arrow-up-right me-1\"></i>");
+                builder.AddContent(86, Localizer.Get("Buy / manage on alsanex.com"));
+                builder.CloseElement();
+            }
         }
 
         builder.CloseElement();

@@ -27,6 +27,13 @@ namespace EvtaVex.Shared.Pages.Yardim
         [Inject] private SupportTicketService TicketService { get; set; } = default!;
 
         /// <summary>
+        /// Pre-fill from the calling page, e.g. /help/ticket?topic=Database&amp;message=... from the
+        /// database transfer page. A topic outside <see cref="topics"/> is kept as it stands.
+        /// </summary>
+        [Parameter, SupplyParameterFromQuery(Name = "topic")] public string? Topic { get; set; }
+        [Parameter, SupplyParameterFromQuery(Name = "message")] public string? Message { get; set; }
+
+        /// <summary>
         /// This is a bug report by default, so one radio is always checked on first render.
         /// </summary>
         private SupportTicket ticket = new() { TicketType = HataGiderme };
@@ -252,6 +259,13 @@ namespace EvtaVex.Shared.Pages.Yardim
                 new BreadcrumbService.BreadcrumbItem(Localizer.Get("Help"), "/help/ticket"),
                 new BreadcrumbService.BreadcrumbItem(Localizer.Get("Create Ticket"), "/help/ticket"),
             });
+            if (!string.IsNullOrEmpty(Topic))
+            {
+                ticket.Topic = Topic;
+                OnTopicChanged();
+            }
+            if (!string.IsNullOrEmpty(Message))
+                ticket.Message = Message;
 
             // The "sub" claim is read from the current authentication state. If the claim is
             // absent, an empty id is passed to GetUserByIdAsync.
