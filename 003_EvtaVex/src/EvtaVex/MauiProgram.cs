@@ -63,6 +63,9 @@ public static class MauiProgram
         services.AddSingleton<ICameraPermission, BrowserCameraPermission>();
         services.AddScoped<ScanModeService>();
 
+        // Issue 10: master data and settings pages, list components.
+        services.AddScoped<ViewModeService>();
+
         return services;
     }
 }
