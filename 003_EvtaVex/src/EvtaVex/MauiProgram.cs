@@ -66,6 +66,11 @@ public static class MauiProgram
         // Issue 10: master data and settings pages, list components.
         services.AddScoped<ViewModeService>();
 
+        // Issue 13: backup and database transfer.
+        services.AddScoped<BackupService>();
+        services.AddScoped<IBackupService>(sp => sp.GetRequiredService<BackupService>());
+        services.AddScoped<IExportService, ExportService>();
+
         return services;
     }
 }
