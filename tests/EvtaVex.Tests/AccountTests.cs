@@ -30,10 +30,10 @@ public class AccountTests : IAsyncDisposable
         await _ctx.Services.GetRequiredService<AppAuthStateProvider>().LoginAsync(login);
     }
 
-    private Task SignInAdminAsync() => Auth.BootstrapAdminAsync(new BootstrapAdminRequest
+    private async Task SignInAdminAsync() => await SignInAsync(await Auth.BootstrapAdminAsync(new BootstrapAdminRequest
     {
         Email = AdminEmail, FirstName = "Grace", LastName = "Hopper", CompanyName = "Navy", Password = Password, ConfirmPassword = Password
-    }).ContinueWith(t => SignInAsync(t.Result)).Unwrap();
+    }));
 
     private Task<LoginResult> LoginAsync(string email, string password) =>
         Auth.LoginAsync(new LoginRequest { Email = email, Password = password });
@@ -53,9 +53,9 @@ public class AccountTests : IAsyncDisposable
         page.Find("button.btn-warning").Click();
 
         page.WaitForAssertion(() => Assert.Empty(page.FindAll("input[type=password]").Where(i => i.GetAttribute("value") != "")));
-        var login = await LoginAsync(AdminEmail, "Cobol#1959");
-        Assert.True(login.Success);
-        Assert.Equal("Amazing Grace", (await Auth.GetUserByIdAsync(JwtSub(login)))!.FirstName);
+        Assert.True((await LoginAsync(AdminEmail, "Cobol#1959")).Success);
+        var adminId = await _ctx.Services.GetRequiredService<AppAuthStateProvider>().GetCurrentUserIdAsync();
+        Assert.Equal("Amazing Grace", (await Auth.GetUserByIdAsync(adminId!))!.FirstName);
         Assert.False((await LoginAsync(AdminEmail, Password)).Success);
     }
 
@@ -156,7 +156,4 @@ public class AccountTests : IAsyncDisposable
         Assert.Equal((false, "Please fill in topic and message fields."), refused);
         Assert.Single(Directory.GetDirectories(tickets));
     }
-
-    private static string JwtSub(LoginResult login) =>
-        new System.IdentityModel.Tokens.Jwt.JwtSecurityTokenHandler().ReadJwtToken(login.AccessToken).Subject;
 }
