@@ -128,9 +128,10 @@ public class AccountTests : IAsyncDisposable
     public async Task Ticket_WithAttachment_IsReceivedByTheServer_AndOneWithoutMessageRefused()
     {
         var tickets = Directory.CreateTempSubdirectory("evtavex-tickets-").FullName;
+        // The stand-in on a free loopback port (its start binds the port "urls" names).
         await using var server = new WebApplicationFactory<TicketStore>()
-            .WithWebHostBuilder(b => b.UseSetting("Support:TicketFolder", tickets));
-        server.UseKestrel(0);
+            .WithWebHostBuilder(b => b.UseSetting("Support:TicketFolder", tickets).UseSetting("urls", "http://127.0.0.1:0"));
+        server.UseKestrel();
         server.StartServer();
         var baseUrl = server.ClientOptions.BaseAddress.ToString();
         await _ctx.DisposeAsync();
