@@ -1,6 +1,8 @@
 using Bunit;
 using EvtaVex.Shared.Data;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Storage;
 
 namespace EvtaVex.Tests;
@@ -28,6 +30,8 @@ public static class TestHost
         var ctx = new BunitContext();
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
         MauiProgram.RegisterServices(ctx.Services, config);
+        // bUnit puts a placeholder in front of the authorization service that AuthorizeView asks.
+        ctx.Services.AddSingleton<IAuthorizationService, DefaultAuthorizationService>();
         return ctx;
     }
 }
