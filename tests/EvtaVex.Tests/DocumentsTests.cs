@@ -210,6 +210,13 @@ public class DocumentsTests : IAsyncDisposable
         Button(cut, "Excel").Click();
         cut.WaitForAssertion(() => Assert.StartsWith("Shipment Report-", LastDownload().Name));
         Assert.Equal(("Alıcı İki", 1d), (Sheet(LastDownload().Bytes).Cell(2, 3).GetString(), Sheet(LastDownload().Bytes).Cell(2, 7).GetDouble()));
+        Button(cut, "Detail").Click();
+        cut.WaitForAssertion(() => Assert.Contains("Masa", cut.Find(".modal-body").TextContent));
+        cut.Find(".modal .btn-close").Click();
+        Assert.Empty(cut.FindAll(".modal"));
+        Button(cut, "Shipment List").Click();
+        cut.WaitForAssertion(() => Assert.StartsWith("Shipment List-", LastDownload().Name));
+        Assert.Equal("S2-1", Sheet(LastDownload().Bytes).Cell(8, 2).GetString());
 
         // The loaded shipment order stays: its lines have a loading order.
         Button(cut, "Clear Filters").Click();
