@@ -49,6 +49,7 @@ public static class MauiProgram
         services.AddSingleton<IWindowLauncher, NoWindowLauncher>();
         services.AddScoped<IReadOnlyState, ReadOnlyState>();
         services.AddScoped<IPagePermissions, LocalPagePermissions>();
+        services.AddScoped<NavContextProvider>();
         services.AddScoped<PhotoCacheService>();
         services.AddScoped<NotificationService>();
         services.AddScoped<BreadcrumbService>();
@@ -75,6 +76,7 @@ public static class MauiProgram
         services.AddScoped<BackupService>();
         services.AddScoped<IBackupService>(sp => sp.GetRequiredService<BackupService>());
         services.AddScoped<IExportService, ExportService>();
+        services.AddSingleton<IBackupScheduler, BackupScheduler>();
         // Issue 9: documents, reports and the dashboard (Excel documents, the export permission and audit).
         services.AddScoped<IExcelService, ExcelService>();
         services.AddScoped<IExportPolicy, ExportPolicy>();
