@@ -72,6 +72,23 @@ public static class MauiProgram
         services.AddScoped<ApiFileService>();
         services.AddScoped<IFileService, ModeRoutedFileService>();
         services.AddHostedService<EvtaVex.Shared.Services.Upload.UploadQueueWorker>();
+
+        // Issue 12: account (data wipe, account deletion), support tickets, AI assistant.
+        services.AddScoped<IDataWipeService, DataWipeService>();
+        services.AddScoped<IAccountDeletionService, AccountDeletionService>();
+        services.AddScoped<SupportTicketService>();
+        services.AddScoped<IAiAssistant, AiAssistantService>();
+
+        // Issue 8: operations pages — labels and PDFs, the scan page's input mode (camera in the page).
+        services.AddSingleton<BarcodeService>();
+        services.AddSingleton<IPDFService, PDFService>();
+        services.AddSingleton<IBarcodeScanner, JsBarcodeScanner>();
+        services.AddSingleton<ICameraPermission, BrowserCameraPermission>();
+        services.AddScoped<ScanModeService>();
+
+        // Issue 10: master data and settings pages, list components.
+        services.AddScoped<ViewModeService>();
+
         // Issue 13: backup and database transfer.
         services.AddScoped<BackupService>();
         services.AddScoped<IBackupService>(sp => sp.GetRequiredService<BackupService>());
@@ -80,14 +97,6 @@ public static class MauiProgram
         // Issue 9: documents, reports and the dashboard (Excel documents, the export permission and audit).
         services.AddScoped<IExcelService, ExcelService>();
         services.AddScoped<IExportPolicy, ExportPolicy>();
-        // Issue 10: master data and settings pages, list components.
-        services.AddScoped<ViewModeService>();
-        // Issue 8: operations pages — labels and PDFs, the scan page's input mode (camera in the page).
-        services.AddSingleton<BarcodeService>();
-        services.AddSingleton<IPDFService, PDFService>();
-        services.AddSingleton<IBarcodeScanner, JsBarcodeScanner>();
-        services.AddSingleton<ICameraPermission, BrowserCameraPermission>();
-        services.AddScoped<ScanModeService>();
 
         return services;
     }
