@@ -186,6 +186,7 @@ public class SiparisGuncelle : ComponentBase
             HSCode = order.HSCode,
             PONo = order.PONo,
             UnitPrice = order.UnitPrice,
+            PriceCurrency = order.PriceCurrency,
             Type = order.Type,
             Description = order.Description,
             Phone = order.Phone,
