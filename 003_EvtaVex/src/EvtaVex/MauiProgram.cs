@@ -37,6 +37,11 @@ public static class MauiProgram
         services.AddSingleton<IMigrationNotice, MigrationNotice>();
         services.AddSingleton<IWindowsUpdateService, NoWindowsUpdateService>();
 
+        // Local sign-in.
+        services.AddScoped<IAuthService, AuthService>();
+        services.AddScoped<AppAuthStateProvider>();
+        services.AddScoped<AuthenticationStateProvider>(sp => sp.GetRequiredService<AppAuthStateProvider>());
+
         // Shell.
         var idiom = DeviceInfo.Idiom.ToString();
         services.AddSingleton(new ShellOptions { Mobile = idiom is "Phone" or "Tablet" });
@@ -53,6 +58,23 @@ public static class MauiProgram
 
         // Business data: each I*Data routed per call to the local or the cloud implementation.
         services.AddDataProviders();
+
+        // Files and photos (issue 11): the local store (data folder, or file_blobs on a custom
+        // MySQL) or the cloud, chosen per call; the offline queue and its sender.
+        services.AddSingleton<Alsanex.Storage.IImagePipeline, Alsanex.Storage.ImageProcessor>();
+        services.AddSingleton<Alsanex.Storage.IObjectStore>(_ => new EvtaVex.Shared.Data.ModeRoutedObjectStore(
+            new Alsanex.Storage.LocalFileObjectStore(Path.Combine(Microsoft.Maui.Storage.FileSystem.AppDataDirectory, "files"))));
+        services.AddSingleton<LocalFileService>();
+        services.AddSingleton(_ => new EvtaVex.Shared.Services.Upload.UploadQueue(Path.Combine(Microsoft.Maui.Storage.FileSystem.AppDataDirectory, "upload-queue")));
+        services.AddSingleton<EvtaVex.Shared.Services.Upload.IUploadQueue>(
+            sp => sp.GetRequiredService<EvtaVex.Shared.Services.Upload.UploadQueue>());
+        services.AddScoped<ApiFileService>();
+        services.AddScoped<IFileService, ModeRoutedFileService>();
+        services.AddHostedService<EvtaVex.Shared.Services.Upload.UploadQueueWorker>();
+        // Issue 13: backup and database transfer.
+        services.AddScoped<BackupService>();
+        services.AddScoped<IBackupService>(sp => sp.GetRequiredService<BackupService>());
+        services.AddScoped<IExportService, ExportService>();
 
         // Issue 8: operations pages — labels and PDFs, the scan page's input mode (camera in the page).
         services.AddSingleton<BarcodeService>();
