@@ -56,6 +56,9 @@ public static class MauiProgram
         services.AddScoped<NavStateService>();
         services.AddScoped<LanguageService>();
 
+        // Issue 10: master data and settings pages, list components.
+        services.AddScoped<ViewModeService>();
+
         // Business data: each I*Data routed per call to the local or the cloud implementation.
         services.AddDataProviders();
 
