@@ -1,49 +1,61 @@
-using System.Security.Claims;
+using System.Globalization;
+using System.Text.RegularExpressions;
 using AngleSharp.Dom;
 using Bunit;
 using ClosedXML.Excel;
+using EvtaVex.Shared.Data.Auth;
 using EvtaVex.Shared.Data.Providers;
 using EvtaVex.Shared.Model;
 using EvtaVex.Shared.Pages;
 using EvtaVex.Shared.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace EvtaVex.Tests;
 
-/// <summary>The operations pages on a fresh data folder, with order lines the tests import on /orders/add.</summary>
+/// <summary>
+/// The operations pages on a fresh data folder, signed in as the device's first administrator, with
+/// order lines the tests import on /orders/add.
+/// </summary>
 [Collection("DataLite")]
-public class OperationsTests : IAsyncDisposable
+public class OperationsTests : IAsyncLifetime
 {
     private const string Company = "c1";
     private readonly BunitContext _ctx = TestHost.NewContext(TestHost.Start());
 
-    public OperationsTests()
+    public async Task InitializeAsync()
     {
-        var auth = _ctx.AddAuthorization();
-        auth.SetAuthorized("ada");
-        auth.SetClaims(new Claim("company_id", Company), new Claim("sub", "u1"));
+        var login = await Get<IAuthService>().BootstrapAdminAsync(new BootstrapAdminRequest
+        {
+            Email = "ada@example.com", FirstName = "Ada", LastName = "Lovelace", TenantId = Company,
+            Password = "Engine#1843", ConfirmPassword = "Engine#1843",
+        });
+        await Get<AppAuthStateProvider>().LoginAsync(login);
     }
 
-    public ValueTask DisposeAsync() => _ctx.DisposeAsync();
+    public async Task DisposeAsync() => await _ctx.DisposeAsync();
 
     private T Get<T>() where T : notnull => _ctx.Services.GetRequiredService<T>();
 
-    private static byte[] Sheet(params (string Order, int Line, string Product, double Qty)[] rows)
+    /// <summary>Rows of customer C-1; P-1 is counted in pieces, K-1 weighed in kg with pieces as its second quantity.</summary>
+    private static byte[] Sheet(params (string Order, int Line, string Product, double Qty, double Qty2, int PkgPerUnit)[] rows)
     {
         using var wb = new XLWorkbook();
         var ws = wb.AddWorksheet("Orders");
-        string[] head = { "Order No", "Order Line", "Customer Code", "Product Code", "Quantity", "Package Quantity" };
+        string[] head = { "Order No", "Order Line", "Customer Code", "Product Code", "Quantity", "Quantity 2", "Package Quantity" };
         for (int c = 0; c < head.Length; c++) ws.Cell(1, c + 1).Value = head[c];
         for (int r = 0; r < rows.Length; r++)
         {
-            ws.Cell(r + 2, 1).Value = rows[r].Order;
-            if (rows[r].Line > 0) ws.Cell(r + 2, 2).Value = rows[r].Line;
+            var (order, line, product, qty, qty2, pkg) = rows[r];
+            ws.Cell(r + 2, 1).Value = order;
+            if (line > 0) ws.Cell(r + 2, 2).Value = line;
             ws.Cell(r + 2, 3).Value = "C-1";
-            ws.Cell(r + 2, 4).Value = rows[r].Product;
-            ws.Cell(r + 2, 5).Value = rows[r].Qty;
-            ws.Cell(r + 2, 6).Value = 2;
+            ws.Cell(r + 2, 4).Value = product;
+            ws.Cell(r + 2, 5).Value = qty;
+            ws.Cell(r + 2, 6).Value = qty2;
+            ws.Cell(r + 2, 7).Value = pkg;
         }
         using var ms = new MemoryStream();
         wb.SaveAs(ms);
@@ -53,11 +65,12 @@ public class OperationsTests : IAsyncDisposable
     private static void Upload(IRenderedComponent<SiparisGirisEkle> page, byte[] sheet) =>
         page.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(sheet, "orders.xlsx"));
 
-    /// <summary>A customer and a product, then the rows imported and saved on /orders/add (2 packages per unit).</summary>
-    private async Task ImportAsync(params (string Order, int Line, string Product, double Qty)[] rows)
+    /// <summary>The customer and the products, then the rows imported and saved on /orders/add.</summary>
+    private async Task ImportAsync(params (string Order, int Line, string Product, double Qty, double Qty2, int PkgPerUnit)[] rows)
     {
         await Get<ICustomerData>().SaveCustomerMasterAsync(new Customer { CompanyId = Company, CariKodu = "C-1", CariIsim = "Çelik A.Ş." });
-        await Get<IStockData>().SaveProductAsync(new StockCard { CompanyId = Company, StokKodu = "P-1", StokAdi = "Masa", Birim = "Adet", UrunPaketAdedi = 2 });
+        await Get<IStockData>().SaveProductAsync(new StockCard { CompanyId = Company, StokKodu = "P-1", StokAdi = "Masa", Birim = "Adet" });
+        await Get<IStockData>().SaveProductAsync(new StockCard { CompanyId = Company, StokKodu = "K-1", StokAdi = "Kum", Birim = "Kg", Birim2 = "Adet" });
         var page = _ctx.Render<SiparisGirisEkle>();
         Upload(page, Sheet(rows));
         page.WaitForAssertion(() => Assert.Equal(rows.Length, page.FindAll("#previewTable tbody tr").Count));
@@ -91,7 +104,7 @@ public class OperationsTests : IAsyncDisposable
         page.Find("#orderNo").Change("SO-1");
         page.Find("#quantity").Change("3");
         page.Find("#addLine").Click();
-        Upload(page, Sheet(("SO-2", 5, "P-1", 2.5), ("SO-2", 0, "P-1", 1), ("SO-2", 0, "NOPE", 1)));
+        Upload(page, Sheet(("SO-2", 5, "P-1", 2.5, 0, 2), ("SO-2", 0, "P-1", 1, 0, 2), ("SO-2", 0, "NOPE", 1, 0, 2)));
         page.WaitForAssertion(() => Assert.Equal(4, page.FindAll("#previewTable tbody tr").Count));
 
         // The unknown product is refused before any confirmation; without it the lines are saved.
@@ -111,7 +124,7 @@ public class OperationsTests : IAsyncDisposable
     [Fact]
     public async Task EditAndDeleteAnOrderLine_AreRefusedOnceTheLineIsShipped()
     {
-        await ImportAsync(("SO-1", 1, "P-1", 4), ("SO-1", 2, "P-1", 2), ("SO-1", 3, "P-1", 1));
+        await ImportAsync(("SO-1", 1, "P-1", 4, 0, 2), ("SO-1", 2, "P-1", 2, 0, 2), ("SO-1", 3, "P-1", 1, 0, 2));
         var ship = await Get<IShipmentData>().SaveCekiListAsync(new List<SevkEmriDetay>
         {
             new() { SiparisNumarasi = "SO-1", SiparisSira = 2, CariKodu = "C-1", StokKodu = "P-1", SevkEmriMiktar = 2, UrunPaketAdedi = 2, CompanyId = Company },
@@ -140,5 +153,135 @@ public class OperationsTests : IAsyncDisposable
         Get<NotificationService>().RespondToConfirmation(true);
         page.WaitForAssertion(() => Assert.Contains("shipment", Get<NotificationService>().ErrorMessage));
         Assert.Equal(new[] { (1, 6.0), (2, 2.0) }, (await LinesAsync("SO-1")).Select(l => (l.SiparisSira, l.Miktar)));
+    }
+
+    [Fact]
+    public async Task PickLinesIntoAShipmentOrder_MoreThanOrderedIsRefused()
+    {
+        await ImportAsync(("SO-1", 1, "P-1", 4, 0, 2), ("SO-1", 2, "P-1", 2, 0, 2), ("SO-1", 3, "P-1", 1, 0, 2));
+        var page = _ctx.Render<CekiListesi>();
+        IElement Row(int line) => page.FindAll("tbody tr").Single(r => r.Children[2].TextContent == line.ToString());
+        var notes = Get<NotificationService>();
+        page.WaitForAssertion(() => Assert.Equal(3, page.FindAll("tbody tr").Count));
+
+        void Add(int line, string qty)
+        {
+            notes.Clear();
+            Row(line).QuerySelector("input[type=number]")!.Change(qty);
+            Row(line).QuerySelector("button.btn-warning")!.Click();
+            notes.RespondToConfirmation(true);
+            page.WaitForAssertion(() => Assert.Equal("Sales order added...", notes.SuccessMessage));
+        }
+        Row(1).QuerySelector("input[type=number]")!.Change("5");
+        Row(1).QuerySelector("button.btn-warning")!.Click();
+        page.WaitForAssertion(() => Assert.Contains("can not be greater", notes.ErrorMessage));
+        Add(1, "3");
+        Add(2, "2");
+        page.Find("button.btn-primary.my-3").Click();
+        page.Find(".custom-modal .modal-footer button.btn-success").Click();
+        page.Find(".modal .modal-footer button.btn-primary").Click();
+        page.WaitForAssertion(() => Assert.Equal("Shipment order saved successfully.", notes.SuccessMessage));
+
+        var shipment = Assert.Single(await Get<IShipmentData>().GetNotShippedOrdersAsync(1, 10, "", "", ""));
+        Assert.Equal(5, shipment.ToplamSevkMiktar);
+        Assert.Equal(new[] { 3.0, 2.0, 0 }, (await LinesAsync("SO-1")).Select(l => l.SevkMiktar));
+
+        // Line 2 is all shipped; of lines 1 and 3 only line 1 (marked produced on adding) is produced.
+        page.WaitForAssertion(() => Assert.Equal(2, page.FindAll("tbody tr").Count));
+        page.FindAll("th").Single(th => th.TextContent.StartsWith("Is Produced?")).QuerySelector("button")!.Click();
+        page.Find(".modal .btn-info").Click();
+        page.FindAll(".dropdown-item").Single(b => b.TextContent == "Produced").Click();
+        page.WaitForAssertion(() => Assert.Equal("1", page.Find("tbody tr").Children[2].TextContent));
+        Assert.Single(page.FindAll("tbody tr"));
+    }
+
+    [Fact]
+    public async Task PackagesPerUnitAndLabels_OnePdfPagePerPackage()
+    {
+        await ImportAsync(("SO-1", 1, "P-1", 3, 0, 2));
+        var page = _ctx.Render<PrintLabel>();
+        page.WaitForAssertion(() => Assert.Single(page.FindAll("tbody tr")));
+        var packages = page.Find("tbody input[type=number]");
+        packages.Input("4");
+        packages.Change("4");
+        page.Find("tbody button.btn-success").Click();
+        page.WaitForAssertion(() => Assert.Equal(4, Assert.Single(LinesAsync("SO-1").Result).UrunPaketAdedi));
+
+        page.Find("tbody button.btn-danger").Click();
+        var src = page.WaitForElement("iframe").GetAttribute("src")!;
+        var pdf = System.Text.Encoding.Latin1.GetString(Convert.FromBase64String(src["data:application/pdf;base64,".Length..]));
+        Assert.Equal(12, Regex.Matches(pdf, @"/Type\s*/Page\b").Count);
+    }
+
+    /// <summary>SO-1: line 1 of 2 pieces (2 packages each), line 2 of 1.5 kg in 2 pieces (1 package each), in one shipment order.</summary>
+    private async Task<string> ShipAsync()
+    {
+        await ImportAsync(("SO-1", 1, "P-1", 2, 0, 2), ("SO-1", 2, "K-1", 1.5, 2, 1));
+        var ship = await Get<IShipmentData>().SaveCekiListAsync((await LinesAsync("SO-1")).Select(l => new SevkEmriDetay
+        {
+            SiparisNumarasi = l.SiparisNumarasi, SiparisSira = l.SiparisSira, CariKodu = l.CariKodu, StokKodu = l.StokKodu, Birim = l.Birim,
+            SevkEmriMiktar = l.Miktar, SevkEmriMiktar2 = l.Miktar2, UrunPaketAdedi = l.UrunPaketAdedi, CompanyId = Company,
+        }).ToList());
+        Assert.True(ship.Ok);
+        return Assert.Single(await Get<IShipmentData>().GetNotShippedOrdersAsync(1, 10, "", "", "")).SevkEmriNo;
+    }
+
+    /// <summary>The label texts PrintLabel prints for these lines: order, line, product, configuration, quantity, packages per unit, package, unit.</summary>
+    private static IEnumerable<string> Labels() =>
+        from u in new[] { 1, 2 } from p in new[] { 1, 2 } select $"SO-1 1 P-1 0 2 2 {p} {u}";
+
+    /// <summary>Types a code into the scan field as a wedge scanner does, ending with Enter; the refusal, if any.</summary>
+    private async Task<string?> ScanAsync(IRenderedComponent<Okutma> page, string code)
+    {
+        Get<NotificationService>().Clear();
+        await page.Find("input[autocomplete=off]").InputAsync(new ChangeEventArgs { Value = code });
+        await page.Find("input[autocomplete=off]").KeyDownAsync(new KeyboardEventArgs { Key = "Enter" });
+        return Get<NotificationService>().ErrorMessage;
+    }
+
+    [Fact]
+    public async Task ScanEveryPackageByTypedBarcode_SavesTheLoadingOrder_AWrongBarcodeIsRefused()
+    {
+        var shipmentNo = await ShipAsync();
+        var notes = Get<NotificationService>();
+        var page = _ctx.Render<Okutma>();
+        page.WaitForAssertion(() => page.FindAll("button").First(b => b.TextContent == "Add").Click());
+        page.WaitForElement("input[autocomplete=off]");
+        Assert.Empty(page.FindAll(".custom-modal-overlay"));
+
+        Assert.Contains("couldn't be found", await ScanAsync(page, "SO-1 1 P-1 0 2 2 9 9"));
+        Assert.Equal("Wrong barcode format.", await ScanAsync(page, "not a label"));
+        // Line 2's labels carry the fractional quantity, printed in either culture.
+        foreach (var label in Labels().Append("SO-1 2 K-1 0 1.5 1 1 1").Append(string.Format(CultureInfo.GetCultureInfo("tr-TR"), "SO-1 2 K-1 0 {0} 1 1 2", 1.5)))
+            Assert.Null(await ScanAsync(page, label));
+
+        page.FindAll("button").Last(b => b.TextContent == "Save").Click();
+        page.FindAll("button").Last(b => b.TextContent == "Yes").Click();
+        page.WaitForAssertion(() => Assert.Equal("Shipment orders recorded successfully.", notes.SuccessMessage));
+        Assert.Empty(await Get<IShipmentData>().GetNotShippedOrdersAsync(1, 10, "", "", ""));
+        Assert.True(await Get<ILoadingData>().CheckIfYuklemeExists(shipmentNo) > 0);
+    }
+
+    [Fact]
+    public async Task DraftCart_SavedAndLoadedBack()
+    {
+        await ShipAsync();
+        var notes = Get<NotificationService>();
+        var page = _ctx.Render<Okutma>();
+        page.WaitForAssertion(() => page.FindAll("button").First(b => b.TextContent == "Add").Click());
+        page.WaitForElement("input[autocomplete=off]");
+        Assert.Null(await ScanAsync(page, Labels().First()));
+        page.Find("textarea").Change("Gate 3");
+        page.FindAll("button").First(b => b.TextContent.Contains("Save as draft")).Click();
+        page.WaitForAssertion(() => Assert.Equal("Draft saved.", notes.SuccessMessage));
+
+        // A new visit: the draft list is offered beside the lines being scanned.
+        var again = _ctx.Render<Okutma>();
+        again.WaitForAssertion(() => again.FindAll("button").First(b => b.TextContent == "Add").Click());
+        again.WaitForAssertion(() => again.FindAll("button").First(b => b.TextContent.Contains("Load drafts")).Click());
+        again.WaitForAssertion(() => Assert.Contains("1 / 6", again.Find(".card-body").TextContent));
+        again.FindAll("button").First(b => b.TextContent == "Load").Click();
+        again.WaitForAssertion(() => Assert.Equal("Draft loaded.", notes.SuccessMessage));
+        Assert.Equal("Gate 3", again.Find("textarea").GetAttribute("value"));
     }
 }
