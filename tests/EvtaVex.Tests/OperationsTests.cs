@@ -153,6 +153,12 @@ public class OperationsTests : IAsyncLifetime
         Get<NotificationService>().RespondToConfirmation(true);
         page.WaitForAssertion(() => Assert.Contains("shipment", Get<NotificationService>().ErrorMessage));
         Assert.Equal(new[] { (1, 6.0), (2, 2.0) }, (await LinesAsync("SO-1")).Select(l => (l.SiparisSira, l.Miktar)));
+
+        // /orders lists the order with its two lines left, 8 pieces in all.
+        var headers = _ctx.Render<SiparisGiris>();
+        headers.WaitForElement("tbody tr");
+        var cells = headers.Find("tbody tr").Children.Select(td => td.TextContent.Trim()).ToList();
+        Assert.Equal(("SO-1", "2", "8"), (cells[1], cells[5], cells[6]));
     }
 
     [Fact]
@@ -204,8 +210,8 @@ public class OperationsTests : IAsyncLifetime
         var packages = page.Find("tbody input[type=number]");
         packages.Input("4");
         packages.Change("4");
-        page.Find("tbody button.btn-success").Click();
-        page.WaitForAssertion(() => Assert.Equal(4, Assert.Single(LinesAsync("SO-1").Result).UrunPaketAdedi));
+        await page.Find("tbody button.btn-success").ClickAsync(new MouseEventArgs());
+        Assert.Equal(4, Assert.Single(await LinesAsync("SO-1")).UrunPaketAdedi);
 
         page.Find("tbody button.btn-danger").Click();
         var src = page.WaitForElement("iframe").GetAttribute("src")!;
