@@ -1,9 +1,9 @@
 using System.IO.Compression;
-using System.Security.Cryptography;
 using Alsanex.Storage;
 using Alsanex.Storage.MySql;
 using EvtaVex.Shared.Data;
 using EvtaVex.Shared.Data.Providers;
+using EvtaVex.Shared.Interfaces;
 using EvtaVex.Shared.Model;
 using EvtaVex.Shared.Services;
 using EvtaVex.Shared.Services.Migration;
@@ -11,12 +11,13 @@ using Microsoft.Data.Sqlite;
 using Bunit;
 using Microsoft.Extensions.DependencyInjection;
 using MySqlConnector;
+using SkiaSharp;
 
 namespace EvtaVex.Tests;
 
-/// <summary>Backups, archive and reset, the business-data zip, and transfers to MariaDB (evtavex_i13).</summary>
+/// <summary>Backups, archive and reset, the business-data zip, and transfers to MariaDB.</summary>
 [Collection("DataLite")]
-public class BackupTransferTests
+public class BackupTransferTests : IDisposable
 {
     private const string Company = "c1";
 
@@ -25,9 +26,8 @@ public class BackupTransferTests
     {
         var app = TestHost.NewContext(TestHost.Start());
         var folder = Path.GetDirectoryName(DatabaseConfig.LocalSqliteFilePaths[0])!;
-        var store = new LocalFileObjectStore(Path.Combine(folder, "objects"));
         Assert.True((await DataLite.SaveProductAsync(new StockCard { StokKodu = "P1", StokAdi = "Masa", Birim = "Adet", UrunPaketAdedi = 1, CompanyId = Company })).ok);
-        await AddPhotoAsync(store, "P1", new byte[] { 1, 2, 3 });
+        await AddPhotoAsync(app, "P1", SKColors.Red);
         Assert.True((await DataLite.SaveCustomerMasterAsync(new Customer { CariKodu = "C1", CariIsim = "Alıcı", CompanyId = Company })).Success);
         await DataLite.SaveCustomerOrdersBulkAsync(new List<CustomerOrder>
         {
@@ -37,20 +37,18 @@ public class BackupTransferTests
         {
             new() { SiparisNumarasi = "S1", SiparisSira = 1, CariKodu = "C1", StokKodu = "P1", Birim = "Adet", UrunPaketAdedi = 1, SevkEmriMiktar = 2, CompanyId = Company },
         }));
-        return (app, folder, store);
+        return (app, folder, app.Services.GetRequiredService<IObjectStore>());
     }
 
-    private static async Task AddPhotoAsync(IObjectStore store, string productCode, byte[] bytes)
+    /// <summary>A product photo uploaded as the photo page does, through the registered file service.</summary>
+    private static async Task AddPhotoAsync(BunitContext app, string productCode, SKColor color)
     {
-        var sha = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
-        var key = ObjectKey.For("local", "product-photo", sha, ".jpg");
-        await store.PutAsync(key, new MemoryStream(bytes), "image/jpeg");
-        var obj = await DataLite.UpsertFileObjectAsync(new FileObject
-        {
-            Id = Guid.NewGuid().ToString(), Sha256 = sha, StorageKey = key, Kind = "product-photo", Mime = "image/jpeg",
-            SizeBytes = bytes.Length, Provider = store.Provider, CompanyId = Company,
-        });
-        Assert.True((await DataLite.UpdateStockCardImageAsync(productCode, Company, "obj:" + obj.Id)).ok);
+        using var bitmap = new SKBitmap(8, 8);
+        bitmap.Erase(color);
+        using var jpeg = SKImage.FromBitmap(bitmap).Encode(SKEncodedImageFormat.Jpeg, 90);
+        var r = await app.Services.GetRequiredService<IFileService>().UploadAsync(new MemoryStream(jpeg.ToArray()), "photo.jpg", "image/jpeg",
+            "product-photo", Company, "u1", FileTarget.ForStockImage(productCode));
+        Assert.True(r.Success, r.Error);
     }
 
     private static async Task<string> CustomerNameAsync(string code) =>
@@ -109,18 +107,23 @@ public class BackupTransferTests
 
     // ── transfer to MariaDB ────────────────────────────────────────────────
 
+    /// <summary>evtavex_i13 with the process id: other checkouts may run these tests on the same server at once.</summary>
+    private static readonly string Database = $"evtavex_i13_{Environment.ProcessId}";
+
     private static string FreshMariaDb()
     {
-        var b = new MySqlConnectionStringBuilder(TestSettings.MySql);
-        using (var conn = new MySqlConnection(b.ConnectionString))
-        {
-            conn.Open();
-            using var cmd = new MySqlCommand("DROP DATABASE IF EXISTS evtavex_i13; CREATE DATABASE evtavex_i13", conn);
-            cmd.ExecuteNonQuery();
-        }
-        b.Database = "evtavex_i13";
-        return b.ConnectionString;
+        MySqlExec($"DROP DATABASE IF EXISTS {Database}; CREATE DATABASE {Database}");
+        return new MySqlConnectionStringBuilder(TestSettings.MySql) { Database = Database }.ConnectionString;
     }
+
+    private static void MySqlExec(string sql)
+    {
+        using var conn = new MySqlConnection(TestSettings.MySql);
+        conn.Open();
+        new MySqlCommand(sql, conn).ExecuteNonQuery();
+    }
+
+    public void Dispose() => MySqlExec($"DROP DATABASE IF EXISTS {Database}");
 
     /// <summary>Every row of the table, as text, in key order, columns by name; MySQL's tenant_id left out.</summary>
     private static List<string> Rows(System.Data.Common.DbConnection conn, TableSpec spec)
@@ -164,9 +167,9 @@ public class BackupTransferTests
         DatabaseConfig.SetCustomConnection(DatabaseConfig.CustomProviderMySql, cs);
         Assert.Equal("SUCCESS", DatabaseConfig.ApplyDbMode("custom"));
         Assert.Equal("Alıcı", await CustomerNameAsync("C1"));
-        var photo = await DataLite.GetFileObjectAsync((await DataLite.GetProductsAsync(Company)).Single().ImagePath["obj:".Length..]);
-        await using var bytes = await new ModeRoutedObjectStore(store).OpenReadAsync(photo!.StorageKey);
-        Assert.Equal(3, bytes!.Length);
+        // The photo now comes from the customer's database (file_blobs).
+        var photo = await app.Services.GetRequiredService<IFileService>().OpenReadAsync((await DataLite.GetProductsAsync(Company)).Single().ImagePath);
+        Assert.NotNull(photo);
     }
 
     [Fact]
@@ -187,7 +190,7 @@ public class BackupTransferTests
         }
         Assert.True((await DataLite.SaveCustomerMasterAsync(new Customer { CariKodu = "C1", CariIsim = "Yeni ad", CompanyId = Company })).Success);
         Assert.True((await DataLite.SaveProductAsync(new StockCard { StokKodu = "P2", StokAdi = "Sandalye", Birim = "Adet", UrunPaketAdedi = 1, CompanyId = Company })).ok);
-        await AddPhotoAsync(store, "P2", new byte[] { 4, 5 });
+        await AddPhotoAsync(app, "P2", SKColors.Blue);
 
         var res = await TransferAsync(store, cs, incremental: true);
         Assert.True(res.Ok, res.Error);
@@ -226,10 +229,10 @@ public class BackupTransferTests
         using var _from = from;
         await DataLite.UpdateCompanyLogoRefAsync(Company, "obj:logo");
         var fromCs = DatabaseConfig.LocalSqliteConnectionString;
-        var (app, to, _) = await LocalDataAsync();
+        var (app, _, toStore) = await LocalDataAsync();
         using var _app = app;
         await DataLite.UpdateCompanyLogoRefAsync("c2", "obj:old");
-        var target = new SqliteMigrationTarget(new LocalFileObjectStore(Path.Combine(to, "objects")), "c2");
+        var target = new SqliteMigrationTarget(toStore, "c2");
 
         var res = await new MigrationEngine().RunAsync(new SqliteFileMigrationSource(fromCs, store, Company), target,
             DatabaseConfig.LocalSqliteConnectionString, null, default, true);
