@@ -8,7 +8,12 @@ using EvtaVex.Shared.Model;
 using EvtaVex.Shared.Services;
 using EvtaVex.Shared.Services.Migration;
 using Microsoft.Data.Sqlite;
+using AngleSharp.Dom;
 using Bunit;
+using EvtaVex.Shared.Data.Auth;
+using EvtaVex.Shared.Pages.Ayarlar;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using MySqlConnector;
 using SkiaSharp;
@@ -54,55 +59,89 @@ public class BackupTransferTests : IDisposable
     private static async Task<string> CustomerNameAsync(string code) =>
         (await DataLite.GetCustomerMastersAsync(Company)).Single(c => c.CariKodu == code).CariIsim;
 
+    /// <summary>The company administrator, created and signed in through the app's auth services.</summary>
+    private static async Task SignInAdminAsync(BunitContext app)
+    {
+        const string password = "Backup#2024";
+        var login = await app.Services.GetRequiredService<IAuthService>().BootstrapAdminAsync(new BootstrapAdminRequest
+        {
+            Email = "ada@example.com", FirstName = "Ada", LastName = "Lovelace", CompanyName = "Engine", Password = password, ConfirmPassword = password
+        });
+        Assert.True(login.Success, login.Error);
+        await app.Services.GetRequiredService<AppAuthStateProvider>().LoginAsync(login);
+    }
+
+    private static IElement Button<T>(IRenderedComponent<T> page, string text) where T : IComponent =>
+        page.FindAll("button").First(b => b.TextContent.Contains(text));
+
+    /// <summary>Clicks a button whose handler asks for a typed confirmation, and confirms.</summary>
+    private static async Task ClickAndConfirmAsync(BunitContext app, IElement button)
+    {
+        var click = button.ClickAsync(new MouseEventArgs());
+        app.Services.GetRequiredService<NotificationService>().RespondToConfirmation(true);
+        await click;
+    }
+
     [Fact]
-    public async Task BackupNow_IsListed_AndRestoringItBringsTheDataBack()
+    public async Task BackupNow_IsListed_AndContinuingWithItBringsTheDataBack()
     {
         var (app, _, _) = await LocalDataAsync();
-        using var _app = app;
-        var backup = app.Services.GetRequiredService<IBackupService>();
-        Assert.True(await backup.CreateBackupAsync("shipment"), backup.LastError);
-        // The scheduler's prefix is listed too.
-        Assert.True(await backup.CreateBackupAsync("sevkiyat"), backup.LastError);
-        var (items, total) = await backup.GetBackupsAsync(1, 10);
-        Assert.Equal(2, total);
-        var first = items.Single(i => Path.GetFileName(i.FilePath).StartsWith("shipment_"));
-        Assert.True(first.CanSwitch);
+        await using var _app = app;
+        await SignInAdminAsync(app);
+        var page = app.Render<Yedekleme>();
+        var notify = app.Services.GetRequiredService<NotificationService>();
+
+        await Button(page, "Backup Now").ClickAsync(new MouseEventArgs());
+        Assert.Equal("Backup successful.", notify.SuccessMessage);
+        // A backup the scheduler took (prefix "sevkiyat") is listed as well.
+        Assert.True(await app.Services.GetRequiredService<BackupService>().CreateBackupAsync("sevkiyat"));
+        await page.FindAll("button.nav-link")[2].ClickAsync(new MouseEventArgs());
+        Assert.Equal(2, page.FindAll("tbody tr").Count);
 
         Assert.True((await DataLite.SaveCustomerMasterAsync(new Customer { CariKodu = "C1", CariIsim = "Değişti", CompanyId = Company })).Success);
-        Assert.True(await backup.RestoreAndSwitchAsync(first.FilePath), backup.LastError);
+        var row = page.FindAll("tbody tr").Single(r => r.TextContent.Contains("shipment_"));
+        await ClickAndConfirmAsync(app, row.QuerySelectorAll("button").First(b => b.TextContent.Contains("Continue with this database")));
         Assert.Equal("Alıcı", await CustomerNameAsync("C1"));
+        Assert.Equal("http://localhost/", app.Services.GetRequiredService<NavigationManager>().Uri);
     }
 
     [Fact]
     public async Task ArchiveAndReset_KeepsTheDataInTheArchiveAndEmptiesTheDatabase()
     {
         var (app, _, _) = await LocalDataAsync();
-        using var _app = app;
-        var backup = app.Services.GetRequiredService<IBackupService>();
-        Assert.True(await backup.SaveCurrentAsArchiveAsync(), backup.LastError);
+        await using var _app = app;
+        await SignInAdminAsync(app);
+        var page = app.Render<Yedekleme>();
+
+        await page.FindAll("button.nav-link")[1].ClickAsync(new MouseEventArgs());
+        await Button(page, "Archive and Reset").ClickAsync(new MouseEventArgs());
+        await ClickAndConfirmAsync(app, Button(page, "Confirm and Archive"));
 
         Assert.Empty(await DataLite.GetCustomerMastersAsync(Company));
-        var archive = Assert.Single(await backup.GetArchivesAsync());
-        Assert.Equal(BackupKind.Archive, Assert.Single((await backup.GetBackupsAsync(1, 10)).Items).Kind);
-        Assert.True(await backup.RestoreAndSwitchAsync(archive.FilePath), backup.LastError);
+        Assert.Single(page.FindAll(".list-group-item"));
+        var archive = Assert.Single(await app.Services.GetRequiredService<IBackupService>().GetArchivesAsync());
+        Assert.True(await app.Services.GetRequiredService<IBackupService>().RestoreAndSwitchAsync(archive.FilePath));
         Assert.Equal("Alıcı", await CustomerNameAsync("C1"));
     }
 
-    [Theory]
-    [InlineData(ExportFormat.Csv)]
-    [InlineData(ExportFormat.Json)]
-    public async Task BusinessDataZip_HoldsEveryTable(ExportFormat format)
+    [Fact]
+    public async Task ExportData_DownloadsEveryTable_AsCsvAndAsJson()
     {
         var (app, _, _) = await LocalDataAsync();
-        using var _app = app;
-        var export = app.Services.GetRequiredService<IExportService>();
-        var zip = await export.ExportBusinessDataZipAsync(format);
-        Assert.NotNull(zip);
-        using var archive = new ZipArchive(new MemoryStream(zip.Bytes));
-        var ext = format == ExportFormat.Csv ? ".csv" : ".json";
-        Assert.Equal(MigrationCatalog.Tables.Select(t => t.Name + ext).Order(), archive.Entries.Select(e => e.FullName).Order());
-        using var customers = new StreamReader(archive.GetEntry("Customers" + ext)!.Open());
-        Assert.Contains("Alıcı", await customers.ReadToEndAsync());
+        await using var _app = app;
+        await SignInAdminAsync(app);
+        var page = app.Render<VeritabaniAktarim>();
+
+        foreach (var (radio, ext) in new[] { ("#expfmtCsv", ".csv"), ("#expfmtJson", ".json") })
+        {
+            await page.Find(radio).ChangeAsync(new ChangeEventArgs());
+            await Button(page, "Export Data").ClickAsync(new MouseEventArgs());
+            var zip = (byte[])app.JSInterop.Invocations["downloadFileFromBytes"].Last().Arguments[1]!;
+            using var archive = new ZipArchive(new MemoryStream(zip));
+            Assert.Equal(MigrationCatalog.Tables.Select(t => t.Name + ext).Order(), archive.Entries.Select(e => e.FullName).Order());
+            using var customers = new StreamReader(archive.GetEntry("Customers" + ext)!.Open());
+            Assert.Contains("Alıcı", await customers.ReadToEndAsync());
+        }
     }
 
     // ── transfer to MariaDB ────────────────────────────────────────────────
@@ -254,5 +293,22 @@ public class BackupTransferTests : IDisposable
 
         Assert.False(res.Ok);
         Assert.False(string.IsNullOrEmpty(res.Error));
+    }
+
+    [Fact]
+    public async Task TransferPage_TestsTheConnection_AndWithoutTheAddOnOffersNoTransfer()
+    {
+        var (app, _, _) = await LocalDataAsync();
+        await using var _app = app;
+        await SignInAdminAsync(app);
+        var page = app.Render<VeritabaniAktarim>();
+
+        await Button(page, "MySQL").ClickAsync(new MouseEventArgs());
+        await page.Find("textarea").ChangeAsync(new ChangeEventArgs { Value = FreshMariaDb() });
+        await Button(page, "Test Connection").ClickAsync(new MouseEventArgs());
+
+        page.WaitForAssertion(() => Assert.Contains("Connection OK.", page.Markup));
+        Assert.DoesNotContain(page.FindAll("button"), b => b.TextContent.Trim() == "Transfer");
+        Assert.Contains("Get the Custom DB add-on", page.Markup);
     }
 }
