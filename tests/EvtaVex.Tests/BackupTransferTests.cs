@@ -1,22 +1,28 @@
 using System.IO.Compression;
-using System.Security.Cryptography;
 using Alsanex.Storage;
 using Alsanex.Storage.MySql;
 using EvtaVex.Shared.Data;
 using EvtaVex.Shared.Data.Providers;
+using EvtaVex.Shared.Interfaces;
 using EvtaVex.Shared.Model;
 using EvtaVex.Shared.Services;
 using EvtaVex.Shared.Services.Migration;
 using Microsoft.Data.Sqlite;
+using AngleSharp.Dom;
 using Bunit;
+using EvtaVex.Shared.Data.Auth;
+using EvtaVex.Shared.Pages.Ayarlar;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using MySqlConnector;
+using SkiaSharp;
 
 namespace EvtaVex.Tests;
 
-/// <summary>Backups, archive and reset, the business-data zip, and transfers to MariaDB (evtavex_i13).</summary>
+/// <summary>Backups, archive and reset, the business-data zip, and transfers to MariaDB.</summary>
 [Collection("DataLite")]
-public class BackupTransferTests
+public class BackupTransferTests : IDisposable
 {
     private const string Company = "c1";
 
@@ -25,9 +31,8 @@ public class BackupTransferTests
     {
         var app = TestHost.NewContext(TestHost.Start());
         var folder = Path.GetDirectoryName(DatabaseConfig.LocalSqliteFilePaths[0])!;
-        var store = new LocalFileObjectStore(Path.Combine(folder, "objects"));
         Assert.True((await DataLite.SaveProductAsync(new StockCard { StokKodu = "P1", StokAdi = "Masa", Birim = "Adet", UrunPaketAdedi = 1, CompanyId = Company })).ok);
-        await AddPhotoAsync(store, "P1", new byte[] { 1, 2, 3 });
+        await AddPhotoAsync(app, "P1", SKColors.Red);
         Assert.True((await DataLite.SaveCustomerMasterAsync(new Customer { CariKodu = "C1", CariIsim = "Alıcı", CompanyId = Company })).Success);
         await DataLite.SaveCustomerOrdersBulkAsync(new List<CustomerOrder>
         {
@@ -37,90 +42,127 @@ public class BackupTransferTests
         {
             new() { SiparisNumarasi = "S1", SiparisSira = 1, CariKodu = "C1", StokKodu = "P1", Birim = "Adet", UrunPaketAdedi = 1, SevkEmriMiktar = 2, CompanyId = Company },
         }));
-        return (app, folder, store);
+        return (app, folder, app.Services.GetRequiredService<IObjectStore>());
     }
 
-    private static async Task AddPhotoAsync(IObjectStore store, string productCode, byte[] bytes)
+    /// <summary>A product photo uploaded as the photo page does, through the registered file service.</summary>
+    private static async Task AddPhotoAsync(BunitContext app, string productCode, SKColor color)
     {
-        var sha = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
-        var key = ObjectKey.For("local", "product-photo", sha, ".jpg");
-        await store.PutAsync(key, new MemoryStream(bytes), "image/jpeg");
-        var obj = await DataLite.UpsertFileObjectAsync(new FileObject
-        {
-            Id = Guid.NewGuid().ToString(), Sha256 = sha, StorageKey = key, Kind = "product-photo", Mime = "image/jpeg",
-            SizeBytes = bytes.Length, Provider = store.Provider, CompanyId = Company,
-        });
-        Assert.True((await DataLite.UpdateStockCardImageAsync(productCode, Company, "obj:" + obj.Id)).ok);
+        using var bitmap = new SKBitmap(8, 8);
+        bitmap.Erase(color);
+        using var jpeg = SKImage.FromBitmap(bitmap).Encode(SKEncodedImageFormat.Jpeg, 90);
+        var r = await app.Services.GetRequiredService<IFileService>().UploadAsync(new MemoryStream(jpeg.ToArray()), "photo.jpg", "image/jpeg",
+            "product-photo", Company, "u1", FileTarget.ForStockImage(productCode));
+        Assert.True(r.Success, r.Error);
     }
 
     private static async Task<string> CustomerNameAsync(string code) =>
         (await DataLite.GetCustomerMastersAsync(Company)).Single(c => c.CariKodu == code).CariIsim;
 
+    /// <summary>The company administrator, created and signed in through the app's auth services.</summary>
+    private static async Task SignInAdminAsync(BunitContext app)
+    {
+        const string password = "Backup#2024";
+        var login = await app.Services.GetRequiredService<IAuthService>().BootstrapAdminAsync(new BootstrapAdminRequest
+        {
+            Email = "ada@example.com", FirstName = "Ada", LastName = "Lovelace", CompanyName = "Engine", Password = password, ConfirmPassword = password
+        });
+        Assert.True(login.Success, login.Error);
+        await app.Services.GetRequiredService<AppAuthStateProvider>().LoginAsync(login);
+    }
+
+    private static IElement Button<T>(IRenderedComponent<T> page, string text) where T : IComponent =>
+        page.FindAll("button").First(b => b.TextContent.Contains(text));
+
+    /// <summary>Clicks a button whose handler asks for a typed confirmation, and confirms.</summary>
+    private static async Task ClickAndConfirmAsync(BunitContext app, IElement button)
+    {
+        var click = button.ClickAsync(new MouseEventArgs());
+        app.Services.GetRequiredService<NotificationService>().RespondToConfirmation(true);
+        await click;
+    }
+
     [Fact]
-    public async Task BackupNow_IsListed_AndRestoringItBringsTheDataBack()
+    public async Task BackupNow_IsListed_AndContinuingWithItBringsTheDataBack()
     {
         var (app, _, _) = await LocalDataAsync();
-        using var _app = app;
-        var backup = app.Services.GetRequiredService<IBackupService>();
-        Assert.True(await backup.CreateBackupAsync("shipment"), backup.LastError);
-        // The scheduler's prefix is listed too.
-        Assert.True(await backup.CreateBackupAsync("sevkiyat"), backup.LastError);
-        var (items, total) = await backup.GetBackupsAsync(1, 10);
-        Assert.Equal(2, total);
-        var first = items.Single(i => Path.GetFileName(i.FilePath).StartsWith("shipment_"));
-        Assert.True(first.CanSwitch);
+        await using var _app = app;
+        await SignInAdminAsync(app);
+        var page = app.Render<Yedekleme>();
+        var notify = app.Services.GetRequiredService<NotificationService>();
+
+        await Button(page, "Backup Now").ClickAsync(new MouseEventArgs());
+        Assert.Equal("Backup successful.", notify.SuccessMessage);
+        // A backup the scheduler took (prefix "sevkiyat") is listed as well.
+        Assert.True(await app.Services.GetRequiredService<BackupService>().CreateBackupAsync("sevkiyat"));
+        await page.FindAll("button.nav-link")[2].ClickAsync(new MouseEventArgs());
+        Assert.Equal(2, page.FindAll("tbody tr").Count);
 
         Assert.True((await DataLite.SaveCustomerMasterAsync(new Customer { CariKodu = "C1", CariIsim = "Değişti", CompanyId = Company })).Success);
-        Assert.True(await backup.RestoreAndSwitchAsync(first.FilePath), backup.LastError);
+        var row = page.FindAll("tbody tr").Single(r => r.TextContent.Contains("shipment_"));
+        await ClickAndConfirmAsync(app, row.QuerySelectorAll("button").First(b => b.TextContent.Contains("Continue with this database")));
         Assert.Equal("Alıcı", await CustomerNameAsync("C1"));
+        Assert.Equal("http://localhost/", app.Services.GetRequiredService<NavigationManager>().Uri);
     }
 
     [Fact]
     public async Task ArchiveAndReset_KeepsTheDataInTheArchiveAndEmptiesTheDatabase()
     {
         var (app, _, _) = await LocalDataAsync();
-        using var _app = app;
-        var backup = app.Services.GetRequiredService<IBackupService>();
-        Assert.True(await backup.SaveCurrentAsArchiveAsync(), backup.LastError);
+        await using var _app = app;
+        await SignInAdminAsync(app);
+        var page = app.Render<Yedekleme>();
+
+        await page.FindAll("button.nav-link")[1].ClickAsync(new MouseEventArgs());
+        await Button(page, "Archive and Reset").ClickAsync(new MouseEventArgs());
+        await ClickAndConfirmAsync(app, Button(page, "Confirm and Archive"));
 
         Assert.Empty(await DataLite.GetCustomerMastersAsync(Company));
-        var archive = Assert.Single(await backup.GetArchivesAsync());
-        Assert.Equal(BackupKind.Archive, Assert.Single((await backup.GetBackupsAsync(1, 10)).Items).Kind);
-        Assert.True(await backup.RestoreAndSwitchAsync(archive.FilePath), backup.LastError);
+        Assert.Single(page.FindAll(".list-group-item"));
+        var archive = Assert.Single(await app.Services.GetRequiredService<IBackupService>().GetArchivesAsync());
+        Assert.True(await app.Services.GetRequiredService<IBackupService>().RestoreAndSwitchAsync(archive.FilePath));
         Assert.Equal("Alıcı", await CustomerNameAsync("C1"));
     }
 
-    [Theory]
-    [InlineData(ExportFormat.Csv)]
-    [InlineData(ExportFormat.Json)]
-    public async Task BusinessDataZip_HoldsEveryTable(ExportFormat format)
+    [Fact]
+    public async Task ExportData_DownloadsEveryTable_AsCsvAndAsJson()
     {
         var (app, _, _) = await LocalDataAsync();
-        using var _app = app;
-        var export = app.Services.GetRequiredService<IExportService>();
-        var zip = await export.ExportBusinessDataZipAsync(format);
-        Assert.NotNull(zip);
-        using var archive = new ZipArchive(new MemoryStream(zip.Bytes));
-        var ext = format == ExportFormat.Csv ? ".csv" : ".json";
-        Assert.Equal(MigrationCatalog.Tables.Select(t => t.Name + ext).Order(), archive.Entries.Select(e => e.FullName).Order());
-        using var customers = new StreamReader(archive.GetEntry("Customers" + ext)!.Open());
-        Assert.Contains("Alıcı", await customers.ReadToEndAsync());
+        await using var _app = app;
+        await SignInAdminAsync(app);
+        var page = app.Render<VeritabaniAktarim>();
+
+        foreach (var (radio, ext) in new[] { ("#expfmtCsv", ".csv"), ("#expfmtJson", ".json") })
+        {
+            await page.Find(radio).ChangeAsync(new ChangeEventArgs());
+            await Button(page, "Export Data").ClickAsync(new MouseEventArgs());
+            var zip = (byte[])app.JSInterop.Invocations["downloadFileFromBytes"].Last().Arguments[1]!;
+            using var archive = new ZipArchive(new MemoryStream(zip));
+            Assert.Equal(MigrationCatalog.Tables.Select(t => t.Name + ext).Order(), archive.Entries.Select(e => e.FullName).Order());
+            using var customers = new StreamReader(archive.GetEntry("Customers" + ext)!.Open());
+            Assert.Contains("Alıcı", await customers.ReadToEndAsync());
+        }
     }
 
     // ── transfer to MariaDB ────────────────────────────────────────────────
 
+    /// <summary>evtavex_i13 with the process id: other checkouts may run these tests on the same server at once.</summary>
+    private static readonly string Database = $"evtavex_i13_{Environment.ProcessId}";
+
     private static string FreshMariaDb()
     {
-        var b = new MySqlConnectionStringBuilder(TestSettings.MySql);
-        using (var conn = new MySqlConnection(b.ConnectionString))
-        {
-            conn.Open();
-            using var cmd = new MySqlCommand("DROP DATABASE IF EXISTS evtavex_i13; CREATE DATABASE evtavex_i13", conn);
-            cmd.ExecuteNonQuery();
-        }
-        b.Database = "evtavex_i13";
-        return b.ConnectionString;
+        MySqlExec($"DROP DATABASE IF EXISTS {Database}; CREATE DATABASE {Database}");
+        return new MySqlConnectionStringBuilder(TestSettings.MySql) { Database = Database }.ConnectionString;
     }
+
+    private static void MySqlExec(string sql)
+    {
+        using var conn = new MySqlConnection(TestSettings.MySql);
+        conn.Open();
+        new MySqlCommand(sql, conn).ExecuteNonQuery();
+    }
+
+    public void Dispose() => MySqlExec($"DROP DATABASE IF EXISTS {Database}");
 
     /// <summary>Every row of the table, as text, in key order, columns by name; MySQL's tenant_id left out.</summary>
     private static List<string> Rows(System.Data.Common.DbConnection conn, TableSpec spec)
@@ -164,9 +206,9 @@ public class BackupTransferTests
         DatabaseConfig.SetCustomConnection(DatabaseConfig.CustomProviderMySql, cs);
         Assert.Equal("SUCCESS", DatabaseConfig.ApplyDbMode("custom"));
         Assert.Equal("Alıcı", await CustomerNameAsync("C1"));
-        var photo = await DataLite.GetFileObjectAsync((await DataLite.GetProductsAsync(Company)).Single().ImagePath["obj:".Length..]);
-        await using var bytes = await new ModeRoutedObjectStore(store).OpenReadAsync(photo!.StorageKey);
-        Assert.Equal(3, bytes!.Length);
+        // The photo now comes from the customer's database (file_blobs).
+        var photo = await app.Services.GetRequiredService<IFileService>().OpenReadAsync((await DataLite.GetProductsAsync(Company)).Single().ImagePath);
+        Assert.NotNull(photo);
     }
 
     [Fact]
@@ -187,7 +229,7 @@ public class BackupTransferTests
         }
         Assert.True((await DataLite.SaveCustomerMasterAsync(new Customer { CariKodu = "C1", CariIsim = "Yeni ad", CompanyId = Company })).Success);
         Assert.True((await DataLite.SaveProductAsync(new StockCard { StokKodu = "P2", StokAdi = "Sandalye", Birim = "Adet", UrunPaketAdedi = 1, CompanyId = Company })).ok);
-        await AddPhotoAsync(store, "P2", new byte[] { 4, 5 });
+        await AddPhotoAsync(app, "P2", SKColors.Blue);
 
         var res = await TransferAsync(store, cs, incremental: true);
         Assert.True(res.Ok, res.Error);
@@ -226,10 +268,10 @@ public class BackupTransferTests
         using var _from = from;
         await DataLite.UpdateCompanyLogoRefAsync(Company, "obj:logo");
         var fromCs = DatabaseConfig.LocalSqliteConnectionString;
-        var (app, to, _) = await LocalDataAsync();
+        var (app, _, toStore) = await LocalDataAsync();
         using var _app = app;
         await DataLite.UpdateCompanyLogoRefAsync("c2", "obj:old");
-        var target = new SqliteMigrationTarget(new LocalFileObjectStore(Path.Combine(to, "objects")), "c2");
+        var target = new SqliteMigrationTarget(toStore, "c2");
 
         var res = await new MigrationEngine().RunAsync(new SqliteFileMigrationSource(fromCs, store, Company), target,
             DatabaseConfig.LocalSqliteConnectionString, null, default, true);
@@ -251,5 +293,22 @@ public class BackupTransferTests
 
         Assert.False(res.Ok);
         Assert.False(string.IsNullOrEmpty(res.Error));
+    }
+
+    [Fact]
+    public async Task TransferPage_TestsTheConnection_AndWithoutTheAddOnOffersNoTransfer()
+    {
+        var (app, _, _) = await LocalDataAsync();
+        await using var _app = app;
+        await SignInAdminAsync(app);
+        var page = app.Render<VeritabaniAktarim>();
+
+        await Button(page, "MySQL").ClickAsync(new MouseEventArgs());
+        await page.Find("textarea").ChangeAsync(new ChangeEventArgs { Value = FreshMariaDb() });
+        await Button(page, "Test Connection").ClickAsync(new MouseEventArgs());
+
+        page.WaitForAssertion(() => Assert.Contains("Connection OK.", page.Markup));
+        Assert.DoesNotContain(page.FindAll("button"), b => b.TextContent.Trim() == "Transfer");
+        Assert.Contains("Get the Custom DB add-on", page.Markup);
     }
 }
