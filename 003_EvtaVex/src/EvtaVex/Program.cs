@@ -1,6 +1,8 @@
 using System.Globalization;
+using System.IdentityModel.Tokens.Jwt;
 using EvtaVex;
 using EvtaVex.Shared.Data;
+using EvtaVex.Shared.Data.Providers;
 using EvtaVex.Shared.Resources.Localization;
 using EvtaVex.Shared.Services;
 using Microsoft.Extensions.FileProviders;
@@ -23,6 +25,11 @@ DatabaseConfig.Initialize(builder.Configuration, FileSystem.AppDataDirectory);
 // MySQL tables carry the licence's tenant id; SQLite ones carry none (DataLite.TenantResolver).
 var entitlement = app.Services.GetRequiredService<IEntitlement>();
 DataLite.LicenceTenantResolver = () => entitlement.GetAsync().GetAwaiter().GetResult().TenantId;
+// The cloud data API is asked for the signed-in user's company (the company_id of the access token).
+var storage = app.Services.GetRequiredService<IStorageService>();
+DataApiHttp.CompanyResolver = () => storage.GetAsync("auth_token").GetAwaiter().GetResult() is { Length: > 0 } token
+    ? new JwtSecurityTokenHandler().ReadJwtToken(token).Claims.FirstOrDefault(c => c.Type == "company_id")?.Value
+    : null;
 Localizer.SetCultureResolver(() => CultureInfo.CurrentUICulture);
 
 app.MapStaticAssets();
