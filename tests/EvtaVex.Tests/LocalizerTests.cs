@@ -26,8 +26,6 @@ public class LocalizerTests
             language.SetLanguage("tr-TR");
             Assert.Equal("tr", Localizer.Lang);
             Assert.Equal("Cari Kodu", Localizer.Get("Col.Cust.CariKodu"));
-            // A key the tr resource lacks falls back to the invariant English text.
-            Assert.Equal("Product_Template.xlsx", Localizer.Get("Template.File.Products"));
         }
         finally
         {

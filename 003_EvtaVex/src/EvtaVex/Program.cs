@@ -17,6 +17,7 @@ if (!string.IsNullOrWhiteSpace(dataDirectory)) FileSystem.AppDataDirectory = dat
 
 builder.Services.AddRazorPages();
 builder.Services.AddServerSideBlazor();
+builder.Services.AddScoped<Microsoft.AspNetCore.Components.Server.Circuits.CircuitHandler, CircuitCulture>();
 MauiProgram.RegisterServices(builder.Services, builder.Configuration);
 
 var app = builder.Build();
@@ -30,7 +31,7 @@ var storage = app.Services.GetRequiredService<IStorageService>();
 DataApiHttp.CompanyResolver = () => storage.GetAsync("auth_token").GetAwaiter().GetResult() is { Length: > 0 } token
     ? new JwtSecurityTokenHandler().ReadJwtToken(token).Claims.FirstOrDefault(c => c.Type == "company_id")?.Value
     : null;
-Localizer.SetCultureResolver(() => CultureInfo.CurrentUICulture);
+Localizer.SetCultureResolver(CircuitCulture.Resolve);
 
 app.MapStaticAssets();
 app.UseStaticFiles();
@@ -40,6 +41,11 @@ app.UseStaticFiles(new StaticFileOptions
     FileProvider = new PhysicalFileProvider(Path.Combine(builder.Environment.ContentRootPath, "node_modules")),
     RequestPath = "/lib",
 });
+// The browser's language is the device language of this host: en-US, tr-TR or es-ES.
+app.UseRequestLocalization(new RequestLocalizationOptions()
+    .SetDefaultCulture("en-US")
+    .AddSupportedCultures("en-US", "tr-TR", "es-ES")
+    .AddSupportedUICultures("en-US", "tr-TR", "es-ES"));
 app.UseRouting();
 app.MapFiles();
 app.MapBlazorHub();
