@@ -171,7 +171,8 @@ public class DataLayerTests
         Assert.Equal((2d, 2d), (ordered.SevkMiktar, ordered.YuklenenMiktar));
         Assert.Empty(await DataLite.GetNotShippedOrdersAsync(1, 20, "", "", ""));
         var loading = Assert.Single(await DataLite.GetYuklemeListesiAsync(1, 20, "", "", "", "", orderNo: "S1"));
-        Assert.Equal(2, Assert.Single(await DataLite.GetYuklemeEmriDetaylariAsync(loading)).YuklenenMiktar);
+        var loaded = Assert.Single(await DataLite.GetYuklemeEmriDetaylariAsync(loading));
+        Assert.Equal((2d, 2d), (loaded.YuklenenMiktar, loaded.SevkEmriMiktar));
         var info = await DataLite.GetPackingListInfoAsync("S1", 1);
         Assert.Equal(("M-1", "120x80x75 cm"), (info.Model, info.Size));
 

@@ -301,7 +301,7 @@ namespace EvtaVex.Shared.Data
 
             // 2. DETAYLAR: Artik SevkEmriMiktar bazli kaydediyoruz, UI tabanli secimlere bakmiyoruz.
             var detailQuery =
-                   "INSERT INTO LoadingOrderLines (" + TenantInsert().Columns + "loading_no,loading_line,shipment_no,shipment_line,\r\n                     customer_code,branch_code,loaded_qty,loading_pkg_qty,total_pkg_qty,\r\n                     net_weight,gross_weight,cbm,created_by_user_id,company_id)\r\n                    VALUES (" + TenantInsert().Values + "@lno,@lline,@sno,@sline,@cc,@brc,@lqty,@lpkg,@tpkg,\r\n                            @nw,@gw,@cbm,@userId,@companyId)";
+                   "INSERT INTO LoadingOrderLines (" + TenantInsert().Columns + "loading_no,loading_line,shipment_no,shipment_line,\r\n                     customer_code,branch_code,shipment_qty,loaded_qty,loading_pkg_qty,total_pkg_qty,\r\n                     net_weight,gross_weight,cbm,created_by_user_id,company_id)\r\n                    VALUES (" + TenantInsert().Values + "@lno,@lline,@sno,@sline,@cc,@brc,@sqty,@lqty,@lpkg,@tpkg,\r\n                            @nw,@gw,@cbm,@userId,@companyId)";
 
             await using var detailCmd = NewCmd(detailQuery, connection, tx);
 
@@ -320,6 +320,7 @@ namespace EvtaVex.Shared.Data
                 detailCmd.Parameters.AddWithValue("@sline", order.SevkEmriSira);
                 detailCmd.Parameters.AddWithValue("@cc", order.CariKodu);
                 detailCmd.Parameters.AddWithValue("@brc", order.SubeKodu);
+                detailCmd.Parameters.AddWithValue("@sqty", order.SevkEmriMiktar);
 
                 // Paketler UI tarafında Loading aşamasında parçalansa bile, 
                 // Main Loading's Pkg toplam karşılaştırmalarını bozmamak için orijinal/total paket oranını basıyoruz.
