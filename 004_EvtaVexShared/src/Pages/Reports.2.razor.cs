@@ -131,7 +131,7 @@ namespace EvtaVex.Shared.Pages
                 // reloaded.
                 if (result <= 0)
                 {
-                    NotificationService.ShowError(Localizer.Get("An error occurred while listing shipment orders."));
+                    NotificationService.ShowError(Localizer.Get("An error occurred while deleting shipment order."));
                     return;
                 }
                 NotificationService.ShowSuccess(Localizer.Get("Shipment Deleted."));
