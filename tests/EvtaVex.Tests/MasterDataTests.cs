@@ -3,6 +3,7 @@ using Bunit;
 using ClosedXML.Excel;
 using EvtaVex.Shared.Data;
 using EvtaVex.Shared.Data.Auth;
+using EvtaVex.Shared.Layout;
 using EvtaVex.Shared.Model;
 using EvtaVex.Shared.Pages;
 using EvtaVex.Shared.Services;
@@ -153,6 +154,28 @@ public class MasterDataTests : IAsyncDisposable
         Assert.Equal(["P1", "P2"], (await DataLite.GetProductsAsync(_company)).Select(p => p.StokKodu).Order());
         Assert.True((await DataLite.SaveProductAsync(new StockCard { StokKodu = "P3", StokAdi = "Paint", UrunPaketAdedi = 1, CompanyId = _company })).ok);
         Assert.Equal(3, (await DataLite.GetProductsAsync(_company)).Count);
+    }
+
+    [Fact]
+    public async Task DeleteOnProducts_ShowsThePromptAtOnce_NoKeepsAndYesDeletes()
+    {
+        await SignInAsync();
+        Assert.True((await DataLite.SaveProductAsync(new StockCard { StokKodu = "P1", StokAdi = "Desk", UrunPaketAdedi = 1, Birim = "Adet", CompanyId = _company })).ok);
+        // The layout's notification area, beside the page, as MainLayout holds it.
+        var prompt = _ctx.Render<Notification>();
+        var list = _ctx.Render<UrunGiris>();
+        list.WaitForAssertion(() => Assert.Equal(1, Rows(list)));
+
+        Click(list, "Delete");
+        Assert.Contains("Continue?", prompt.Markup);
+        Click(prompt, "No");
+        Assert.DoesNotContain("Continue?", prompt.Markup);
+        list.WaitForAssertion(() => Assert.Equal(1, Rows(list)));
+
+        Click(list, "Delete");
+        Click(prompt, "Yes");
+        list.WaitForAssertion(() => Assert.Equal(0, Rows(list)));
+        Assert.Empty(await DataLite.GetProductsAsync(_company));
     }
 
     /// <summary>Filters the list to one code, renames it in the modal and exports the list.</summary>

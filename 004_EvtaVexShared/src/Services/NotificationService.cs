@@ -63,6 +63,7 @@ public class NotificationService
         // A pending prompt's task is overwritten without being completed, so an earlier awaiter
         // never resumes.
         _confirmationTcs = new TaskCompletionSource<bool>();
+        OnChange?.Invoke();
         return _confirmationTcs.Task;
     }
 
@@ -76,6 +77,7 @@ public class NotificationService
         ConfirmationWord = expectedWord;
         ShowConfirmation = true;
         _confirmationTcs = new TaskCompletionSource<bool>();
+        OnChange?.Invoke();
         return _confirmationTcs.Task;
     }
 
