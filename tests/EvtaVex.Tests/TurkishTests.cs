@@ -1,7 +1,10 @@
 using Bunit;
+using EvtaVex.Shared.Data;
+using EvtaVex.Shared.Data.Providers;
 using EvtaVex.Shared.Pages.Auth;
 using EvtaVex.Shared.Resources.Localization;
 using EvtaVex.Shared.Services;
+using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace EvtaVex.Tests;
@@ -48,6 +51,30 @@ public class TurkishTests
         finally
         {
             language.SetLanguage("en-US");
+        }
+    }
+
+    /// <summary>
+    /// The app's start serves the host page in the browser's language, which the tab's circuit
+    /// starts from; the page's script answers the layout's language detection with it.
+    /// </summary>
+    [Fact]
+    public async Task TheHostPageOfATrTRBrowser_IsInTrTR()
+    {
+        try
+        {
+            await using var app = new WebApplicationFactory<EvtaVex.CircuitCulture>()
+                .WithWebHostBuilder(b => b.UseSetting("App:DataDirectory", Directory.CreateTempSubdirectory("evtavex-host-").FullName));
+            var client = app.CreateClient();
+            client.DefaultRequestHeaders.AcceptLanguage.ParseAdd("tr-TR");
+            Assert.Contains("<html lang=\"tr-TR\">", await client.GetStringAsync("/"));
+        }
+        finally
+        {
+            // The start's process-wide hooks go with its host.
+            Localizer.SetCultureResolver(null!);
+            DataLite.LicenceTenantResolver = null!;
+            DataApiHttp.CompanyResolver = null;
         }
     }
 }

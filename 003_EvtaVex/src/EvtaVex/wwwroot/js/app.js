@@ -1,7 +1,9 @@
 // The JS the shell and pages call through IJSRuntime (the host page's script).
 window.setHtmlLang = lang => { document.documentElement.lang = lang || 'en'; };
 
-window.getBrowserLanguage = () => navigator.language || (navigator.languages || [])[0] || 'en-US';
+// The device language of this host: the one the host page was served in, chosen from the browser's
+// Accept-Language as the tab's circuit is (navigator.language may name another).
+window.getBrowserLanguage = () => document.documentElement.lang;
 
 // Right-click on a sidebar link: the menu offers "open in new window" for that route.
 window.alsanexNavContext = (() => {
