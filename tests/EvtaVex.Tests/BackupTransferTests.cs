@@ -282,6 +282,17 @@ public class BackupTransferTests : IDisposable
     }
 
     [Fact]
+    public void MsSqlSchema_BracketsBackQuotedNames_AndStoresBlobsAsVarbinary()
+    {
+        var tsql = string.Join("\n", MsSqlMigrationTarget.TranslateSchema(DataLite.SchemaSql));
+        Assert.DoesNotContain("`", tsql);
+        Assert.DoesNotContain("LONGBLOB", tsql);
+        Assert.Contains("[type] ", tsql);
+        Assert.Contains("[language] ", tsql);
+        Assert.Matches(@"\bdata\s+VARBINARY\(MAX\)\s+NOT NULL", tsql);
+    }
+
+    [Fact]
     public async Task CloudTransfer_WithoutALinkedLicence_FailsCleanly()
     {
         var (app, _, store) = await LocalDataAsync();

@@ -217,6 +217,8 @@ public class OperationsTests : IAsyncLifetime
         var src = page.WaitForElement("iframe").GetAttribute("src")!;
         var pdf = System.Text.Encoding.Latin1.GetString(Convert.FromBase64String(src["data:application/pdf;base64,".Length..]));
         Assert.Equal(12, Regex.Matches(pdf, @"/Type\s*/Page\b").Count);
+        // "Show Company Logo" is on by default: the app's logo.png (256 px) is drawn in the logo box.
+        Assert.Matches(@"/Width\s*256\b", pdf);
     }
 
     /// <summary>SO-1: line 1 of 2 pieces (2 packages each), line 2 of 1.5 kg in 2 pieces (1 package each), in one shipment order.</summary>

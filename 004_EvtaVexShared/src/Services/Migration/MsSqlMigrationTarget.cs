@@ -259,6 +259,9 @@ namespace EvtaVex.Shared.Services.Migration
             e = System.Text.RegularExpressions.Regex.Replace(
                 e, @"(?<=\s)TEXT\b(?!\()", "NVARCHAR(MAX)",
                 System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            // `type` → [type]; LONGBLOB → VARBINARY(MAX)
+            e = System.Text.RegularExpressions.Regex.Replace(e, "`([^`]*)`", "[$1]");
+            e = ReplaceCi(e, "LONGBLOB", "VARBINARY(MAX)");
 
             // The removed AUTO_INCREMENT leaves a double space, which is collapsed to one here.
             return e.Replace("  ", " ").Trim();
