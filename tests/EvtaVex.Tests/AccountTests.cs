@@ -115,6 +115,20 @@ public class AccountTests : IAsyncDisposable
     }
 
     [Fact]
+    public async Task Assistant_SendsAQuestion_AndShowsTheRefusalOfAnUnlinkedDevice()
+    {
+        await SignInAdminAsync();
+        var page = _ctx.Render<Asistan>();
+        page.WaitForAssertion(() => Assert.Contains("Current Plan: Trial · About 20 messages left this month.", page.Markup));
+        page.Find("button.btn-primary").Click();
+        Assert.Empty(page.FindAll(".alert"));
+        page.Find("textarea").Change("How do I print a label?");
+        page.Find("button.btn-primary").Click();
+        page.WaitForAssertion(() => Assert.Equal("This device is not linked to a Alsanex account.", page.Find(".alert").TextContent));
+        Assert.Equal("How do I print a label?", page.Find("textarea").GetAttribute("value"));
+    }
+
+    [Fact]
     public async Task Payments_HidesPurchaseLinks_WhenTheStoreSaysSo()
     {
         await SignInAdminAsync();

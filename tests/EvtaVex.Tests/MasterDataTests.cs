@@ -3,6 +3,7 @@ using Bunit;
 using ClosedXML.Excel;
 using EvtaVex.Shared.Data;
 using EvtaVex.Shared.Data.Auth;
+using EvtaVex.Shared.Data.Providers;
 using EvtaVex.Shared.Layout;
 using EvtaVex.Shared.Model;
 using EvtaVex.Shared.Pages;
@@ -352,6 +353,39 @@ public class MasterDataTests : IAsyncDisposable
         seller = _ctx.Render<SaticiBilgileri>();
         seller.WaitForAssertion(() => Assert.Equal(["Analytical Engines Ltd", "AEN"],
             new[] { "Company Title", "Despatch Prefix" }.Select(l => Field(seller, l).GetAttribute("value"))));
+    }
+
+    [Fact]
+    public void Units_ListsTheNineUnits_CountedOrMeasured()
+    {
+        var rows = _ctx.Render<Birimler>().FindAll("tbody tr").Select(r => string.Join("|", r.Children.Select(c => c.TextContent))).ToList();
+        Assert.Equal(9, rows.Count);
+        Assert.Contains("Adet|Piece|Counted", rows);
+        Assert.Contains("Kg|Kilogram|Measured", rows);
+    }
+
+    [Fact]
+    public async Task Language_SavedOnItsPage_IsAppliedAtOnce_AndLeavesTheUnitSettings()
+    {
+        await SignInAsync();
+        var settings = _ctx.Services.GetRequiredService<ISettingsData>();
+        await settings.SaveAppSettingsAsync(new AppSettings { CompanyId = _company, DefaultCurrency = "EUR", LockCurrency = true });
+        var language = _ctx.Services.GetRequiredService<LanguageService>();
+        try
+        {
+            var page = _ctx.Render<DilAyarlari>();
+            page.WaitForElement("select");
+            Set(page, "Language", "tr-TR");
+            Click(page, "Save Settings");
+            page.WaitForAssertion(() => Assert.Contains("Ayarları Kaydet", page.Markup));
+            Assert.Equal("tr-TR", language.CurrentLanguage);
+            var saved = await settings.GetAppSettingsAsync(_company);
+            Assert.Equal(("tr-TR", "EUR", true), (saved.Language, saved.DefaultCurrency, saved.LockCurrency));
+        }
+        finally
+        {
+            language.SetLanguage("en-US");
+        }
     }
 
     [Fact]
