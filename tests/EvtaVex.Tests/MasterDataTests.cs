@@ -117,8 +117,11 @@ public class MasterDataTests : IAsyncDisposable
         var header = new object[] { "Product Code *", "Product Name", "Model", "Type", "W", "L", "H", "Dim", "Net", "Gross", "Price", "Cur", "HS", "Pkg/Unit *", "Unit *", "Unit 2", "Rate", "Guide" };
         Import(add, Sheet(header,
             new object[] { "P2", "Oak chair", "", "", 50, 40, 30, "cm", 5, 6, 10, "EUR", "", 2, "Adet", "", "", "" },
-            new object[] { "P3", "Paint", "", "", 0, 0, 0, "", 0, 0, 0, "", "", 1, "Kg", "Adet", 12, "" }));
+            new object[] { "P3", "Paint", "", "", "5,5", "7.5", 0, "", 0, 0, "12,75", "", "", 1, "Kg", "Adet", "2,5", "" }));
         add.WaitForAssertion(() => Assert.Contains("2 records imported, 0 skipped.", add.Markup));
+        // Text cells: a decimal comma or a decimal point.
+        var paint = (await DataLite.GetProductsAsync(_company, "P3")).Single();
+        Assert.Equal((5.5m, 7.5m, 12.75m, 2.5), (paint.Width, paint.Length, paint.UnitPrice, paint.DonusumOrani));
 
         var list = _ctx.Render<UrunGiris>();
         list.WaitForAssertion(() => Assert.Equal(3, Rows(list)));

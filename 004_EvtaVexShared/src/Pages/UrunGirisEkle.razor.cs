@@ -893,7 +893,8 @@ public class UrunGirisEkle : ComponentBase
             int saved = 0, skipped = 0;
             // Kültüre duyarsız sayı parse: "7,5" (Türkçe) ve "7.5" (İngilizce) birlikte geçerli.
             var inv = CultureInfo.InvariantCulture;
-            var numStyle = NumberStyles.Any;
+            // No thousands separator, so the invariant culture does not read "5,5" as 55.
+            var numStyle = NumberStyles.Any & ~NumberStyles.AllowThousands;
 
             // Row 0 is the header, because UseHeaderRow is false, so data starts at index 1. The
             // template's two sample rows (S001, S002) are imported like any other row unless the
