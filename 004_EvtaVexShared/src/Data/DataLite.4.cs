@@ -545,12 +545,9 @@ namespace EvtaVex.Shared.Data
         {
             try
             {
-                // Shipped quantities are reversed one line at a time, on separate connections,
-                // before the soft-delete transaction starts. These reversals are not rolled back
-                // if the later deletes fail.
+                // Shipped quantities are reversed one line at a time inside the soft-delete
+                // transaction, so they are rolled back together with the deletes if any step fails.
                 var lines = await GetShipmentDetails(shipmentNo);
-                foreach (var d in lines)
-                    await UpdatePackageDeliveryAmountAsync(d.SiparisNumarasi, d.SiparisSira, d.SevkEmriMiktar);
 
                 using var connection = CreateConnection();
                 await connection.OpenAsync();
@@ -573,6 +570,17 @@ namespace EvtaVex.Shared.Data
                         DbExtensions.AddWithValue(command.Parameters, "@uid", userId);
                         if (!string.IsNullOrEmpty(companyId)) DbExtensions.AddWithValue(command.Parameters, "@cid", companyId);
                         await command.ExecuteNonQueryAsync();
+                    }
+                    foreach (var d in lines)
+                    {
+                        using var rev = NewCmd("UPDATE OrderLines SET shipped_qty = shipped_qty - @qty" +
+                                               " WHERE order_no=@orderNo AND order_line=@orderLine" +
+                                               TenantAnd(""), connection, tx);
+                        DbExtensions.AddWithValue(rev.Parameters, "@orderNo", d.SiparisNumarasi);
+                        DbExtensions.AddWithValue(rev.Parameters, "@orderLine", d.SiparisSira);
+                        DbExtensions.AddWithValue(rev.Parameters, "@qty", d.SevkEmriMiktar);
+                        if (await rev.ExecuteNonQueryAsync() == 0)
+                            throw new InvalidOperationException("Order line not found for shipped quantity reversal.");
                     }
                     await tx.CommitAsync();
                     return true;
