@@ -101,7 +101,7 @@ public partial class DataLite
                 // so one loading order with several lines counts once per line. Only rows with a
                 // loading date are counted, and the date and company filters apply to the header
                 // alone.
-                string wSevk = "SELECT COUNT(*) FROM LoadingOrders lo\r\n                                     JOIN LoadingOrderLines lol ON lo.loading_no=lol.loading_no\r\n                                     WHERE lo.loading_date IS NOT NULL" + TenantAnd("lo.") + TenantAnd("lol.");
+                string wSevk = "SELECT COUNT(*) FROM LoadingOrders lo\r\n                                     JOIN LoadingOrderLines lol ON lo.loading_no=lol.loading_no\r\n                                     WHERE lo.loading_date IS NOT NULL AND lo.is_deleted=0 AND lol.is_deleted=0" + TenantAnd("lo.") + TenantAnd("lol.");
                 if (!string.IsNullOrEmpty(companyId)) wSevk += " AND lo.company_id=@cid";
                 if (startDate.HasValue) wSevk += " AND lo.loading_date >= @startDate";
                 if (endDate.HasValue) wSevk += " AND lo.loading_date < @endDate";
@@ -117,7 +117,7 @@ public partial class DataLite
 
                 // This is the same count limited to lines that have a positive loaded quantity, so
                 // it is never larger than TotalSevk for the same filters.
-                string wYuk = "SELECT COUNT(*) FROM LoadingOrders lo\r\n                                    JOIN LoadingOrderLines lol ON lo.loading_no=lol.loading_no\r\n                                    WHERE lo.loading_date IS NOT NULL AND lol.loaded_qty > 0" + TenantAnd("lo.") + TenantAnd("lol.");
+                string wYuk = "SELECT COUNT(*) FROM LoadingOrders lo\r\n                                    JOIN LoadingOrderLines lol ON lo.loading_no=lol.loading_no\r\n                                    WHERE lo.loading_date IS NOT NULL AND lo.is_deleted=0 AND lol.is_deleted=0 AND lol.loaded_qty > 0" + TenantAnd("lo.") + TenantAnd("lol.");
                 if (!string.IsNullOrEmpty(companyId)) wYuk += " AND lo.company_id=@cid";
                 if (startDate.HasValue) wYuk += " AND lo.loading_date >= @startDate";
                 if (endDate.HasValue) wYuk += " AND lo.loading_date < @endDate";
