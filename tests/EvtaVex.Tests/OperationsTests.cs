@@ -159,6 +159,11 @@ public class OperationsTests : IAsyncLifetime
         headers.WaitForElement("tbody tr");
         var cells = headers.Find("tbody tr").Children.Select(td => td.TextContent.Trim()).ToList();
         Assert.Equal(("SO-1", "2", "8"), (cells[1], cells[5], cells[6]));
+
+        // Imported again under another customer, the order's unshipped line takes it and the shipped line keeps its own.
+        var order = new CustomerOrder { SiparisNumarasi = "SO-1", SiparisSira = 1, CariKodu = "C-2", StokKodu = "P-1", Miktar = 6, Birim = "Adet", UrunPaketAdedi = 2, CompanyId = Company };
+        Assert.Equal((0, 1, 0, 0), await Get<IOrderData>().SaveCustomerOrdersBulkAsync(new List<CustomerOrder> { order }));
+        Assert.Equal(new[] { "C-2", "C-1" }, (await LinesAsync("SO-1")).Select(l => l.CariKodu));
     }
 
     [Fact]

@@ -47,16 +47,17 @@ public partial class DataLite
             {
                 // Keyed case-insensitively by order number; when lines of one order carry
                 // different customer codes, only the first line's code is kept and applied to
-                // every stored line of that order.
+                // every stored line of that order that has no shipment entries.
                 var custMap=orders.Where(o=>!string.IsNullOrWhiteSpace(o.SiparisNumarasi)&&!string.IsNullOrWhiteSpace(o.CariKodu)).GroupBy(o=>o.SiparisNumarasi,StringComparer.OrdinalIgnoreCase).ToDictionary(g=>g.Key,g=>g.First(),StringComparer.OrdinalIgnoreCase);
-                // Runs before the per-line loop, so every stored line of an order already has the
-                // new customer code even when that line is later skipped for having shipment rows.
+                // Runs before the per-line loop; lines that have shipment rows keep their stored
+                // customer code, matching the lines the loop skips.
                 foreach(var entry in custMap)
                 {
                     // The IS NULL branch is needed because customer_code<>@cc yields NULL, not
                     // true, for a null column, so null rows would otherwise never be rewritten.
                     using var syncCmd=NewCmd(@"UPDATE OrderLines SET customer_code=@cc
-                              WHERE order_no=@ono AND (customer_code<>@cc OR customer_code IS NULL)"+TenantAnd(""),connection,transaction);
+                              WHERE order_no=@ono AND (customer_code<>@cc OR customer_code IS NULL)
+                              AND NOT EXISTS (SELECT 1 FROM ShipmentOrderLines s WHERE s.order_no=OrderLines.order_no AND s.order_line=OrderLines.order_line"+TenantAnd("s.")+")"+TenantAnd(""),connection,transaction);
                     syncCmd.Parameters.AddWithValue("@ono",entry.Key);syncCmd.Parameters.AddWithValue("@cc",entry.Value.CariKodu??string.Empty);
                     await syncCmd.ExecuteNonQueryAsync();
                 }
