@@ -126,22 +126,23 @@ public static async Task<int> DeleteYuklemeEmriAsync(YuklemeEmriMaster yuklemeEm
     try
     {
         // The line rows are read before anything is deleted because the quantities to roll back
-        // come from them. If the read fails it returns null, and an empty list is treated the same
-        // way: the rollback is skipped and only the delete below runs.
+        // come from them. If the read fails it returns null and nothing is changed; an empty list
+        // skips the rollback and only the delete below runs.
         var detaylar=await GetYuklemeEmriDetaylariAsync(yuklemeEmri);
+        if(detaylar==null) return -1;
         int updateAmount=0;
+        using var connection=CreateConnection(); await connection.OpenAsync();
+        using var transaction=connection.BeginTransaction();
         if(detaylar!=null && detaylar.Count>0)
         {
             foreach(var item in detaylar)
             {
-                // Each line gets its own connection and command, and there is no shared
-                // transaction across the loop.
-                using var connection=CreateConnection(); await connection.OpenAsync();
+                // Each line gets its own command on the shared connection and transaction.
                 // Both statements subtract the same loaded quantity, one from the shipment line
                 // and one from the matching order line. updateAmount adds up the rows changed
                 // across both statements.
                 using var command=NewCmd(@"UPDATE ShipmentOrderLines SET loaded_qty=loaded_qty-@qty WHERE shipment_no=@sno AND shipment_line=@sline" + TenantAnd("") + @";
-                          UPDATE OrderLines SET loaded_qty=loaded_qty-@qty WHERE order_no=@ono AND order_line=@oline" + TenantAnd(""),connection);
+                          UPDATE OrderLines SET loaded_qty=loaded_qty-@qty WHERE order_no=@ono AND order_line=@oline" + TenantAnd(""),connection,transaction);
                 command.Parameters.AddWithValue("@qty",item.YuklenenMiktar); command.Parameters.AddWithValue("@sno",item.SevkEmriNo);
                 command.Parameters.AddWithValue("@sline",item.SevkEmriSira); command.Parameters.AddWithValue("@ono",item.SiparisNumarasi);
                 command.Parameters.AddWithValue("@oline",item.SiparisSira);
@@ -157,18 +158,18 @@ public static async Task<int> DeleteYuklemeEmriAsync(YuklemeEmriMaster yuklemeEm
                 // example, lines loading 5 and 3 under the same shipment take 8 off
                 // total_loaded_qty in one update.
                 var totalLoaded=detaylar.Where(s=>s.SevkEmriNo==sno).Sum(y=>y.YuklenenMiktar);
-                using var connection=CreateConnection(); await connection.OpenAsync();
-                using var command=NewCmd(@"UPDATE ShipmentOrders SET total_loaded_qty=total_loaded_qty-@qty WHERE shipment_no=@sno" + TenantAnd(""),connection);
+                using var command=NewCmd(@"UPDATE ShipmentOrders SET total_loaded_qty=total_loaded_qty-@qty WHERE shipment_no=@sno" + TenantAnd(""),connection,transaction);
                 command.Parameters.AddWithValue("@qty",totalLoaded); command.Parameters.AddWithValue("@sno",sno);
                 updateAmount+=await command.ExecuteNonQueryAsync();
             }
         }
-        using var connDel=CreateConnection(); await connDel.OpenAsync();
         // The header and its lines are deleted in one command. The value returned is this
         // command's affected-row count, not updateAmount.
-        using var cmdDel=NewCmd(@"DELETE FROM LoadingOrders WHERE loading_no=@no" + TenantAnd("") + @"; DELETE FROM LoadingOrderLines WHERE loading_no=@no" + TenantAnd("") + ";",connDel);
+        using var cmdDel=NewCmd(@"DELETE FROM LoadingOrders WHERE loading_no=@no" + TenantAnd("") + @"; DELETE FROM LoadingOrderLines WHERE loading_no=@no" + TenantAnd("") + ";",connection,transaction);
         cmdDel.Parameters.AddWithValue("@no",yuklemeEmri.YuklemeEmriNo);
-        return await cmdDel.ExecuteNonQueryAsync();
+        int deleted=await cmdDel.ExecuteNonQueryAsync();
+        transaction.Commit();
+        return deleted;
     } catch(Exception ex){ GuardRead(ex,"DeleteYuklemeEmriAsync"); return -1; }
 }
 public static async Task<int> CheckIfYuklemeExists(string shipmentNo)
