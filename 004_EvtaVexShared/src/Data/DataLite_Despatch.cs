@@ -324,7 +324,7 @@ public partial class DataLite
                 "SELECT lo.*,\r\n" +
                 "                                    COALESCE((SELECT GROUP_CONCAT(DISTINCT c2.customer_name) FROM LoadingOrderLines lol2\r\n" +
                 "                                              LEFT JOIN Customers c2 ON c2.customer_code=lol2.customer_code AND c2.company_id=lol2.company_id" + TenantAnd("c2.") + "\r\n" +
-                "                                              WHERE lol2.loading_no=lo.loading_no AND lol2.is_deleted=0" + TenantAnd("lol2.") + "),'') AS customer_name\r\n" +
+                "                                              WHERE lol2.loading_no=lo.loading_no AND lol2.company_id=lo.company_id AND lol2.is_deleted=0" + TenantAnd("lol2.") + "),'') AS customer_name\r\n" +
                 "                             FROM LoadingOrders lo\r\n" +
                 "                             WHERE lo.company_id=@cid AND lo.is_deleted=0" + TenantAnd("lo.") + "\r\n" +
                 "                               AND EXISTS (SELECT 1 FROM LoadingOrderLines lol WHERE lol.loading_no=lo.loading_no\r\n" +
