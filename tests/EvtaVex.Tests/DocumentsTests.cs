@@ -126,7 +126,8 @@ public class DocumentsTests : IAsyncDisposable
         Assert.Equal(2, free.Single().Quantity);
 
         // Once issued, the note only opens for viewing and cannot be deleted.
-        var issued = new DespatchNoteMaster { CustomerCode = "C1", CustomerName = "Alıcı Bir", CompanyId = Company, DespatchDate = DateTime.Today, Status = "issued", Lines = free };
+        Assert.True((await Get<ICarrierData>().SaveCarrierAsync(new Carrier { CarrierCode = "K1", CarrierName = "Kargo", VehiclePlate = "34 ABC 12", CompanyId = Company })).Success);
+        var issued = new DespatchNoteMaster { CustomerCode = "C1", CustomerName = "Alıcı Bir", CompanyId = Company, DespatchDate = DateTime.Today, Status = "issued", CarrierCode = "K1", Lines = free };
         var (saved, message, issuedNo) = await despatch.SaveDespatchNoteAsync(issued, _userId);
         Assert.True(saved, message);
         list = _ctx.Render<DespatchNotes>();
@@ -137,6 +138,12 @@ public class DocumentsTests : IAsyncDisposable
         view.WaitForAssertion(() => Assert.Contains("Masa", view.Find("tbody").TextContent));
         Assert.True(view.Find("tbody input").HasAttribute("disabled"));
         Assert.DoesNotContain(view.FindAll("button"), b => b.TextContent.Trim() is "Save" or "Get Lines");
+        // The carrier's vehicle stage comes before the delivery, in the order the UBL schema gives a shipment.
+        Button(view, "e-İrsaliye XML").Click();
+        view.WaitForAssertion(() => Assert.Equal($"{issuedNo}.xml", LastDownload().Name));
+        var shipment = XDocument.Parse(System.Text.Encoding.UTF8.GetString(LastDownload().Bytes)).Descendants().Single(e => e.Name.LocalName == "Shipment");
+        Assert.Equal(new[] { "ID", "ShipmentStage", "Delivery" }, shipment.Elements().Select(e => e.Name.LocalName));
+        Assert.Contains(shipment.Descendants(), e => e.Name.LocalName == "LicensePlateID" && e.Value == "34 ABC 12");
         Assert.False((await despatch.DeleteDespatchNoteAsync(issuedNo, Company, _userId)).Success);
     }
 

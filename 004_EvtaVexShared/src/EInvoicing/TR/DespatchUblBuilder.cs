@@ -200,7 +200,7 @@ namespace EvtaVex.Shared.EInvoicing.TR
                         C(Cbc, "FamilyName", parts.Length > 1 ? parts[1] : "")));
                 }
 
-                ship.Add(stage);
+                delivery.AddBeforeSelf(stage);
             }
 
             return ship;
