@@ -344,9 +344,9 @@ namespace EvtaVex.Shared.Layout
                 try { await JS.InvokeVoidAsync("setHtmlLang", _appliedLang); } catch { }
             }
 
-            // Browser detection runs once, on the first render only, and only when no saved
-            // preference was applied.
-            if (!firstRender || _langInitialized) return;
+            // Browser detection runs once, on the first render after initialization completes,
+            // and only when no saved preference was applied.
+            if (!_langReady || _langInitialized) return;
             _langInitialized = true;
 
             try
@@ -402,20 +402,24 @@ namespace EvtaVex.Shared.Layout
         }
 
         /// <summary>
-        /// async void because it is an event handler; an exception from ResolveSrcAsync is not
-        /// caught here and is not observed by the caller.
+        /// async void because it is an event handler; an exception from ResolveSrcAsync is
+        /// caught here because the caller cannot observe it.
         /// </summary>
         private async void OnPhotoChanged()
         {
-            if (!string.IsNullOrEmpty(PhotoCache.CurrentUserPhotoUrl))
+            try
             {
-                var resolved = await Files.ResolveSrcAsync(PhotoCache.CurrentUserPhotoUrl);
-                // An empty resolve result keeps the old photo rather than blanking the image.
-                if (!string.IsNullOrEmpty(resolved)) userPhotoSrc = resolved;
+                if (!string.IsNullOrEmpty(PhotoCache.CurrentUserPhotoUrl))
+                {
+                    var resolved = await Files.ResolveSrcAsync(PhotoCache.CurrentUserPhotoUrl);
+                    // An empty resolve result keeps the old photo rather than blanking the image.
+                    if (!string.IsNullOrEmpty(resolved)) userPhotoSrc = resolved;
+                }
+                // InvokeAsync marshals the re-render onto the renderer's context, since the event can
+                // fire from elsewhere.
+                await InvokeAsync(StateHasChanged);
             }
-            // InvokeAsync marshals the re-render onto the renderer's context, since the event can
-            // fire from elsewhere.
-            await InvokeAsync(StateHasChanged);
+            catch { /* non-critical */ }
         }
 
         private void OnLocationChanged(object? sender, LocationChangedEventArgs e)
