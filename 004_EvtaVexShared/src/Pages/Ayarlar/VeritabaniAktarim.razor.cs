@@ -526,9 +526,10 @@ public partial class VeritabaniAktarim : ComponentBase
 
         if (res.Ok)
         {
-            // After an upload the cloud is known to have data. A download leaves the earlier value
-            // unchanged.
+            // After an upload the cloud is known to have data, and after a download the device is.
+            // Otherwise each flag keeps its earlier value.
             cloudHasData = cloudDirection == "up" || cloudHasData;
+            localHasData = cloudDirection != "up" || localHasData;
             var rows = res.RowCounts?.Values.Sum() ?? 0;
             cloudResultMsg = $"{EvtaVex.Shared.Resources.Localization.Localizer.Get("Transfer completed.")} ({rows} {EvtaVex.Shared.Resources.Localization.Localizer.Get("rows")}{ObjectSummary(res.Objects)})";
             if (cloudDirection == "up")
