@@ -135,9 +135,8 @@ namespace EvtaVex.Shared.Pages
                     return;
                 }
                 NotificationService.ShowSuccess(Localizer.Get("Shipment Deleted."));
-                // The reload is started without awaiting it, so the success message shows before
-                // the refreshed list arrives.
-                _ = this.HandleSevkListesiAsync();
+                // The reload is awaited, so the refreshed list renders when the event completes.
+                await this.HandleSevkListesiAsync();
 
             }
             catch (Exception ex)
@@ -460,9 +459,8 @@ namespace EvtaVex.Shared.Pages
                     return;
                 }
                 NotificationService.ShowSuccess(Localizer.Get("Loading order deleted."));
-                // The reload is not awaited, so the success message appears before the list
-                // refreshes.
-                _ = this.HandleYuklemeListesiAsync();
+                // The reload is awaited, so the refreshed list renders when the event completes.
+                await this.HandleYuklemeListesiAsync();
 
             }
             catch (Exception ex)
