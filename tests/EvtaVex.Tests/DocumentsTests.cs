@@ -182,6 +182,12 @@ public class DocumentsTests : IAsyncDisposable
         Assert.True(sheet.Cell(3, 1).IsEmpty());
         var logged = (await ExportAuditStore.GetRecentAsync(null, Company, 1)).Single();
         Assert.Equal(("Reports", "allowed", 1), (logged.Scope, logged.Outcome, logged.RowCount));
+
+        // Clear Filters lifts every filter, the order-line one too.
+        FilterBy(cut, "Order Line Number", "2");
+        cut.WaitForAssertion(() => Assert.Empty(cut.FindAll("tbody tr")));
+        Button(cut, "Clear Filters").Click();
+        cut.WaitForAssertion(() => Assert.Equal(2, cut.FindAll("tbody tr").Count));
     }
 
     [Fact]

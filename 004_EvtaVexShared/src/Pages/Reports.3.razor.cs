@@ -348,9 +348,10 @@ namespace EvtaVex.Shared.Pages
         /// <returns></returns>
         private async Task ClearFilterClickedAsync()
         {
-            // The fields set here are cleared and their popups closed. siparisSiraFilterValue and
-            // uretildiMiValue are passed on as they stand.
+            // The filter fields are cleared and their popups closed.
             this.siparisNumarasiFilterValue = string.Empty;
+            this.siparisSiraFilterValue = string.Empty;
+            this.uretildiMiValue = string.Empty;
             this.cariIsimFilterValue = string.Empty;
             this.stokKoduFilterValue = string.Empty;
             this.stokAdiFilterValue = string.Empty;
@@ -362,6 +363,7 @@ namespace EvtaVex.Shared.Pages
             this.showStokAdiFilter = false;
             this.showTemsilciFilter = false;
             this.showMagazaFilter = false;
+            this.showUretildiMiFilter = false;
             // Go back to page 1 before reloading, for the same reason as in the Apply methods.
             this.pagination.CurrentPage = 1;
             this.CustomerOrders = await this.OrderData.GetCustomersAsync(this.companyId, this.pagination.CurrentPage, this.pagination.PageSize, this.siparisNumarasiFilterValue, this.siparisSiraFilterValue, this.cariIsimFilterValue, this.stokKoduFilterValue, this.stokAdiFilterValue, this.temsilciFilterValue, this.magazaFilterValue, this.uretildiMiValue);
@@ -428,9 +430,9 @@ namespace EvtaVex.Shared.Pages
             try
             {
                 var detaylar = await this.LoadingData.GetYuklemeEmriDetaylariAsync(master);
-                // The fetched details are appended to the list on the passed master object, and
+                // The fetched details are copied into a new list on the passed master object, and
                 // the loop below reads that list.
-                master.YuklemeEmriDetaylari.AddRange(detaylar);
+                master.YuklemeEmriDetaylari = new List<YuklemeEmriDetay>(detaylar);
                 var packingListMaster = new PackingListMaster
                 {
                     CustomerCode = master.CariKodu,
@@ -512,7 +514,7 @@ namespace EvtaVex.Shared.Pages
             try
             {
                 var detaylar = await this.LoadingData.GetYuklemeEmriDetaylariAsync(master);
-                master.YuklemeEmriDetaylari.AddRange(detaylar);
+                master.YuklemeEmriDetaylari = new List<YuklemeEmriDetay>(detaylar);
                 var packingListMaster = new PackingListMaster
                 {
                     CustomerCode = master.CariKodu,
@@ -575,7 +577,7 @@ namespace EvtaVex.Shared.Pages
             try
             {
                 var detaylar = await this.LoadingData.GetYuklemeEmriDetaylariAsync(master);
-                master.YuklemeEmriDetaylari.AddRange(detaylar);
+                master.YuklemeEmriDetaylari = new List<YuklemeEmriDetay>(detaylar);
                 var loadingListMaster = new LoadingListMaster
                 {
                     ShipmentOrderCode = master.YuklemeEmriNo,
@@ -650,7 +652,7 @@ namespace EvtaVex.Shared.Pages
             try
             {
                 var detaylar = await this.LoadingData.GetYuklemeEmriDetaylariAsync(master);
-                master.YuklemeEmriDetaylari.AddRange(detaylar);
+                master.YuklemeEmriDetaylari = new List<YuklemeEmriDetay>(detaylar);
                 var loadingListMaster = new LoadingListMaster
                 {
                     ShipmentOrderCode = master.YuklemeEmriNo,
