@@ -138,9 +138,9 @@ namespace EvtaVex.Shared.Pages
                 // 1. SevkEmri detaylarını al
                 List<SevkEmriDetay> details =
                     await ShipmentData.GetSevkEmriDetaylariAsync(master);
-                // Details are appended to the master's own list and then iterated from there.
-                // Whatever the list held before this call is exported along with the fetched
-                // lines.
+                // Details replace the contents of the master's own list and are then iterated from
+                // there. Only the fetched lines are exported.
+                master.SevkEmriDetaylari.Clear();
                 master.SevkEmriDetaylari.AddRange(details);
 
                 // 2. LoadingListMaster oluştur
