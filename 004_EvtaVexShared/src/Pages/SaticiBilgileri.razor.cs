@@ -179,8 +179,9 @@ namespace EvtaVex.Shared.Pages
             }
             catch
             {
-                // Any load failure is reported but not rethrown. The page then renders with
-                // whatever isAdmin held when the failure happened.
+                // Any load failure is reported but not rethrown. The form is then hidden and
+                // saving is blocked, so partly loaded settings are never saved.
+                isAdmin = false;
                 NotificationService.ShowError(Localizer.Get("An error occurred while loading the page."));
             }
             finally
