@@ -1338,9 +1338,9 @@ public class SiparisGiris : ComponentBase
             // The price is shown with two decimals in the invariant culture, so the number input
             // always receives a dot separator.
             builder.AddAttribute(633, "value", editingLine.UnitPrice.ToString("F2", System.Globalization.CultureInfo.InvariantCulture));
-            // This uses oninput rather than onchange so that each keystroke updates the price.
-            // Unparsable intermediate text is ignored by the handler.
-            builder.AddAttribute(634, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, OnEditUnitPriceChanged));
+            // This uses onchange so the price updates when the field is committed, leaving the
+            // text being typed untouched. Unparsable text is ignored by the handler.
+            builder.AddAttribute(634, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, OnEditUnitPriceChanged));
             builder.CloseElement();
             builder.CloseElement();
 
