@@ -139,6 +139,17 @@ public class OperationsTests : IAsyncLifetime
         page.Find(".modal input[type=number]").Input("6");
         page.Find(".modal-footer .btn-primary").Click();
         page.WaitForAssertion(() => Assert.Equal("6", Row(1).Children[6].TextContent));
+        // Under a decimal-comma server culture the number input still gets the quantity with a dot.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("tr-TR");
+        try
+        {
+            Row(1).QuerySelector("button[title=Edit]")!.Click();
+            page.Find(".modal input[type=number]").Input("6.5");
+            Assert.Equal("6.5", page.Find(".modal input[type=number]").GetAttribute("value"));
+            page.Find(".modal-footer .btn-secondary").Click();
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
 
         Row(3).QuerySelector("button[title=Delete]")!.Click();
         Get<NotificationService>().RespondToConfirmation(true);

@@ -776,7 +776,8 @@ public class SiparisGuncelle : ComponentBase
 
     /// <summary>
     /// Unlike the other inputs this is a one-way binding on oninput, so the linked-quantity
-    /// handlers run on every keystroke. The given value is written as the attribute as is.
+    /// handlers run on every keystroke. The given value is written as the attribute in the
+    /// invariant culture.
     /// </summary>
     private void RenderNumberInput(RenderTreeBuilder builder, string step, object value, Action<ChangeEventArgs> onInput)
     {
@@ -785,7 +786,7 @@ public class SiparisGuncelle : ComponentBase
         builder.AddAttribute(12, "min", "0");
         builder.AddAttribute(13, "step", step);
         builder.AddAttribute(14, "class", "form-control form-control-sm");
-        builder.AddAttribute(15, "value", value);
+        builder.AddAttribute(15, "value", Convert.ToString(value, CultureInfo.InvariantCulture));
         builder.AddAttribute(16, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, onInput));
         builder.CloseElement();
     }
