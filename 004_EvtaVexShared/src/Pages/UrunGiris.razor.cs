@@ -183,19 +183,19 @@ public class UrunGiris : ComponentBase
                 "HSCode" => q.Where(x => (x.HSCode ?? "").Contains(val, StringComparison.OrdinalIgnoreCase)),
                 "Dimensions" => q.Where(x => $"{x.Width}x{x.Length}x{x.Height}".Contains(val, StringComparison.OrdinalIgnoreCase)),
                 "CBM" when decimal.TryParse(val,
-                    System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var cbm) =>
+                    System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out var cbm) =>
                     q.Where(x => x.CBM == cbm),
                 "CBM" => q.Where(x => x.CBM.ToString("0.0000").Contains(val)),
                 "NetWeight" when decimal.TryParse(val,
-                    System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var nw) =>
+                    System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out var nw) =>
                     q.Where(x => x.NetWeight == nw),
                 "NetWeight" => q.Where(x => x.NetWeight.ToString("0.00").Contains(val)),
                 "GrossWeight" when decimal.TryParse(val,
-                    System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var gw) =>
+                    System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out var gw) =>
                     q.Where(x => x.GrossWeight == gw),
                 "GrossWeight" => q.Where(x => x.GrossWeight.ToString("0.00").Contains(val)),
                 "UnitPrice" when decimal.TryParse(val,
-                    System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var up) =>
+                    System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out var up) =>
                     q.Where(x => x.UnitPrice == up),
                 "UnitPrice" => q.Where(x => x.UnitPrice.ToString("0.00").Contains(val)),
                 "PkgUnit" when int.TryParse(val, out var pu) => q.Where(x => x.UrunPaketAdedi == pu),
