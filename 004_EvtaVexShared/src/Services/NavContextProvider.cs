@@ -48,7 +48,7 @@ public sealed class NavContextProvider
             // isRoleAdmin is recomputed because the preview role replaces the claim role entirely.
             if (!string.IsNullOrEmpty(previewRole)) { roleClaim = previewRole; isRoleAdmin = roleClaim is "CompanyAdmin" or "SystemAdmin"; }
 
-            var userId = state.User.FindFirst("sub")?.Value ?? state.User.FindFirst("sub")?.Value ?? string.Empty;
+            var userId = state.User.FindFirst("sub")?.Value ?? state.User.FindFirst(ClaimTypes.NameIdentifier)?.Value ?? string.Empty;
             // Without a user Id, user-level admin and user management are always false, but role
             // admin still follows the claim.
             if (string.IsNullOrEmpty(userId)) return _cached = new NavContext(isRoleAdmin, false, false, backupEligible, deniedPages);
