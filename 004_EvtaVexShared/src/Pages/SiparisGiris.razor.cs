@@ -139,7 +139,7 @@ public class SiparisGiris : ComponentBase
                                        ? result.Where(x => x.LineCount == lc)
                                        : result.Where(x => x.LineCount.ToString().Contains(kv.Value)),
                     "TotalQty"     => double.TryParse(kv.Value, System.Globalization.NumberStyles.Any,
-                                         System.Globalization.CultureInfo.InvariantCulture, out var tq)
+                                         System.Globalization.CultureInfo.CurrentCulture, out var tq)
                                        ? result.Where(x => x.TotalQty == tq)
                                        : result.Where(x => x.TotalQty.ToString("0.##").Contains(kv.Value)),
                     "LastCreated"  => result.Where(x => ApplyDateFilter(x.LastCreated, kv.Value)),
@@ -411,7 +411,7 @@ public class SiparisGiris : ComponentBase
                                        ? filteredHeaders.Where(x => x.LineCount == lc)
                                        : filteredHeaders.Where(x => x.LineCount.ToString().Contains(kv.Value)),
                     "TotalQty"     => double.TryParse(kv.Value, System.Globalization.NumberStyles.Any,
-                                         System.Globalization.CultureInfo.InvariantCulture, out var tq)
+                                         System.Globalization.CultureInfo.CurrentCulture, out var tq)
                                        ? filteredHeaders.Where(x => x.TotalQty == tq)
                                        : filteredHeaders.Where(x => x.TotalQty.ToString("0.##").Contains(kv.Value)),
                     "LastCreated"  => filteredHeaders.Where(x => ApplyDateFilter(x.LastCreated, kv.Value)),
