@@ -731,9 +731,9 @@ public class SiparisGuncelle : ComponentBase
 
         builder.OpenRegion(23);
         OpenField(builder, "col-md-2", Localizer.Get("Unit Price"));
-        // The price is rendered with a dot and 2 decimals, so a number input reads it whatever the
-        // server culture is.
-        RenderNumberInput(builder, "0.01", order.UnitPrice.ToString("F2", CultureInfo.InvariantCulture), OnUnitPriceChanged);
+        // The price is rendered with a dot, so a number input reads it whatever the server culture
+        // is, and unformatted, so the re-render after each keystroke leaves the typed text as it is.
+        RenderNumberInput(builder, "0.01", order.UnitPrice, OnUnitPriceChanged);
         builder.CloseElement();
         builder.CloseRegion();
 
