@@ -219,7 +219,7 @@ public class UrunGirisEkle : ComponentBase
         builder.AddAttribute(37, "min", "0");
         builder.AddAttribute(38, "class", "form-control form-control-sm bg-light");
         // Read-only and excluded from tab order; its value only changes through RecalcCBM.
-        builder.AddAttribute(39, "value", editItem.CBM);
+        builder.AddAttribute(39, "value", editItem.CBM.ToString(CultureInfo.InvariantCulture));
         builder.AddAttribute(40, "readonly", true);
         builder.AddAttribute(41, "tabindex", "-1");
         builder.CloseElement();
