@@ -620,7 +620,7 @@ public class FotoYukle : ComponentBase
     {
         var authState = await AuthStateProvider.GetAuthenticationStateAsync();
         companyId = authState.User.FindFirst("company_id")?.Value ?? string.Empty;
-        currentUserId = authState.User.FindFirst("sub")?.Value ?? authState.User.FindFirst("sub")?.Value ?? string.Empty;
+        currentUserId = authState.User.FindFirst("sub")?.Value ?? authState.User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value ?? string.Empty;
         isRoleAdmin = (await NavContextProvider.GetAsync()).IsRoleAdmin;
 
         // The form factor is compared in lower case, so "Phone" and "phone" both count as mobile.

@@ -476,7 +476,7 @@ namespace EvtaVex.Shared.Pages
             // Missing claims become empty strings, so preference reads and saves below always
             // receive non-null ids.
             companyId = authState.User.FindFirst("company_id")?.Value ?? string.Empty;
-            userId = authState.User.FindFirst("sub")?.Value ?? authState.User.FindFirst("sub")?.Value ?? string.Empty;
+            userId = authState.User.FindFirst("sub")?.Value ?? authState.User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value ?? string.Empty;
             BreadcrumbService.Set(new BreadcrumbService.BreadcrumbItem(Localizer.Get("Dashboard"), "/"), new BreadcrumbService.BreadcrumbItem(Localizer.Get("Reports")));
            
             // Page size is set before any list is loaded, so every list and count uses pages of
