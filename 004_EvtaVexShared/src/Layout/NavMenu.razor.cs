@@ -457,15 +457,20 @@ namespace EvtaVex.Shared.Layout
         // Logo PhotoCache üzerinden güncellenir.
         private async void OnPhotoChanged()
         {
-            if (!string.IsNullOrEmpty(PhotoCache.CompanyLogoUrl))
+            try
             {
-                // LogoUrl bir ref; gösterilebilir bir src'a çözümlenir.
-                var src = await Files.ResolveSrcAsync(PhotoCache.CompanyLogoUrl);
-                // If the ref is empty or does not resolve, the previous logoSrc is kept, and the
-                // component still re-renders.
-                if (!string.IsNullOrEmpty(src)) logoSrc = src;
+                if (!string.IsNullOrEmpty(PhotoCache.CompanyLogoUrl))
+                {
+                    // LogoUrl bir ref; gösterilebilir bir src'a çözümlenir.
+                    var src = await Files.ResolveSrcAsync(PhotoCache.CompanyLogoUrl);
+                    // If the ref is empty or does not resolve, the previous logoSrc is kept, and the
+                    // component still re-renders.
+                    if (!string.IsNullOrEmpty(src)) logoSrc = src;
+                }
+                await InvokeAsync(StateHasChanged);
             }
-            await InvokeAsync(StateHasChanged);
+            // async void: the caller cannot observe an exception from ResolveSrcAsync.
+            catch { /* non-critical */ }
         }
 
         public async ValueTask DisposeAsync()
