@@ -11,7 +11,6 @@ using EvtaVex.Shared.Services.Upload;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Hosting;
 using MySqlConnector;
 using SkiaSharp;
@@ -30,8 +29,6 @@ public sealed class FileTests : IDisposable
     {
         DataProviderMode.UseApi = false;
         _ctx = TestHost.NewContext(TestHost.Start());
-        // FotoYukle's navigation context, until MauiProgram registers it (issue 7).
-        _ctx.Services.TryAddScoped<NavContextProvider>();
         _ctx.Services.AddScoped<IDataApiClient>(_ => _api);
     }
 

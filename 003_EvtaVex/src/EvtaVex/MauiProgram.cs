@@ -60,7 +60,7 @@ public static class MauiProgram
         // Business data: each I*Data routed per call to the local or the cloud implementation.
         services.AddDataProviders();
 
-        // Files and photos (issue 11): the local store (data folder, or file_blobs on a custom
+        // Files and photos: the local store (data folder, or file_blobs on a custom
         // MySQL) or the cloud, chosen per call; the offline queue and its sender.
         services.AddSingleton<Alsanex.Storage.IImagePipeline, Alsanex.Storage.ImageProcessor>();
         services.AddSingleton<Alsanex.Storage.IObjectStore>(_ => new EvtaVex.Shared.Data.ModeRoutedObjectStore(
@@ -73,28 +73,28 @@ public static class MauiProgram
         services.AddScoped<IFileService, ModeRoutedFileService>();
         services.AddHostedService<EvtaVex.Shared.Services.Upload.UploadQueueWorker>();
 
-        // Issue 12: account (data wipe, account deletion), support tickets, AI assistant.
+        // Account (data wipe, account deletion), support tickets, AI assistant.
         services.AddScoped<IDataWipeService, DataWipeService>();
         services.AddScoped<IAccountDeletionService, AccountDeletionService>();
         services.AddScoped<SupportTicketService>();
         services.AddScoped<IAiAssistant, AiAssistantService>();
 
-        // Issue 8: operations pages — labels and PDFs, the scan page's input mode (camera in the page).
+        // Operations pages — labels and PDFs, the scan page's input mode (camera in the page).
         services.AddSingleton<BarcodeService>();
         services.AddSingleton<IPDFService, PDFService>();
         services.AddSingleton<IBarcodeScanner, JsBarcodeScanner>();
         services.AddSingleton<ICameraPermission, BrowserCameraPermission>();
         services.AddScoped<ScanModeService>();
 
-        // Issue 10: master data and settings pages, list components.
+        // Master data and settings pages, list components.
         services.AddScoped<ViewModeService>();
 
-        // Issue 13: backup and database transfer.
+        // Backup and database transfer.
         services.AddScoped<BackupService>();
         services.AddScoped<IBackupService>(sp => sp.GetRequiredService<BackupService>());
         services.AddScoped<IExportService, ExportService>();
         services.AddSingleton<IBackupScheduler, BackupScheduler>();
-        // Issue 9: documents, reports and the dashboard (Excel documents, the export permission and audit).
+        // Documents, reports and the dashboard (Excel documents, the export permission and audit).
         services.AddScoped<IExcelService, ExcelService>();
         services.AddScoped<IExportPolicy, ExportPolicy>();
 

@@ -44,7 +44,7 @@ window.downloadFileFromBytes = (fileName, bytes, contentType) => {
   setTimeout(() => URL.revokeObjectURL(url), 1000);
 };
 
-// Operations pages (issue 8): the wide tables' top scrollbar, and the scan page's camera.
+// Operations pages: the wide tables' top scrollbar, and the scan page's camera.
 
 // #table-scroll-top mirrors the horizontal scroll of #table-scroll-main (RecordListView's wide table
 // and the scan page's detail table). Installed once; the bar's width follows the table as it renders.
