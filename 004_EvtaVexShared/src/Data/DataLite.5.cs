@@ -70,7 +70,7 @@ namespace EvtaVex.Shared.Data
             bool anyLoadingExists = false;
             List<int> itemsToDelete = new();
 
-            // Finding 3 (device 2026-07-03): Her UPDATE'e firma korumasi ("AND
+            // Her UPDATE'e firma korumasi ("AND
             // company_id=@cid"). Silinen sevk satirinin miktari order_lines'a
             // geri iadedilir; bu UPDATE korumasiz kalirsa baska tenant'in
             // order_line satirini etkileyebiliyordu.
@@ -206,7 +206,7 @@ namespace EvtaVex.Shared.Data
         string userId,
         string notes = "")
     {
-        // Finding 3 (device 2026-07-03): negatif/sifir qty sevk kaydina sokulmaz —
+        // Negatif/sifir qty sevk kaydina sokulmaz —
         // yukleme akisi shipment_qty toplamini SUM ile uygular (+= gecmis); negatif satir
         // toplam hesabini dusururdu. Override yok (yanlis sevk icin olmaz olsun).
         RequirePositiveQuantities(lines, l => l.SevkEmriMiktar, "OVER_LOADING");
@@ -381,7 +381,7 @@ namespace EvtaVex.Shared.Data
                     solCmd.Parameters.AddWithValue("@sno", order.SevkEmriNo);
                     solCmd.Parameters.AddWithValue("@sline", order.SevkEmriSira);
                     int gSo = await solCmd.ExecuteNonQueryAsync();
-                    // Finding 3 (device 2026-07-03): 0 satir etkilendi = yukleme miktari sevk
+                    // 0 satir etkilendi = yukleme miktari sevk
                     // miktarini asiyor (ya da sevk satiri yok/firma eslesmiyor) — sessizce yutmak
                     // yerine net hata + rollback; istemci tutarli ScanError mesaji gosterir.
                     if (gSo == 0)
@@ -442,7 +442,7 @@ namespace EvtaVex.Shared.Data
         }
         catch (IntegrityViolationException)
         {
-            // Finding 3: korumali UPDATE 0-satir sinyali — rollback + yukluye acik hata.
+            // Korumali UPDATE 0-satir sinyali — rollback + yukluye acik hata.
             try { await tx.RollbackAsync(); } catch { }
             // Rethrown after rollback so the caller gets the OVER_LOADING code rather than the
             // generic FailWrite result.

@@ -8,7 +8,7 @@ using EvtaVex.Shared.Services;
 namespace EvtaVex.Shared.Layout.Mobile;
 
 /// <summary>
-/// The mobile navigation sheet — BOTTOMUP-PLAN.md §8.11.
+/// The mobile navigation sheet.
 ///
 /// It renders two modes off a single nullable parameter:
 /// <list type="bullet">

@@ -9,7 +9,7 @@ using EvtaVex.Shared.Services;
 namespace EvtaVex.Shared.Layout.Mobile;
 
 /// <summary>
-/// The mobile top bar — BOTTOMUP-PLAN.md §8.5: back target, then the page
+/// The mobile top bar: back target, then the page
 /// title, then the page's primary action, then a row of small group icons.
 ///
 /// The back target is <c>PageActionService.BackHref</c> when a sub-page set

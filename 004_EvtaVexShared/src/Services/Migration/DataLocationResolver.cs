@@ -1,7 +1,7 @@
 namespace EvtaVex.Shared.Services.Migration;
 
-/// <summary>Giriş sonrası otomatik akış (introduce.md §5): yerel veri var + bulut boş → "Migration Pending"; her
-/// ikisi doluysa "Completed" (bulut her zaman öncelikli/kanonik, §4.2-#2, §18-#30 — veri asla üzerine yazılmaz).</summary>
+/// <summary>Giriş sonrası otomatik akış: yerel veri var + bulut boş → "Migration Pending"; her
+/// ikisi doluysa "Completed" (bulut her zaman öncelikli/kanonik — veri asla üzerine yazılmaz).</summary>
 public static class DataLocationResolver
 {
     /// <summary>Veri olup olmadığı kontrol edilirken sayılan tablolar.</summary>
@@ -21,7 +21,7 @@ public static class DataLocationResolver
         return false;
     }
 
-    /// <summary>(bulutDolu, yerelDolu) → durum (introduce.md §5/§18-#30 — saf, test edilebilir).</summary>
+    /// <summary>(bulutDolu, yerelDolu) → durum (saf, test edilebilir).</summary>
     public static MigrationState Decide(bool cloudHasData, bool localHasData)
         => !cloudHasData && localHasData ? MigrationState.Pending : MigrationState.Completed;
 }

@@ -1,6 +1,6 @@
 namespace EvtaVex.Shared.Services.Migration;
 
-/// <summary>Okuma tarafı: mevcut lokal SQLite veya bir .sqlite yedek dosyası (introduce.md §4.5-2/§4.5-3).</summary>
+/// <summary>Okuma tarafı: mevcut lokal SQLite veya bir .sqlite yedek dosyası.</summary>
 public interface IMigrationSource : IAsyncDisposable
 {
     /// <summary>

@@ -1,6 +1,6 @@
 namespace EvtaVex.Shared.Services.Migration;
 
-/// <summary>Yazma tarafı: lokal Sqlite veya uzak MariaDB (introduce.md §4.5-1).</summary>
+/// <summary>Yazma tarafı: lokal Sqlite veya uzak MariaDB.</summary>
 public interface IMigrationTarget : IAsyncDisposable
 {
     string Name { get; }
@@ -28,7 +28,7 @@ public interface IMigrationTarget : IAsyncDisposable
     /// <summary>Hedefte <paramref name="spec"/> tablosunda zaten var olan anahtarlar.</summary>
     Task<IReadOnlyCollection<string>> ExistingKeysAsync(TableSpec spec, CancellationToken ct);
 
-    /// <summary>"Değiştir" (introduce.md §4.4(4), §18-#29): <paramref name="spec"/> tablosundan
+    /// <summary>"Değiştir": <paramref name="spec"/> tablosundan
     /// <paramref name="scope"/> kapsamında <paramref name="values"/> ile eşleşen satırları siler.</summary>
     Task<long> DeleteRowsAsync(TableSpec spec, MigrationDeleteScope scope, IReadOnlyList<object[]> values, CancellationToken ct);
 

@@ -2,7 +2,7 @@ using Alsanex.Storage;
 
 namespace EvtaVex.Shared.Services.Migration;
 
-/// <summary>Lokal nesne deposu için paylaşılan yardımcı — kaynak/hedef adaptörlerinin ortak kullanımı (introduce.md §4.5-2).</summary>
+/// <summary>Lokal nesne deposu için paylaşılan yardımcı — kaynak/hedef adaptörlerinin ortak kullanımı.</summary>
 internal static class LocalStoreObjects
 {
     /// <summary>
