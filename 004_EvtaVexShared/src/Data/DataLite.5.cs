@@ -361,13 +361,13 @@ namespace EvtaVex.Shared.Data
 
                 // Barkodlarda is_loaded bayragini aktif et (Tum firmlar icin company_id ile filtrele)
                 {
-                    await using var solCmd = NewCmd(
+                    await using var barcodeCmd = NewCmd(
                         "UPDATE Barcodes SET is_loaded=1 WHERE order_no=@ono AND order_line=@oline AND is_loaded=0" + cidGuard,
                         connection, tx);
-                    solCmd.Parameters.AddWithValue("@ono", order.SiparisNumarasi);
-                    solCmd.Parameters.AddWithValue("@oline", order.SiparisSira);
-                    if (!string.IsNullOrEmpty(order.CompanyId)) solCmd.Parameters.AddWithValue("@cid", order.CompanyId);
-                    await solCmd.ExecuteNonQueryAsync();
+                    barcodeCmd.Parameters.AddWithValue("@ono", order.SiparisNumarasi);
+                    barcodeCmd.Parameters.AddWithValue("@oline", order.SiparisSira);
+                    if (!string.IsNullOrEmpty(order.CompanyId)) barcodeCmd.Parameters.AddWithValue("@cid", order.CompanyId);
+                    await barcodeCmd.ExecuteNonQueryAsync();
                 }
 
                 // Toplanan toplam yükleme miktarını SHIPMENT ORDERS SATIRINA (dışarı giden tarafa) işle
@@ -380,11 +380,11 @@ namespace EvtaVex.Shared.Data
                     solCmd.Parameters.AddWithValue("@eps", QtyEpsilon);
                     solCmd.Parameters.AddWithValue("@sno", order.SevkEmriNo);
                     solCmd.Parameters.AddWithValue("@sline", order.SevkEmriSira);
-                    int gSo = await solCmd.ExecuteNonQueryAsync();
+                    int shipmentLinesUpdated = await solCmd.ExecuteNonQueryAsync();
                     // 0 satir etkilendi = yukleme miktari sevk
                     // miktarini asiyor (ya da sevk satiri yok/firma eslesmiyor) — sessizce yutmak
                     // yerine net hata + rollback; istemci tutarli ScanError mesaji gosterir.
-                    if (gSo == 0)
+                    if (shipmentLinesUpdated == 0)
                         throw new IntegrityViolationException("OVER_LOADING",
                             $"Sevk {order.SevkEmriNo}/{order.SevkEmriSira}: yükleme miktarı sevk miktarını aşıyor " +
                             $"ya da sevk satırı yok. Yükleme kaydedilmedi.");
@@ -393,16 +393,16 @@ namespace EvtaVex.Shared.Data
                 // Toplanan toplam yükleme miktarını SIPARIS SATIRLARINA (Orders) da isle
                 // (Koruma: sevk edilen miktari asamaz; yoksa yukleme asiri olur)
                 {
-                    await using var solCmd = NewCmd(
+                    await using var orderLineCmd = NewCmd(
                         "UPDATE OrderLines SET loaded_qty=loaded_qty+@qty WHERE order_no=@ono AND order_line=@oline AND loaded_qty+@qty <= shipped_qty+@eps" + cidGuard,
                         connection, tx);
-                    solCmd.Parameters.AddWithValue("@qty", order.SevkEmriMiktar);
-                    solCmd.Parameters.AddWithValue("@eps", QtyEpsilon);
-                    solCmd.Parameters.AddWithValue("@ono", order.SiparisNumarasi);
-                    solCmd.Parameters.AddWithValue("@oline", order.SiparisSira);
-                    if (!string.IsNullOrEmpty(order.CompanyId)) solCmd.Parameters.AddWithValue("@cid", order.CompanyId);
-                    int gOl = await solCmd.ExecuteNonQueryAsync();
-                    if (gOl == 0)
+                    orderLineCmd.Parameters.AddWithValue("@qty", order.SevkEmriMiktar);
+                    orderLineCmd.Parameters.AddWithValue("@eps", QtyEpsilon);
+                    orderLineCmd.Parameters.AddWithValue("@ono", order.SiparisNumarasi);
+                    orderLineCmd.Parameters.AddWithValue("@oline", order.SiparisSira);
+                    if (!string.IsNullOrEmpty(order.CompanyId)) orderLineCmd.Parameters.AddWithValue("@cid", order.CompanyId);
+                    int orderLinesUpdated = await orderLineCmd.ExecuteNonQueryAsync();
+                    if (orderLinesUpdated == 0)
                         throw new IntegrityViolationException("OVER_LOADING",
                             $"Sipariş {order.SiparisNumarasi}/{order.SiparisSira}: yüklenen miktar " +
                             $"sevk edileni aşıyor. Yükleme kaydedilmedi.");
@@ -412,11 +412,11 @@ namespace EvtaVex.Shared.Data
                 {
                     // Runs for every line and sets the date each time, not only for the first
                     // load.
-                    await using var solCmd = NewCmd(
+                    await using var shipmentCmd = NewCmd(
                         "UPDATE ShipmentOrders SET shipment_date={TODAY} WHERE shipment_no=@sno" + TenantAnd(),
                         connection, tx);
-                    solCmd.Parameters.AddWithValue("@sno", order.SevkEmriNo);
-                    await solCmd.ExecuteNonQueryAsync();
+                    shipmentCmd.Parameters.AddWithValue("@sno", order.SevkEmriNo);
+                    await shipmentCmd.ExecuteNonQueryAsync();
                 }
 
                 counter++;
@@ -428,12 +428,12 @@ namespace EvtaVex.Shared.Data
             {
                 double sNoTotal = lines.Where(d => d.SevkEmriNo == sno).Sum(d => d.SevkEmriMiktar);
 
-                await using var solCmd = NewCmd(
+                await using var shipmentCmd = NewCmd(
                     "UPDATE ShipmentOrders SET total_loaded_qty=total_loaded_qty+@qty WHERE shipment_no=@sno" + TenantAnd(),
                     connection, tx);
-                solCmd.Parameters.AddWithValue("@qty", sNoTotal);
-                solCmd.Parameters.AddWithValue("@sno", sno);
-                await solCmd.ExecuteNonQueryAsync();
+                shipmentCmd.Parameters.AddWithValue("@qty", sNoTotal);
+                shipmentCmd.Parameters.AddWithValue("@sno", sno);
+                await shipmentCmd.ExecuteNonQueryAsync();
             }
 
             await tx.CommitAsync();

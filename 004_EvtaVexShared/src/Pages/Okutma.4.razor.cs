@@ -62,18 +62,18 @@ namespace EvtaVex.Shared.Pages
                     }
                     else
                     {
-                        // iman holds the package quantity of lines for the same order and line
+                        // listedPackages holds the package quantity of lines for the same order and line
                         // already on screen.
-                        int iman = 0;
+                        int listedPackages = 0;
                         if (sevkEmriDetaylari.Where(s => s.SiparisNumarasi == item.SiparisNumarasi && s.SiparisSira == item.SiparisSira).Any())
                         {
-                            iman += sevkEmriDetaylari.Where(s => s.SiparisNumarasi == item.SiparisNumarasi && s.SiparisSira == item.SiparisSira).Sum(s => s.SevkEmriPaketMiktar);
+                            listedPackages += sevkEmriDetaylari.Where(s => s.SiparisNumarasi == item.SiparisNumarasi && s.SiparisSira == item.SiparisSira).Sum(s => s.SevkEmriPaketMiktar);
                         }
-                        // Numbering skips the quantities already loaded. For example, iman 0,
+                        // Numbering skips the quantities already loaded. For example, listedPackages 0,
                         // loaded 2 and SevkEmriPaketMiktar 5 give i = 3..5. When the loaded amount
                         // reaches SevkEmriPaketMiktar, the range is empty and the line gets no
                         // packages.
-                        for (int i = yuklenenMiktar + iman + 1; i <= item.SevkEmriPaketMiktar + iman; i++)
+                        for (int i = yuklenenMiktar + listedPackages + 1; i <= item.SevkEmriPaketMiktar + listedPackages; i++)
                         {
                             for (int j = 1; j <= item.UrunPaketAdedi; j++)
                             {
