@@ -296,24 +296,24 @@ namespace EvtaVex.Shared.Data
             AddParam(cmd, "@ip",  p.ImagePath);
             AddParam(cmd, "@gp",  p.GuidePath ?? string.Empty);
             AddParam(cmd, "@t",   p.Type);
-            AddParam(cmd, "@up",  (object)p.UnitPrice);
+            AddParam(cmd, "@up",  p.UnitPrice);
             // Empty currency, dimension unit and weight unit fall back to USD, cm and kg, so these
             // columns are never written empty.
             AddParam(cmd, "@cur", string.IsNullOrEmpty(p.PriceCurrency) ? "USD" : p.PriceCurrency);
-            AddParam(cmd, "@dw",  (object)p.Width);
-            AddParam(cmd, "@dl",  (object)p.Length);
-            AddParam(cmd, "@dh",  (object)p.Height);
+            AddParam(cmd, "@dw",  p.Width);
+            AddParam(cmd, "@dl",  p.Length);
+            AddParam(cmd, "@dh",  p.Height);
             AddParam(cmd, "@du",  string.IsNullOrEmpty(p.DimensionUnit) ? "cm" : p.DimensionUnit);
             AddParam(cmd, "@hsc", p.HSCode);
-            AddParam(cmd, "@ppu", (object)p.UrunPaketAdedi);
+            AddParam(cmd, "@ppu", p.UrunPaketAdedi);
             AddParam(cmd, "@u1",  p.Birim);
             AddParam(cmd, "@u2",  p.Birim2);
-            AddParam(cmd, "@cr",  (object)p.DonusumOrani);
-            AddParam(cmd, "@nw",  (object)p.NetWeight);
-            AddParam(cmd, "@gw",  (object)p.GrossWeight);
-            AddParam(cmd, "@cbm", (object)p.CBM);
+            AddParam(cmd, "@cr",  p.DonusumOrani);
+            AddParam(cmd, "@nw",  p.NetWeight);
+            AddParam(cmd, "@gw",  p.GrossWeight);
+            AddParam(cmd, "@cbm", p.CBM);
             AddParam(cmd, "@wu",  string.IsNullOrEmpty(p.WeightUnit) ? "kg" : p.WeightUnit);
-            AddParam(cmd, "@ua",  (object)p.BirimAgirlik);
+            AddParam(cmd, "@ua",  p.BirimAgirlik);
             AddParam(cmd, "@cid", p.CompanyId);
             AddParam(cmd, "@cbuid", p.CreatedByUserId);
             await cmd.ExecuteNonQueryAsync();

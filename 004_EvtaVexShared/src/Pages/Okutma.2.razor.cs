@@ -1358,9 +1358,6 @@ namespace EvtaVex.Shared.Pages
                 {
                     string statusClass = paket.OkutulduMu ? "text-success" : "text-danger";
                     string statusIcon = paket.OkutulduMu ? "✔" : "✖";
-                    // Each button's lambda captures this package, so Add or Remove acts on its own
-                    // row and not on whichever package the loop reached last.
-                    var paketRef = paket;
                     builder.OpenElement(801, "tr");
                     builder.OpenElement(802, "td");
                     builder.AddAttribute(803, "style", "max-width:70px");
@@ -1387,7 +1384,7 @@ namespace EvtaVex.Shared.Pages
                         // The lambda reads selectedSevkEmriDetay when it is clicked, not when it
                         // is rendered. If the modal switches to another line before the click, the
                         // handler gets that newer line.
-                        builder.AddComponentParameter(819, "OnClick", EventCallback.Factory.Create(this, () => ManualRemovePackageAsync(selectedSevkEmriDetay, paketRef)));
+                        builder.AddComponentParameter(819, "OnClick", EventCallback.Factory.Create(this, () => ManualRemovePackageAsync(selectedSevkEmriDetay, paket)));
                         builder.AddAttribute(820, "ChildContent", (RenderFragment)(content => content.AddContent(821, Localizer.Get("Remove"))));
                         builder.CloseComponent();
                     }
@@ -1395,7 +1392,7 @@ namespace EvtaVex.Shared.Pages
                     {
                         builder.OpenComponent<WriteButton>(822);
                         builder.AddComponentParameter(823, "Class", "btn btn-sm btn-success");
-                        builder.AddComponentParameter(824, "OnClick", EventCallback.Factory.Create(this, () => ManualAddPackageAsync(selectedSevkEmriDetay, paketRef)));
+                        builder.AddComponentParameter(824, "OnClick", EventCallback.Factory.Create(this, () => ManualAddPackageAsync(selectedSevkEmriDetay, paket)));
                         builder.AddAttribute(825, "ChildContent", (RenderFragment)(content => content.AddContent(826, Localizer.Get("Add"))));
                         builder.CloseComponent();
                     }

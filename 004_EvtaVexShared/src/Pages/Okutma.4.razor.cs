@@ -18,8 +18,7 @@ namespace EvtaVex.Shared.Pages
         {
             try
             {
-                List<SevkEmriDetay> sevkEmriDetaylarinaEklenecek = new List<SevkEmriDetay>();
-                sevkEmriDetaylarinaEklenecek = await ShipmentData.GetShipmentDetails(sevkEmriNo);
+                List<SevkEmriDetay> sevkEmriDetaylarinaEklenecek = await ShipmentData.GetShipmentDetails(sevkEmriNo);
                 if (sevkEmriDetaylarinaEklenecek == null)
                 {
                     NotificationService.ShowError(Localizer.Get("An error occurred while adding customer order."));
