@@ -130,9 +130,9 @@ public partial class DataLite
 
                 using (System.Data.Common.DbCommand cmd = NewCmd(@"
                     INSERT INTO Customers
-                        (" + TenantInsert().Item1 + @"customer_code,customer_name,customer_name_norm,city,district,phone,email,address,address2,country,trade_licence_no,company_id,created_by_user_id,created_at,row_version)
+                        (" + TenantInsert().Columns + @"customer_code,customer_name,customer_name_norm,city,district,phone,email,address,address2,country,trade_licence_no,company_id,created_by_user_id,created_at,row_version)
                     VALUES
-                        (" + TenantInsert().Item2 + "@cc,@cn,@cnn,@ci,@di,@ph,@em,@ad,@ad2,@co,@tln,@cid,@cbuid," + SqlNow + ",1)" + upsertClause, conn))
+                        (" + TenantInsert().Values + "@cc,@cn,@cnn,@ci,@di,@ph,@em,@ad,@ad2,@co,@tln,@cid,@cbuid," + SqlNow + ",1)" + upsertClause, conn))
                 {
                     cmd.Parameters.AddWithValue("@cc",  c.CariKodu);
                     cmd.Parameters.AddWithValue("@cn",  c.CariIsim);
@@ -290,9 +290,9 @@ public partial class DataLite
 
                 using (System.Data.Common.DbCommand cmd = NewCmd(@"
                     INSERT INTO Carriers
-                        (" + TenantInsert().Item1 + @"carrier_code,carrier_name,carrier_name_norm,tax_number,vehicle_plate,vehicle_plate_norm,driver_name,driver_name_norm,driver_national_id,phone,notes,company_id,created_by_user_id,created_at,row_version)
+                        (" + TenantInsert().Columns + @"carrier_code,carrier_name,carrier_name_norm,tax_number,vehicle_plate,vehicle_plate_norm,driver_name,driver_name_norm,driver_national_id,phone,notes,company_id,created_by_user_id,created_at,row_version)
                     VALUES
-                        (" + TenantInsert().Item2 + "@cc,@cn,@cnn,@tn,@vp,@vpn,@dn,@dnn,@dni,@ph,@nt,@cid,@cbuid," + SqlNow + ",1)" + upsertClause, conn))
+                        (" + TenantInsert().Values + "@cc,@cn,@cnn,@tn,@vp,@vpn,@dn,@dnn,@dni,@ph,@nt,@cid,@cbuid," + SqlNow + ",1)" + upsertClause, conn))
                 {
                     cmd.Parameters.AddWithValue("@cc",  c.CarrierCode);
                     cmd.Parameters.AddWithValue("@cn",  c.CarrierName);
@@ -453,10 +453,10 @@ public partial class DataLite
                 // Upsert sequence row with next value
                 string seqUpsert = IsMySQL
                     ? "ON DUPLICATE KEY UPDATE last_sequence = last_sequence + 1"
-                    : $"ON CONFLICT ({TenantInsert().Item1}company_id, document_type, year) DO UPDATE SET last_sequence = last_sequence + 1";
+                    : $"ON CONFLICT ({TenantInsert().Columns}company_id, document_type, year) DO UPDATE SET last_sequence = last_sequence + 1";
 
                 using (System.Data.Common.DbCommand ins = NewCmd(
-                    $"INSERT INTO DocumentNumberSequence ({TenantInsert().Item1}company_id, document_type, year, last_sequence) VALUES ({TenantInsert().Item2}@cid, 'eirsaliye', @yr, @seq) {seqUpsert}",
+                    $"INSERT INTO DocumentNumberSequence ({TenantInsert().Columns}company_id, document_type, year, last_sequence) VALUES ({TenantInsert().Values}@cid, 'eirsaliye', @yr, @seq) {seqUpsert}",
                     conn, tx))
                 {
                     ins.Parameters.AddWithValue("@cid", companyId); ins.Parameters.AddWithValue("@yr", year);

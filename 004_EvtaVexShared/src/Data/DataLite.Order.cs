@@ -77,13 +77,13 @@ public partial class DataLite
                         if(!exists)
                         {
                             string insertSql=@"INSERT INTO OrderLines
-                                    ("+TenantInsert().Item1+@"order_no,order_line,customer_code,product_code,
+                                    ("+TenantInsert().Columns+@"order_no,order_line,customer_code,product_code,
                                      quantity,quantity2,unit1,unit2,pkg_per_unit,pkg_qty,
                                      branch_code,shipped_qty,loaded_qty,
                                      is_produced,po_no,unit_price,price_currency,description,
                                      company_id,created_by_user_id)
                                     VALUES
-                                    ("+TenantInsert().Item2+@"@ono,@oline,@cc,@pc,
+                                    ("+TenantInsert().Values+@"@ono,@oline,@cc,@pc,
                                      @qty,@qty2,@u1,@u2,@pkg,@pkgQty,
                                      @brc,0,0,
                                      @prod,@pono,@uprice,@pcur,@desc,

@@ -524,11 +524,11 @@ namespace EvtaVex.Shared.Data
             // then whatever the row holds, not necessarily seed + 1.
             string upsert = IsMySQL
                 ? "ON DUPLICATE KEY UPDATE last_sequence = last_sequence + 1"
-                : "ON CONFLICT (" + TenantInsert().Item1 + "company_id, document_type, year) DO UPDATE SET last_sequence = last_sequence + 1";
+                : "ON CONFLICT (" + TenantInsert().Columns + "company_id, document_type, year) DO UPDATE SET last_sequence = last_sequence + 1";
             // The tenant column prefix from TenantInsert goes in front of company_id in both the
             // column list and the value list, so the two lists must stay aligned. company_id ''
             // and year 0 mark the company-independent counter.
-            using (var bs = NewCmd("INSERT INTO DocumentNumberSequence (" + TenantInsert().Item1 + "company_id, document_type, year, last_sequence) VALUES (" + TenantInsert().Item2 + "'', @dt, 0, @seq) " + upsert, conn, tx))
+            using (var bs = NewCmd("INSERT INTO DocumentNumberSequence (" + TenantInsert().Columns + "company_id, document_type, year, last_sequence) VALUES (" + TenantInsert().Values + "'', @dt, 0, @seq) " + upsert, conn, tx))
             {
                 DbExtensions.AddWithValue(bs.Parameters, "@dt", docType);
                 DbExtensions.AddWithValue(bs.Parameters, "@seq", seed + 1);

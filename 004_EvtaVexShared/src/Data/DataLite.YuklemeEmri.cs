@@ -203,8 +203,8 @@ public static async Task<bool> SaveBarcodeAsync(Barcode barcode)
         // TenantInsert supplies a column prefix and a matching value prefix. Both must come from
         // the same call pattern so the columns and values stay aligned.
         // The company comes from the shipment line, since loading marks barcodes loaded by company.
-        string query = @"INSERT INTO Barcodes (" + TenantInsert().Item1 + @"barcode_no,shipment_no,shipment_line,order_no,order_line,product_code,order_qty,pkg_per_unit,unit_qty_seq,pkg_seq,is_loaded,is_scanned,company_id)
-                    VALUES (" + TenantInsert().Item2 + @"@bno,@sno,@sline,@ono,@oline,@pc,@oqty,@pkg,@uqs,@ps,0,1,
+        string query = @"INSERT INTO Barcodes (" + TenantInsert().Columns + @"barcode_no,shipment_no,shipment_line,order_no,order_line,product_code,order_qty,pkg_per_unit,unit_qty_seq,pkg_seq,is_loaded,is_scanned,company_id)
+                    VALUES (" + TenantInsert().Values + @"@bno,@sno,@sline,@ono,@oline,@pc,@oqty,@pkg,@uqs,@ps,0,1,
                     COALESCE((SELECT company_id FROM ShipmentOrderLines WHERE shipment_no=@sno AND shipment_line=@sline" + TenantAnd() + @"),''))" + conflictClause;
         using var connection=CreateConnection(); await connection.OpenAsync();
         using var command=NewCmd(query,connection);
