@@ -417,9 +417,9 @@ namespace EvtaVex.Shared.Data
         {
             try
             {
-                // Subtracts the given quantity from shipped_qty. It is used to take back the
-                // quantity of a shipment line when that shipment is removed. There is no floor, so
-                // the result can go below zero.
+                // Subtracts the given quantity from shipped_qty, on its own connection, to take back
+                // the quantity of a shipment line. DeleteCekiListAsync does the same inside its
+                // transaction. There is no floor, so the result can go below zero.
                 string query = "UPDATE OrderLines SET shipped_qty = shipped_qty - @qty" +
                                " WHERE order_no=@orderNo AND order_line=@orderLine" +
                                TenantAnd("");
