@@ -261,12 +261,13 @@ public class DocumentsTests : IAsyncDisposable
         cut.WaitForAssertion(() => Assert.StartsWith("Loading Report-", LastDownload().Name));
         Assert.Equal(loadingNo, Sheet(LastDownload().Bytes).Cell(2, 1).GetString());
 
-        // Loading list: Size and Unit filled; package label: the HS code in its row.
+        // Loading list: Size and Unit filled, the volume total under Volume; package label: the HS code in its row.
         cut.Find("button.dropdown-toggle[aria-expanded]").Click();
         Button(cut, "Loading Detail").Click();
         cut.WaitForAssertion(() => Assert.StartsWith("Loading List-", LastDownload().Name));
         var list = Sheet(LastDownload().Bytes);
         Assert.Equal(("120x80x75 cm", "2", "PCS", "9403.60"), (list.Cell(20, 10).GetString(), list.Cell(20, 14).GetString(), list.Cell(20, 15).GetString(), list.Cell(20, 6).GetString()));
+        Assert.Equal(list.Cell(20, 22).GetString(), list.Cell(21, 22).GetString());
         Button(cut, "Label Info").Click();
         cut.WaitForAssertion(() => Assert.StartsWith("Package Label-", LastDownload().Name));
         Assert.Equal("9403.60", Sheet(LastDownload().Bytes).Cell("B11").GetString());

@@ -642,15 +642,15 @@ namespace EvtaVex.Shared.Services
                         op.RightAlignCells(wb, sheetName, "H" + (count + 20) + ":W" + (count + 20));
 
                         op.WriteTextToCell(wb, sheetName, "H" + (count + 20), Localizer.Get("Total").ToUpper() + ":", "Calibri", 11, "#000000", true);
-                        // Column N is the 14th column (Quantity), Q the 17th (Total USD) and R the
-                        // 18th (Case). Each total must stay aligned with the column of the row
-                        // table it sums.
+                        // Column N is the 14th column (Quantity), Q the 17th (Total USD), R the
+                        // 18th (Case) and V the 22nd (Volume). Each total must stay aligned with
+                        // the column of the row table it sums.
                         op.WriteTextToCell(wb, sheetName, "N" + (count + 20), master.LoadingLists.Sum(i => i.Quantity).ToString(), "Calibri", 11, "#000000", true);
                         // The "$" prefix makes this a text cell, so Excel will not treat it as a
                         // number.
                         op.WriteTextToCell(wb, sheetName, "Q" + (count + 20), "$" + master.LoadingLists.Sum(p => p.TotalPriceUSD).ToString(), "Calibri", 11, "#000000", true);
                         op.WriteTextToCell(wb, sheetName, "R" + (count + 20), master.LoadingLists.Sum(p => p.Case).ToString(), "Calibri", 11, "#000000", true);
-                        op.WriteTextToCell(wb, sheetName, "W" + (count + 20), master.LoadingLists.Sum(p => p.Volume).ToString(), "Calibri", 11, "#000000", true);
+                        op.WriteTextToCell(wb, sheetName, "V" + (count + 20), master.LoadingLists.Sum(p => p.Volume).ToString(), "Calibri", 11, "#000000", true);
 
                         // Footer notes (col H).
                         op.WriteTextToCell(wb, sheetName, "H" + (count + 24), Localizer.Get("Notes") + ":", "Calibri", 11, "#000000", true);
