@@ -70,10 +70,13 @@ namespace EvtaVex.Shared.Services
                 {
                     if (s != null)
                     {
-                        // File.Create truncates any partial file left at this path before the
-                        // copy. The caller gets the path only after CopyToAsync has finished.
-                        await using var fs = File.Create(cached);
-                        await s.CopyToAsync(fs);
+                        // The copy goes to a file of its own and is moved into place only once
+                        // complete, so an interrupted download or a second export never leaves or
+                        // reads a partial logo at the cached path.
+                        string part = cached + "." + Guid.NewGuid().ToString("N");
+                        await using (var fs = File.Create(part))
+                            await s.CopyToAsync(fs);
+                        File.Move(part, cached, true);
                         return cached;
                     }
                 }
