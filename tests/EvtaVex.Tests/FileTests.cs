@@ -86,13 +86,13 @@ public sealed class FileTests : IDisposable
         return notes.SuccessMessage ?? notes.ErrorMessage!;
     }
 
-    /// <summary>On the guide page: the product and a PDF, saved.</summary>
-    private IRenderedComponent<KilavuzYukle> UploadGuide()
+    /// <summary>On the guide page: the product and a PDF (or the given bytes), saved.</summary>
+    private IRenderedComponent<KilavuzYukle> UploadGuide(byte[]? file = null)
     {
         var page = _ctx.Render<KilavuzYukle>();
         page.Find("button.btn-outline-primary").Click();
         page.WaitForElement("tbody tr").Click();
-        page.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(Pdf, "pump.pdf", contentType: "application/pdf"));
+        page.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(file ?? Pdf, "pump.pdf", contentType: "application/pdf"));
         page.Find("button.btn-primary").Click();
         return page;
     }
@@ -105,6 +105,9 @@ public sealed class FileTests : IDisposable
         await SignInWithProductAsync();
         Assert.Equal("Photo uploaded successfully. (1 Records)", UploadPhoto("URUN", Png()));
 
+        // A guide over 20 MB is refused as an upload error.
+        UploadGuide(new byte[21 << 20]);
+        Assert.StartsWith("Upload error: ", Get<NotificationService>().ErrorMessage);
         var href = UploadGuide().WaitForElement("a[href^='/files/']").GetAttribute("href")!;
         Assert.Equal("Guide uploaded successfully.", Get<NotificationService>().SuccessMessage);
 

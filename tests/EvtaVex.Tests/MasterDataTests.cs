@@ -111,6 +111,11 @@ public class MasterDataTests : IAsyncDisposable
         Set(add, "Product Name", "Walnut desk");
         Set(add, "Pkg/Unit", "1");
         Set(add, "Unit", "Adet");
+        // A guide over 20 MB is refused as an upload error; without it the product is saved.
+        add.FindComponents<InputFile>()[0].UploadFiles(InputFileContent.CreateFromBinary(new byte[21 << 20], "manual.pdf"));
+        Click(add, "Save");
+        Assert.StartsWith("Upload error: ", Notes.ErrorMessage);
+        add.Find("button[title=Remove]").Click();
         Click(add, "Save");
         add.WaitForAssertion(() => Assert.EndsWith("/products", Nav.Uri));
 
@@ -127,6 +132,12 @@ public class MasterDataTests : IAsyncDisposable
         list.WaitForAssertion(() => Assert.Equal(3, Rows(list)));
         Filter(list, 0, "P2");
         Assert.Equal(1, Rows(list));
+        // A photo over 20 MB is refused as an upload error.
+        Click(list, "Photo");
+        list.FindComponents<InputFile>().Last().UploadFiles(InputFileContent.CreateFromBinary(new byte[21 << 20], "chair.png", contentType: "image/png"));
+        list.FindAll(".modal-footer button").Last().Click();
+        Assert.StartsWith("Upload error: ", Notes.ErrorMessage);
+        list.FindAll(".modal-footer button").First().Click();
 
         // A guide link is set, then the product is edited in the modal: the link stays.
         Click(list, "Guide");

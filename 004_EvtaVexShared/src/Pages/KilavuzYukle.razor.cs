@@ -104,8 +104,8 @@ namespace EvtaVex.Shared.Pages
                 // disabled while a file is attached.
                 if (guideFile is not null)
                 {
-                    // The cap is 20 * 1024 * 1024 = 20,971,520 bytes; reading a larger file
-                    // throws, and the finally block still clears isSaving.
+                    // The cap is 20 * 1024 * 1024 = 20,971,520 bytes; a larger file throws, and
+                    // the catch below shows that as an upload error.
                     using var stream = guideFile.OpenReadStream(maxAllowedSize: 20 * 1024 * 1024);
                     var result = await Files.UploadAsync(
                         stream,
@@ -146,6 +146,10 @@ namespace EvtaVex.Shared.Pages
                 // The modal only shows this refreshed list after OpenProductModal reassigns
                 // filteredProducts.
                 allProducts = await StockData.GetProductsAsync(companyId);
+            }
+            catch (IOException ex)
+            {
+                NotificationService.ShowError(Localizer.Get("Upload error") + ": " + ex.Message);
             }
             finally
             {

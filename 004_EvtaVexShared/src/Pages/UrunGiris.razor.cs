@@ -528,6 +528,10 @@ public class UrunGiris : ComponentBase
             showPhotoModal = false;
             await LoadAsync();
         }
+        catch (IOException ex)
+        {
+            NotificationService.ShowError(Localizer.Get("Upload error") + ": " + ex.Message);
+        }
         finally { isPhotoSaving = false; }
     }
 
@@ -600,6 +604,10 @@ public class UrunGiris : ComponentBase
             }
             showGuideModal = false;
             await LoadAsync();
+        }
+        catch (IOException ex)
+        {
+            NotificationService.ShowError(Localizer.Get("Upload error") + ": " + ex.Message);
         }
         finally { isGuideSaving = false; }
     }

@@ -770,6 +770,10 @@ public class UrunGirisEkle : ComponentBase
             }
             else NotificationService.ShowError(msg);
         }
+        catch (IOException ex)
+        {
+            NotificationService.ShowError(Localizer.Get("Upload error") + ": " + ex.Message);
+        }
         finally
         {
             isSaving = false;
@@ -778,8 +782,8 @@ public class UrunGirisEkle : ComponentBase
 
     private async Task<(string? Ref, string Error)> UploadOneAsync(IBrowserFile file, string kind)
     {
-        // 20 * 1024 * 1024 = 20,971,520 bytes. A larger file throws from here and propagates out
-        // of SaveAsync; its finally still clears isSaving.
+        // 20 * 1024 * 1024 = 20,971,520 bytes. A larger file throws from here, and SaveAsync
+        // shows that as an upload error.
         using var stream = file.OpenReadStream(20 * 1024 * 1024);
         var result = await Files.UploadAsync(stream, file.Name, file.ContentType, kind, companyId, userId);
         return result.Success ? (result.Ref, string.Empty) : (null, Localizer.Get("Upload error") + ": " + result.Error);
